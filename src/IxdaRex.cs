@@ -92,7 +92,7 @@ namespace DalneRen.SDK
         internal float CaptureIntervalSeconds { get; set; } = 3f;
         public string CurrentSessionId => _apiClient?.SessionId;
         public SdkState CurrentState => SyncCurrentState();
-        private PeriodicCapture Runner => _runner ?? (_runner = new PeriodicCapture(this));
+        private PeriodicCapture Runner => _runner ?? (_runner = CreateRunner());
         private long CurrentSessionLifecycleToken => Interlocked.Read(ref _sessionLifecycleToken);
         private float CurrentCaptureIntervalSeconds => _latestSession?.captureConfig?.captureIntervalSeconds is float captureInterval && captureInterval > 0f ? captureInterval : CaptureIntervalSeconds;
         private int CurrentMaxStorageDurationSecs {
@@ -440,11 +440,6 @@ namespace DalneRen.SDK
             }
             StopCoroutine(_maxSessionDurationRoutine);
             _maxSessionDurationRoutine = null;
-        }
-        private IEnumerator MaxSessionDurationCoroutine(long maxSessionDurationMs)
-        {
-            yield return new WaitForSeconds((float)maxSessionDurationMs / 1000f);
-            StopForMaxSessionDuration();
         }
         private void RequestSessionStop(string reason)
         {

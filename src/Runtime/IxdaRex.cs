@@ -11,7 +11,7 @@ namespace DalneRen.SDK
 {
     public sealed partial class IxdaRex : MonoBehaviour
     {
-        private async Task FlushAsync(int sessionLifecycleToken, CancellationToken uploadCancellationToken, Func<JsonBuildParams> buildArgs, bool isFinalFlush, string pendingBatchPath)
+        private async Task FlushAsync(long sessionLifecycleToken, CancellationToken uploadCancellationToken, Func<JsonBuildParams> buildArgs, bool isFinalFlush, string pendingBatchPath)
         {
             var in_flush_drain = false;
             var retained_pending_batch = false;

@@ -54,7 +54,7 @@ namespace DalneRen.SDK
                 }
                 catch (Exception ex)
                 {
-                    Owner.LogWarning("stop-session end request failed - " + ex.Message);
+                    LogWarning("stop-session end request failed - " + ex.Message);
                 }
             }
         }

@@ -34,6 +34,7 @@ namespace DalneRen.SDK
             Capturing,
             Uploading,
             WaitingForNetwork,
+            WaitingForWifi = WaitingForNetwork,
             BufferingOffline,
             SlowNetwork,
             Stopping,

@@ -133,6 +133,7 @@ namespace App.Capture
         internal static void ReturnScreenshotRecordList(List<FrameCapture> z) => ScreenshotRecordListPool.Return(z);
         internal static List<EventRecord> RentMediaFrameList() => MediaFrameListPool.Rent();
         internal static void ReturnMediaFrameList(List<EventRecord> z) => MediaFrameListPool.Return(z);
+        internal static void ReturnMultipartFrameFiles(List<MultipartFrameFile> z) => ReturnMediaFrameList(z);
 
         internal static RawFrame RentRawFrame() => RawFramePool.Rent();
         internal static void ReturnRawFrame(RawFrame z) => RawFramePool.Return(z);

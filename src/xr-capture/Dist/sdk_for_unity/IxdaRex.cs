@@ -66,7 +66,6 @@ namespace DalneRen.SDK
         }
 
         private int _publicSdkState = 100;
-        [SerializeField] private float _captureIntervalSeconds = 1.0f;
         [SerializeField] private int _jpegQuality = 75;
         [SerializeField, Tooltip("Override host for debugging. Leave blank to use device property or default.")] private string _baseHostUrl = string.Empty;
         [SerializeField, Tooltip("Minimum upload throughput in bits/sec. Example: 500000 = 0.5 Mbps, 128000 = 128 Kbps.")] private int _minUploadBitsPerSecond = 1000000;
@@ -81,13 +80,10 @@ namespace DalneRen.SDK
         #pragma warning disable 0414
         private readonly object _screenshotLock = new object();
         #pragma warning restore 0414
-        private long _eventSequenceNumber = 1;
         #pragma warning disable 0414
         private readonly ConcurrentQueue<RawFrame> _pendingFrames = new ConcurrentQueue<RawFrame>();
         private readonly ConcurrentQueue<FrameCapture> _readyScreenshotRecords = new ConcurrentQueue<FrameCapture>();
         #pragma warning restore 0414
-        private readonly AutoResetEvent _encodeSignal = new AutoResetEvent(false);
-        private long _noWifiSinceTimestampMs = -1;
         #pragma warning disable 0414
         private long _desktopUploadFailureSinceTimestampMs = -1;
         private readonly object _heartbeatInFlightLock = new object();
