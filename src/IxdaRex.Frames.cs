@@ -34,7 +34,7 @@ namespace DalneRen.SDK
             var captureHeight = Screen.height;
             var resolution = _latestSession?.captureConfig?.resolution;
             var hasTargetSize = resolution != null && resolution.width > 0 && resolution.height > 0;
-            _capturePipeline.CaptureAndReadback(this, CurrentSessionLifecycleToken, CurrentSessionId, captureStart, captureWidth, captureHeight,
+            _capturePipeline.CaptureAndReadback(this, CurrentSessionLifecycleToken, _latestSession?.sessionId, captureStart, captureWidth, captureHeight,
                 hasTargetSize ? resolution.width : captureWidth, hasTargetSize ? resolution.height : captureHeight);
         }
 

@@ -88,7 +88,7 @@ namespace DalneRen.SDK
 
         internal bool IsSessionActive(long sessionLifecycleToken, string sessionId)
         {
-            return _isCapturing && IsLifecycleCurrent(sessionLifecycleToken) && string.Equals(CurrentSessionId, sessionId, StringComparison.Ordinal);
+            return _isCapturing && IsLifecycleCurrent(sessionLifecycleToken) && string.Equals(_latestSession?.sessionId, sessionId, StringComparison.Ordinal);
         }
 
         private bool HasActiveSession()
