@@ -152,18 +152,12 @@ namespace DalneRen.SDK
 
         private void AdoptRefreshedSession(SessionData refreshed, long sessionLifecycleToken)
         {
-            var invoker = new RefreshInvoker
+            RunOnMainThread(new RefreshInvoker
             {
                 Owner = this,
                 refreshedSession = refreshed,
                 sessionLifecycleToken = sessionLifecycleToken
-            };
-            if (_unityContext != null && SynchronizationContext.Current != _unityContext)
-            {
-                _unityContext.Post(invoker.ApplyRefreshedSession, null);
-                return;
-            }
-            invoker.ApplyRefreshedSession(null);
+            }.ApplyRefreshedSession);
         }
 
         private void OnSessionRefreshed(SessionData session, long sessionLifecycleToken) => CommitUploadLifecycleSession(session, sessionLifecycleToken);

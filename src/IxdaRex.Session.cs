@@ -122,19 +122,23 @@ namespace DalneRen.SDK
             {
                 return;
             }
-            var stateChange = new StateChangeEvent
+            RunOnMainThread(new StateChangeEvent
             {
                 handlers = handlers,
                 previousState = previous,
                 nextState = next,
                 reason = reason
-            };
+            }.InvokeStateChanged);
+        }
+
+        private void RunOnMainThread(SendOrPostCallback callback)
+        {
             if (_unityContext != null && SynchronizationContext.Current != _unityContext)
             {
-                _unityContext.Post(stateChange.InvokeStateChanged, null);
+                _unityContext.Post(callback, null);
                 return;
             }
-            stateChange.InvokeStateChanged(null);
+            callback(null);
         }
 
         private void PushPhase(SessionState state, string reason) => TransitionState(state, reason);
@@ -170,18 +174,12 @@ namespace DalneRen.SDK
             {
                 return;
             }
-            var invocation = new CallbackInvocation
+            RunOnMainThread(new CallbackInvocation
             {
                 callback = callback,
                 response = response,
                 errorMessage = errorJson
-            };
-            if (_unityContext != null && SynchronizationContext.Current != _unityContext)
-            {
-                _unityContext.Post(invocation.InvokeCallback, null);
-                return;
-            }
-            invocation.InvokeCallback(null);
+            }.InvokeCallback);
         }
 
         private string BuildErrorJson(SdkResponse response, SdkState state)

@@ -66,7 +66,7 @@ namespace App.Capture
                     {
                         return;
                     }
-                    foreach (var filePath in Directory.GetFiles(directory))
+                    foreach (var filePath in Directory.GetFiles(directory, "*", SearchOption.AllDirectories))
                     {
                         try
                         {
@@ -317,7 +317,7 @@ namespace App.Capture
         private Task<UploadResponse> PostAsync(string path, string json, CancellationToken cancellationToken)
         {
             var baseUrl = (_baseUrl() ?? string.Empty).TrimEnd('/');
-            return _httpClient.PostJson(baseUrl + path, json, null, cancellationToken);
+            return _httpClient.PostJson(baseUrl + path, json, IsInactiveSessionResponse, cancellationToken);
         }
 
         private static string Inherit(string value, string existing)
