@@ -96,6 +96,25 @@ namespace DalneRen.SDK.Tests
         }
 
         [Fact]
+        public void AnUploadUrlRefreshForAnInactiveSessionRollsTheUploadOverToANewSession()
+        {
+            using var session = new SdkSession(settings => settings.HeartbeatIntervalSeconds = 60);
+            session.Start();
+            Assert.True(session.RunUntil(() => session.Ingest.Uploads.Count > 0));
+            var firstId = session.Sdk.CurrentSessionId;
+
+            session.Ingest.ExpireSession(firstId);
+            session.Ingest.ExpireToken(firstId);
+
+            Assert.True(session.RunUntil(() => session.Ingest.Uploads.Any(u => u.JsonSessionId != firstId)));
+            var secondId = session.Ingest.Sessions[1].Id;
+            Assert.True(session.Ingest.Sessions[1].IsRollover);
+            Assert.Equal(secondId, session.Ingest.Uploads[^1].SessionId);
+            Assert.Equal(secondId, session.Sdk.CurrentSessionId);
+            Assert.Equal(SdkState.SDK_STATE_CAPTURING, session.Sdk.CurrentState);
+        }
+
+        [Fact]
         public void AClientErrorFromStorageStopsTheSession()
         {
             using var session = new SdkSession();

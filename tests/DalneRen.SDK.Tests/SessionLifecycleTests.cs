@@ -56,6 +56,7 @@ namespace DalneRen.SDK.Tests
                 Engine.RegisterJavaClass("android.os.Build$VERSION", version);
                 Engine.RegisterJavaClass("android.os.LocaleList", localeListClass);
             });
+            App.Capture.AttributionCache.SetInstallReferrer("utm_source=store");
 
             Assert.Equal(SdkResponse.SUCCESS, session.Start().response);
 
@@ -66,6 +67,7 @@ namespace DalneRen.SDK.Tests
             Assert.Equal("de-AT", device.GetProperty("locale").GetString());
             Assert.Equal("AT", device.GetProperty("country").GetString());
             Assert.Equal("Android", device.GetProperty("platform").GetString());
+            Assert.Equal("utm_source=store", SdkSession.Json(session.Ingest.Sessions[0].RequestJson).GetProperty("app").GetProperty("installReferrer").GetString());
         }
 
         [Fact]
