@@ -31,24 +31,11 @@ internal sealed class IngestApi
     internal async Task HandleAsync(HttpContext context)
     {
         string method = context.Request.Method;
-        string path = context.Request.Path.Value ?? "";
-        try
+        string path = context.Request.Path.Value;
+        if (!await DispatchAsync(context, method, path))
         {
-            if (!await DispatchAsync(context, method, path))
-            {
-                _state.Write($"not found method={method} path={path}");
-                await WritePlainAsync(context, StatusCodes.Status404NotFound, "not found");
-            }
-        }
-        catch (BadHttpRequestException exception) when (!context.Response.HasStarted)
-        {
-            _state.Write($"bad request status={exception.StatusCode} path={path} error={exception.Message}");
-            await WritePlainAsync(context, exception.StatusCode, exception.Message);
-        }
-        catch (Exception exception) when (!context.Response.HasStarted && !context.RequestAborted.IsCancellationRequested)
-        {
-            _state.Write($"error status=500 path={path} error={exception.GetType().Name}: {exception.Message}");
-            await WritePlainAsync(context, StatusCodes.Status500InternalServerError, "internal error");
+            _state.Write($"not found method={method} path={path}");
+            await WritePlainAsync(context, StatusCodes.Status404NotFound, "not found");
         }
     }
 
@@ -101,17 +88,12 @@ internal sealed class IngestApi
     private async Task StartSessionAsync(HttpContext context)
     {
         string body = await ReadTextAsync(context);
-        if (!Json.TryParseObject(body, false, out JsonDocument document))
-        {
-            await WriteBadJsonAsync(context);
-            return;
-        }
         bool isRollover;
         string inGameId;
-        using (document)
+        using (JsonDocument document = JsonDocument.Parse(body))
         {
-            isRollover = Json.Bool(document.RootElement, "isRollover");
-            inGameId = Json.String(document.RootElement, "inGameId");
+            isRollover = document.RootElement.GetProperty("isRollover").GetBoolean();
+            inGameId = document.RootElement.GetProperty("inGameId").GetString();
         }
         if (isRollover && !_settings.AcceptRollovers)
         {
@@ -120,7 +102,7 @@ internal sealed class IngestApi
             return;
         }
 
-        SessionRecord session = _state.StartSession(isRollover, inGameId, body);
+        SessionRecord session = _state.StartSession(isRollover, body);
         _state.Write($"session started sessionId={session.Id} rollover={Lower(isRollover)} inGameId={inGameId} expiresAt={FormatTime(session.ExpiresAt)}");
         var response = new JsonObject
         {
@@ -140,12 +122,7 @@ internal sealed class IngestApi
 
     private async Task HeartbeatAsync(HttpContext context, string sessionId)
     {
-        await ReadTextAsync(context);
-        string inactive = _state.UpdateActiveSession(sessionId, (session, now) =>
-        {
-            session.Heartbeats++;
-            session.LastHeartbeatAt = now;
-        }, out SessionRecord snapshot);
+        string inactive = _state.UpdateActiveSession(sessionId, (session, now) => session.Heartbeats++, out SessionRecord snapshot);
         if (inactive != null)
         {
             await WriteInactiveAsync(context, sessionId, inactive);
@@ -158,28 +135,21 @@ internal sealed class IngestApi
     private async Task EndSessionAsync(HttpContext context, string sessionId)
     {
         string body = await ReadTextAsync(context);
-        if (!Json.TryParseObject(body, true, out JsonDocument document))
-        {
-            await WriteBadJsonAsync(context);
-            return;
-        }
         string reason;
         long frames;
         long events;
         string errorDetails;
-        using (document)
+        using (JsonDocument document = JsonDocument.Parse(body))
         {
-            reason = Json.String(document.RootElement, "reason");
-            frames = Json.Long(document.RootElement, "totalFramesCaptured");
-            events = Json.Long(document.RootElement, "totalEventsRecorded");
-            errorDetails = Json.String(document.RootElement, "errorDetails");
+            reason = document.RootElement.GetProperty("reason").GetString();
+            frames = document.RootElement.GetProperty("totalFramesCaptured").GetInt64();
+            events = document.RootElement.GetProperty("totalEventsRecorded").GetInt64();
+            errorDetails = document.RootElement.GetProperty("errorDetails").GetString();
         }
         string inactive = _state.UpdateActiveSession(sessionId, (session, now) =>
         {
             session.Ended = true;
-            session.EndedAt = now;
-            session.EndSummaryJson = string.IsNullOrWhiteSpace(body) ? "{}" : body;
-            session.EndReason = reason;
+            session.EndSummaryJson = body;
         }, out _);
         if (inactive != null)
         {
@@ -193,7 +163,6 @@ internal sealed class IngestApi
 
     private async Task RefreshUploadUrlAsync(HttpContext context, string sessionId)
     {
-        await ReadTextAsync(context);
         string inactive = _state.UpdateActiveSession(sessionId, (session, now) => _state.IssueToken(session, now), out SessionRecord snapshot);
         if (inactive != null)
         {
@@ -212,16 +181,10 @@ internal sealed class IngestApi
 
     private async Task UpdateInGameIdAsync(HttpContext context, string sessionId)
     {
-        string body = await ReadTextAsync(context);
-        if (!Json.TryParseObject(body, false, out JsonDocument document))
-        {
-            await WriteBadJsonAsync(context);
-            return;
-        }
         string inGameId;
-        using (document)
+        using (JsonDocument document = JsonDocument.Parse(await ReadTextAsync(context)))
         {
-            inGameId = Json.String(document.RootElement, "inGameId");
+            inGameId = document.RootElement.GetProperty("inGameId").GetString();
         }
         string inactive = _state.UpdateActiveSession(sessionId, (session, now) => _state.RecordInGameId(session, inGameId), out _);
         if (inactive != null)
@@ -235,24 +198,16 @@ internal sealed class IngestApi
 
     private async Task PostEventAsync(HttpContext context)
     {
-        string body = await ReadTextAsync(context);
-        if (!Json.TryParseObject(body, false, out JsonDocument document))
-        {
-            await WriteBadJsonAsync(context);
-            return;
-        }
         EventRecord record;
-        using (document)
+        using (JsonDocument document = JsonDocument.Parse(await ReadTextAsync(context)))
         {
             JsonElement root = document.RootElement;
             record = new EventRecord
             {
-                SessionId = Json.String(root, "sessionId"),
-                EventName = Json.String(root, "eventName"),
-                EventDataJson = Json.String(root, "eventDataJson"),
-                InGameId = Json.String(root, "inGameId"),
-                Timestamp = Json.Long(root, "timestamp"),
-                RawJson = body
+                SessionId = root.GetProperty("sessionId").GetString(),
+                EventName = root.GetProperty("eventName").GetString(),
+                EventDataJson = root.GetProperty("eventDataJson").GetString(),
+                InGameId = root.GetProperty("inGameId").GetString()
             };
         }
         _state.AddEvent(record);
@@ -269,12 +224,7 @@ internal sealed class IngestApi
             body = buffer.ToArray();
         }
 
-        string token = context.Request.Headers.Authorization.ToString().Trim();
-        if (token.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
-        {
-            token = token.Substring("Bearer ".Length).Trim();
-        }
-        string refused = _state.CheckToken(token, out string sessionId);
+        string refused = _state.CheckToken(context.Request.Headers.Authorization.ToString(), out string sessionId);
         if (refused != null)
         {
             await RejectUploadAsync(context, StatusCodes.Status401Unauthorized, refused, objectKey, "");
@@ -299,17 +249,7 @@ internal sealed class IngestApi
 
         Directory.CreateDirectory(Path.GetDirectoryName(filePath));
         await File.WriteAllBytesAsync(filePath, body);
-        UploadRecord upload;
-        try
-        {
-            upload = UploadArchive.Read(filePath, sessionId, objectKey);
-        }
-        catch (Exception exception) when (exception is InvalidDataException or JsonException or IOException)
-        {
-            File.Delete(filePath);
-            await RejectUploadAsync(context, StatusCodes.Status400BadRequest, "unreadable-zip", objectKey, " error=" + exception.Message);
-            return;
-        }
+        UploadRecord upload = UploadArchive.Read(filePath, sessionId);
 
         _state.AddUpload(upload);
         _state.Write($"upload stored sessionId={sessionId} seq={upload.SequenceNumber} frames={upload.FrameIds.Count} " +
@@ -353,7 +293,7 @@ internal sealed class IngestApi
     private static JsonObject BuildCredentials(HttpContext context, SessionRecord session)
     {
         HttpRequest request = context.Request;
-        string host = request.Host.HasValue ? request.Host.Value : "127.0.0.1:" + context.Connection.LocalPort.ToString(CultureInfo.InvariantCulture);
+        string host = request.Host.Value;
         double ttl = Math.Round((session.TokenExpiresAt - DateTimeOffset.UtcNow).TotalSeconds);
         return new JsonObject
         {
@@ -377,12 +317,6 @@ internal sealed class IngestApi
     {
         _state.Write($"inactive sessionId={sessionId} path={context.Request.Path.Value} reason={reason}");
         await WriteErrorAsync(context, StatusCodes.Status410Gone, "SESSION_INACTIVE", $"session {sessionId} is not active");
-    }
-
-    private async Task WriteBadJsonAsync(HttpContext context)
-    {
-        _state.Write($"bad request status=400 path={context.Request.Path.Value} reason=body-not-a-json-object");
-        await WriteErrorAsync(context, StatusCodes.Status400BadRequest, "BAD_REQUEST", "the body must be a JSON object");
     }
 
     private static Task WriteErrorAsync(HttpContext context, int status, string code, string message)

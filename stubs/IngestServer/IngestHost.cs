@@ -9,30 +9,26 @@ namespace IngestServer;
 public sealed class IngestHost : IAsyncDisposable
 {
     private readonly WebApplication _app;
-    private int _stopped;
 
-    private IngestHost(WebApplication app, string baseUrl, IngestState state, IngestSettings settings)
+    private IngestHost(WebApplication app, string baseUrl, IngestState state)
     {
         _app = app;
         BaseUrl = baseUrl;
         State = state;
-        Settings = settings;
     }
 
     // Base address without a trailing slash, e.g. "http://127.0.0.1:43123".
     public string BaseUrl { get; }
     public IngestState State { get; }
-    public IngestSettings Settings { get; }
 
     public static Task<IngestHost> StartAsync(IngestSettings settings)
     {
         return StartAsync(settings, "http://127.0.0.1:0");
     }
 
-    // urls: one address or several separated by ';' (as ASP.NET's --urls); port 0 picks a free port.
-    public static async Task<IngestHost> StartAsync(IngestSettings settings, string urls)
+    // url: one address; port 0 picks a free port.
+    public static async Task<IngestHost> StartAsync(IngestSettings settings, string url)
     {
-        settings ??= new IngestSettings();
         WebApplicationBuilder builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions
         {
             ContentRootPath = AppContext.BaseDirectory
@@ -47,10 +43,7 @@ public sealed class IngestHost : IAsyncDisposable
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
 
         WebApplication app = builder.Build();
-        foreach (string url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        {
-            app.Urls.Add(url);
-        }
+        app.Urls.Add(url);
         var state = new IngestState(settings);
         var api = new IngestApi(state, settings);
         app.Run(context => api.HandleAsync(context));
@@ -58,7 +51,7 @@ public sealed class IngestHost : IAsyncDisposable
 
         ICollection<string> addresses = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses;
         string baseUrl = addresses.First().TrimEnd('/');
-        var host = new IngestHost(app, baseUrl, state, settings);
+        var host = new IngestHost(app, baseUrl, state);
         state.Write($"listening url={string.Join(";", addresses)} storage={settings.ResolveStorageFolder()} " +
             $"sessionLifetimeSeconds={settings.SessionLifetimeSeconds} uploadTokenLifetimeSeconds={settings.UploadTokenLifetimeSeconds}");
         return host;
@@ -66,10 +59,6 @@ public sealed class IngestHost : IAsyncDisposable
 
     public async Task StopAsync()
     {
-        if (Interlocked.Exchange(ref _stopped, 1) != 0)
-        {
-            return;
-        }
         await _app.StopAsync();
         await _app.DisposeAsync();
         State.Write("stopped");

@@ -6,29 +6,13 @@ public sealed class SessionRecord
 {
     public string Id { get; internal set; }
     public bool IsRollover { get; internal set; }
-    public string InGameId { get; internal set; }
     public string RequestJson { get; internal set; }
-    public DateTimeOffset CreatedAt { get; internal set; }
     public DateTimeOffset ExpiresAt { get; internal set; }
     public bool Ended { get; internal set; }
-    public DateTimeOffset? EndedAt { get; internal set; }
     public string EndSummaryJson { get; internal set; }
-    public string EndReason { get; internal set; }
     public int Heartbeats { get; internal set; }
-    public DateTimeOffset? LastHeartbeatAt { get; internal set; }
     public string Token { get; internal set; }
     public DateTimeOffset TokenExpiresAt { get; internal set; }
-
-    public bool IsActive => InactiveReason(DateTimeOffset.UtcNow) == null;
-
-    internal string InactiveReason(DateTimeOffset now)
-    {
-        if (Ended)
-        {
-            return "ended";
-        }
-        return now >= ExpiresAt ? "expired" : null;
-    }
 
     internal SessionRecord Copy()
     {
@@ -39,9 +23,6 @@ public sealed class SessionRecord
 public sealed class UploadRecord
 {
     public string SessionId { get; init; }
-    public string ObjectKey { get; init; }
-    public string FilePath { get; init; }
-    public long ByteCount { get; init; }
     public string EventJson { get; init; }
     public string JsonSessionId { get; init; }
     public long SequenceNumber { get; init; }
@@ -54,7 +35,6 @@ public sealed class UploadRecord
     public int KeyEvents { get; init; }
     public int MouseButtons { get; init; }
     public int Scrolls { get; init; }
-    public DateTimeOffset ReceivedAt { get; init; }
 }
 
 public sealed class EventRecord
@@ -63,8 +43,6 @@ public sealed class EventRecord
     public string EventName { get; init; }
     public string EventDataJson { get; init; }
     public string InGameId { get; init; }
-    public long Timestamp { get; init; }
-    public string RawJson { get; init; }
 }
 
 public sealed class InGameIdUpdate

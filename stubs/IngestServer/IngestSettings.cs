@@ -26,7 +26,7 @@ public sealed class IngestSettings
     public string StorageFolder { get; set; } = DefaultStorageFolder;
     public bool Quiet { get; set; } = false;
 
-    public static string DefaultStorageFolder => Path.Combine(Path.GetTempPath(), "ingest-data");
+    private static string DefaultStorageFolder => Path.Combine(Path.GetTempPath(), "ingest-data");
 
     internal string ResolveStorageFolder()
     {

@@ -10,8 +10,6 @@ public sealed class IngestState
     private readonly object _gate = new object();
     private readonly IngestSettings _settings;
     private readonly List<SessionRecord> _sessions = new List<SessionRecord>();
-    private readonly Dictionary<string, SessionRecord> _sessionsById = new Dictionary<string, SessionRecord>(StringComparer.Ordinal);
-    private readonly Dictionary<string, string> _tokenSessions = new Dictionary<string, string>(StringComparer.Ordinal);
     private readonly List<UploadRecord> _uploads = new List<UploadRecord>();
     private readonly List<EventRecord> _events = new List<EventRecord>();
     private readonly List<InGameIdUpdate> _inGameIdUpdates = new List<InGameIdUpdate>();
@@ -22,9 +20,6 @@ public sealed class IngestState
     {
         _settings = settings;
     }
-
-    // Every log line, with its "[ingest] " prefix; raised even when Settings.Quiet keeps the console silent.
-    public event Action<string> Log;
 
     public IReadOnlyList<SessionRecord> Sessions
     {
@@ -74,7 +69,7 @@ public sealed class IngestState
     {
         lock (_gate)
         {
-            return id != null && _sessionsById.TryGetValue(id, out SessionRecord session) ? session.Copy() : null;
+            return GetSession(id).Copy();
         }
     }
 
@@ -82,7 +77,7 @@ public sealed class IngestState
     {
         lock (_gate)
         {
-            GetKnownSession(sessionId).ExpiresAt = DateTimeOffset.UtcNow;
+            GetSession(sessionId).ExpiresAt = DateTimeOffset.UtcNow;
         }
         Write($"session expired by test sessionId={sessionId}");
     }
@@ -91,7 +86,7 @@ public sealed class IngestState
     {
         lock (_gate)
         {
-            GetKnownSession(sessionId).TokenExpiresAt = DateTimeOffset.UtcNow;
+            GetSession(sessionId).TokenExpiresAt = DateTimeOffset.UtcNow;
         }
         Write($"token expired by test sessionId={sessionId}");
     }
@@ -101,28 +96,25 @@ public sealed class IngestState
         lock (_gate)
         {
             _failStatusCode = statusCode;
-            _failRemaining = Math.Max(0, count);
+            _failRemaining = count;
         }
         Write($"uploads will fail status={statusCode} count={count}");
     }
 
-    internal SessionRecord StartSession(bool isRollover, string inGameId, string requestJson)
+    internal SessionRecord StartSession(bool isRollover, string requestJson)
     {
         DateTimeOffset now = DateTimeOffset.UtcNow;
         var session = new SessionRecord
         {
             Id = "ses_" + RandomNumberGenerator.GetHexString(16, lowercase: true),
             IsRollover = isRollover,
-            InGameId = inGameId,
             RequestJson = requestJson,
-            CreatedAt = now,
             ExpiresAt = now.AddSeconds(_settings.SessionLifetimeSeconds)
         };
         lock (_gate)
         {
             IssueToken(session, now);
             _sessions.Add(session);
-            _sessionsById[session.Id] = session;
             return session.Copy();
         }
     }
@@ -134,14 +126,10 @@ public sealed class IngestState
         snapshot = null;
         lock (_gate)
         {
-            if (!_sessionsById.TryGetValue(sessionId, out SessionRecord session))
+            SessionRecord session = GetSession(sessionId);
+            if (now >= session.ExpiresAt)
             {
-                return "unknown";
-            }
-            string reason = session.InactiveReason(now);
-            if (reason != null)
-            {
-                return reason;
+                return "expired";
             }
             change(session, now);
             snapshot = session.Copy();
@@ -153,33 +141,24 @@ public sealed class IngestState
     {
         session.Token = RandomNumberGenerator.GetHexString(32, lowercase: true);
         session.TokenExpiresAt = now.AddSeconds(_settings.UploadTokenLifetimeSeconds);
-        _tokenSessions[session.Token] = session.Id;
     }
 
     internal void RecordInGameId(SessionRecord session, string inGameId)
     {
-        session.InGameId = inGameId;
         _inGameIdUpdates.Add(new InGameIdUpdate { SessionId = session.Id, InGameId = inGameId });
     }
 
-    // Returns null and the token's session when the token may upload now; else why not.
+    // Returns null and the token's session when the token may upload now (it is a session's latest token and has
+    // not expired); else why not.
     internal string CheckToken(string token, out string sessionId)
     {
-        sessionId = null;
-        if (string.IsNullOrEmpty(token))
-        {
-            return "token-missing";
-        }
         lock (_gate)
         {
-            if (!_tokenSessions.TryGetValue(token, out sessionId))
+            SessionRecord session = _sessions.FirstOrDefault(candidate => candidate.Token == token);
+            sessionId = session?.Id;
+            if (session == null)
             {
                 return "token-unknown";
-            }
-            SessionRecord session = _sessionsById[sessionId];
-            if (!string.Equals(session.Token, token, StringComparison.Ordinal))
-            {
-                return "token-superseded";
             }
             return DateTimeOffset.UtcNow >= session.TokenExpiresAt ? "token-expired" : null;
         }
@@ -219,35 +198,14 @@ public sealed class IngestState
 
     internal void Write(string message)
     {
-        string line = "[ingest] " + message.Replace('\r', ' ').Replace('\n', ' ');
         if (!_settings.Quiet)
         {
-            Console.Out.WriteLine(line);
-        }
-        Action<string> handlers = Log;
-        if (handlers == null)
-        {
-            return;
-        }
-        foreach (Action<string> handler in handlers.GetInvocationList().Cast<Action<string>>())
-        {
-            try
-            {
-                handler(line);
-            }
-            catch (Exception)
-            {
-                // A failing test listener must not turn into a server error for the client.
-            }
+            Console.Out.WriteLine("[ingest] " + message.Replace('\r', ' ').Replace('\n', ' '));
         }
     }
 
-    private SessionRecord GetKnownSession(string sessionId)
+    private SessionRecord GetSession(string sessionId)
     {
-        if (sessionId == null || !_sessionsById.TryGetValue(sessionId, out SessionRecord session))
-        {
-            throw new KeyNotFoundException($"no session with id '{sessionId}'");
-        }
-        return session;
+        return _sessions.First(session => session.Id == sessionId);
     }
 }

@@ -4,12 +4,9 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
-using UnityEngine.Networking;
 using UnityEngine.Rendering;
 using UnityEngine.StandIn;
 
@@ -17,113 +14,41 @@ namespace UnityEngine
 {
     public class Object
     {
-        private string _name = string.Empty;
-
-        // Set by Destroy at once: no more messages or coroutine steps. The teardown itself may come later.
-        internal bool _destroyed;
-
-        public virtual string name
-        {
-            get => _name;
-            set => _name = value ?? string.Empty;
-        }
-
-        // Marks the object destroyed at once; OnDestroy, coroutine teardown and the removal from its GameObject run
-        // at the end of the current frame, or immediately when called outside RunFrame.
+        // Frees a texture's pixels at once; the stand-in has nothing else to tear down.
         public static void Destroy(Object obj)
         {
-            Engine.DestroyObject(obj);
+            (obj as Texture)?.FreePixels();
         }
 
         // The stand-in has no scenes to unload, so every object already lives until it is destroyed.
         public static void DontDestroyOnLoad(Object target)
         {
-            if (target is null)
-            {
-                throw new ArgumentNullException(nameof(target));
-            }
-        }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().FullName + ")";
         }
     }
 
     public sealed class GameObject : Object
     {
-        private readonly List<MonoBehaviour> _components = new List<MonoBehaviour>();
-
         public GameObject(string name)
         {
-            this.name = name;
+            Name = name;
         }
+
+        internal string Name { get; }
 
         public T AddComponent<T>() where T : MonoBehaviour
         {
-            if (_destroyed)
-            {
-                throw new InvalidOperationException("The GameObject '" + name + "' has been destroyed.");
-            }
             Engine.InstallMainThreadContext();
-            T component;
-            try
-            {
-                component = (T)Activator.CreateInstance(typeof(T), nonPublic: true);
-            }
-            catch (TargetInvocationException exception) when (exception.InnerException != null)
-            {
-                ExceptionDispatchInfo.Capture(exception.InnerException).Throw();
-                throw;
-            }
+            var component = (T)Activator.CreateInstance(typeof(T), nonPublic: true);
             component.gameObject = this;
-            _components.Add(component);
             Engine.RegisterBehaviour(component);
-            component._awoken = true;
-            Engine.SendMessage(component, "Awake", null, null);
+            Engine.SendMessage(component, "Awake");
             return component;
         }
-
-        public T GetComponent<T>()
-        {
-            foreach (var component in _components)
-            {
-                if (component is T match)
-                {
-                    return match;
-                }
-            }
-            return default;
-        }
-
-        internal List<MonoBehaviour> Components => _components;
     }
 
     public class MonoBehaviour : Object
     {
-        internal bool _awoken;
-        internal bool _started;
-        internal bool _torndown;
-
         public GameObject gameObject { get; internal set; }
-
-        public bool enabled { get; set; } = true;
-
-        public override string name
-        {
-            get => gameObject != null ? gameObject.name : base.name;
-            set
-            {
-                if (gameObject != null)
-                {
-                    gameObject.name = value;
-                }
-                else
-                {
-                    base.name = value;
-                }
-            }
-        }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -132,15 +57,7 @@ namespace UnityEngine
 
         public void StopCoroutine(Coroutine routine)
         {
-            if (routine != null && routine.Owner == this)
-            {
-                Engine.StopCoroutine(routine);
-            }
-        }
-
-        public void StopAllCoroutines()
-        {
-            Engine.StopAllCoroutines(this);
+            routine.Finished = true;
         }
     }
 
@@ -151,19 +68,15 @@ namespace UnityEngine
             None,
             NextFrame,
             Seconds,
-            EndOfFrame,
-            Coroutine,
-            Operation
+            EndOfFrame
         }
 
         internal readonly MonoBehaviour Owner;
         internal readonly Stack<IEnumerator> Routines = new Stack<IEnumerator>();
-        internal readonly List<Coroutine> Waiters = new List<Coroutine>();
         internal bool Finished;
         internal WaitKind Wait;
         internal int ReadyFrame;
         internal double ResumeAt;
-        internal AsyncOperation Operation;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -172,24 +85,14 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSeconds
+    public sealed class WaitForSecondsRealtime
     {
         internal readonly float Seconds;
 
-        public WaitForSeconds(float seconds)
-        {
-            Seconds = seconds;
-        }
-    }
-
-    public sealed class WaitForSecondsRealtime
-    {
         public WaitForSecondsRealtime(float time)
         {
-            waitTime = time;
+            Seconds = time;
         }
-
-        public float waitTime { get; set; }
     }
 
     public sealed class WaitForEndOfFrame
@@ -205,70 +108,24 @@ namespace UnityEngine.Events
 namespace UnityEngine.StandIn
 {
     // The SynchronizationContext of the main thread (Unity installs one of its own there). Post queues work that the
-    // next RunFrame runs; Send runs inline on the main thread and otherwise queues and blocks until the work ran.
-    public sealed class MainThreadContext : SynchronizationContext
+    // next RunFrame runs.
+    internal sealed class MainThreadContext : SynchronizationContext
     {
         private readonly object _gate = new object();
-        private Queue<WorkItem> _queue = new Queue<WorkItem>();
-        private bool _retired;
-
-        internal volatile int MainThreadId;
+        private Queue<(SendOrPostCallback Callback, object State)> _queue = new Queue<(SendOrPostCallback, object)>();
 
         public override void Post(SendOrPostCallback d, object state)
         {
-            if (d == null)
-            {
-                throw new ArgumentNullException(nameof(d));
-            }
             lock (_gate)
             {
-                // Work posted to the context of an engine that was reset is dropped, as its objects are gone.
-                if (!_retired)
-                {
-                    _queue.Enqueue(new WorkItem(d, state, null));
-                }
+                _queue.Enqueue((d, state));
             }
-        }
-
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (d == null)
-            {
-                throw new ArgumentNullException(nameof(d));
-            }
-            if (Environment.CurrentManagedThreadId == MainThreadId)
-            {
-                d(state);
-                return;
-            }
-            using (var done = new ManualResetEventSlim(false))
-            {
-                var item = new WorkItem(d, state, done);
-                lock (_gate)
-                {
-                    if (_retired)
-                    {
-                        throw new InvalidOperationException("The engine this context belongs to was reset.");
-                    }
-                    _queue.Enqueue(item);
-                }
-                done.Wait();
-                if (item.Error != null)
-                {
-                    ExceptionDispatchInfo.Capture(item.Error).Throw();
-                }
-            }
-        }
-
-        public override SynchronizationContext CreateCopy()
-        {
-            return this;
         }
 
         // Runs what was queued before the drain started; work queued meanwhile waits for the next frame.
         internal void Drain()
         {
-            Queue<WorkItem> batch;
+            Queue<(SendOrPostCallback Callback, object State)> batch;
             lock (_gate)
             {
                 if (_queue.Count == 0)
@@ -276,80 +133,33 @@ namespace UnityEngine.StandIn
                     return;
                 }
                 batch = _queue;
-                _queue = new Queue<WorkItem>();
+                _queue = new Queue<(SendOrPostCallback, object)>();
             }
             while (batch.Count > 0)
             {
-                batch.Dequeue().Run();
-            }
-        }
-
-        internal void Retire()
-        {
-            Queue<WorkItem> left;
-            lock (_gate)
-            {
-                _retired = true;
-                left = _queue;
-                _queue = new Queue<WorkItem>();
-            }
-            foreach (var item in left)
-            {
-                item.Fail(new InvalidOperationException("The engine this context belongs to was reset."));
-            }
-        }
-
-        private sealed class WorkItem
-        {
-            private readonly SendOrPostCallback _callback;
-            private readonly object _state;
-            private readonly ManualResetEventSlim _done;
-
-            public Exception Error;
-
-            public WorkItem(SendOrPostCallback callback, object state, ManualResetEventSlim done)
-            {
-                _callback = callback;
-                _state = state;
-                _done = done;
-            }
-
-            public void Run()
-            {
+                var item = batch.Dequeue();
                 try
                 {
-                    _callback(_state);
+                    item.Callback(item.State);
                 }
                 catch (Exception exception)
                 {
-                    if (_done == null)
-                    {
-                        Debug.LogError("Exception in a callback posted to the main thread: " + exception);
-                    }
-                    Error = exception;
+                    Debug.LogError("Exception in a callback posted to the main thread: " + exception);
                 }
-                _done?.Set();
-            }
-
-            public void Fail(Exception exception)
-            {
-                Error = exception;
-                _done?.Set();
             }
         }
     }
 
-    // Host-side control of the stand-in engine: resets it, steps frames, paints the screen, injects input and
-    // raises the application messages. Objects, coroutines and rendering belong to the thread that runs frames.
+    // Host-side control of the stand-in engine: resets it, steps frames, paints the screen and injects input.
+    // Objects, coroutines and rendering belong to the thread that runs frames.
     public static class Engine
     {
         private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly List<UnityEngine.Coroutine> s_coroutines = new List<UnityEngine.Coroutine>();
-        private static readonly List<UnityEngine.Object> s_pendingDestroy = new List<UnityEngine.Object>();
-        private static readonly ConcurrentDictionary<(Type, string), MethodInfo> s_messages =
-            new ConcurrentDictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> s_messages =
+            new Dictionary<(Type, string), MethodInfo>();
         private static readonly ConcurrentDictionary<string, JavaObject> s_javaClasses =
-            new ConcurrentDictionary<string, JavaObject>(StringComparer.Ordinal);
+            new ConcurrentDictionary<string, JavaObject>();
         private static ConcurrentQueue<(int Generation, Action Action)> s_completions =
             new ConcurrentQueue<(int, Action)>();
         private static List<UnityEngine.Coroutine> s_endOfFrame = new List<UnityEngine.Coroutine>();
@@ -357,13 +167,10 @@ namespace UnityEngine.StandIn
         private static volatile int s_generation;
         private static bool s_inFrame;
         private static int s_frameCount;
-        private static double s_lastFrameStart;
 
-        public static int FrameMilliseconds { get; set; } = 10;
+        public static int FrameMilliseconds { get; } = 10;
 
         public static bool EchoLogs { get; set; } = true;
-
-        public static MainThreadContext Context => s_context;
 
         internal static int FrameCount => s_frameCount;
 
@@ -372,75 +179,42 @@ namespace UnityEngine.StandIn
         // The index of the first frame that counts as "a later frame" for work requested now.
         internal static int NextFrameIndex => s_inFrame ? s_frameCount + 1 : s_frameCount;
 
-        internal static bool InFrame => s_inFrame;
-
         public static void Reset(string persistentDataPath)
         {
-            if (s_inFrame)
-            {
-                throw new InvalidOperationException("Reset cannot be called from inside a frame.");
-            }
             s_generation++;
-            foreach (var behaviour in s_behaviours)
-            {
-                behaviour._destroyed = true;
-                behaviour._torndown = true;
-            }
-            foreach (var coroutine in s_coroutines)
-            {
-                coroutine.Finished = true;
-            }
             s_behaviours.Clear();
             s_coroutines.Clear();
-            s_pendingDestroy.Clear();
             s_endOfFrame = new List<UnityEngine.Coroutine>();
             s_completions = new ConcurrentQueue<(int, Action)>();
             s_javaClasses.Clear();
-            s_context.Retire();
-            s_context = new MainThreadContext { MainThreadId = Environment.CurrentManagedThreadId };
+            s_context = new MainThreadContext();
             s_frameCount = 0;
-            s_lastFrameStart = 0d;
 
             Time.Restart();
             Application.ResetDefaults();
             Application.persistentDataPath = persistentDataPath;
             SystemInfo.ResetDefaults();
             Screen.ResetDefaults();
-            QualitySettings.activeColorSpace = ColorSpace.Linear;
             PlayerPrefs.DeleteAll();
             Input.ResetState();
             RenderTexture.active = null;
             AsyncGPUReadback.ResetPending();
-            if (!string.IsNullOrEmpty(persistentDataPath))
-            {
-                Directory.CreateDirectory(persistentDataPath);
-            }
+            Directory.CreateDirectory(persistentDataPath);
         }
 
         public static void RunFrame()
         {
-            if (s_inFrame)
-            {
-                throw new InvalidOperationException("RunFrame cannot be called from inside a frame.");
-            }
             InstallMainThreadContext();
             s_inFrame = true;
             try
             {
-                var now = Time.RealtimeSeconds;
-                Time.deltaTime = s_frameCount == 0 && s_lastFrameStart == 0d ? 0f : (float)(now - s_lastFrameStart);
-                s_lastFrameStart = now;
-
-                StartPendingBehaviours();
                 Input.BeginFrame();
                 RunUpdates();
                 ResumeCoroutines();
                 s_context.Drain();
                 AsyncGPUReadback.CompletePending();
                 DeliverCompletions();
-                ProcessPendingDestroys();
                 RunEndOfFrame();
-                ProcessPendingDestroys();
             }
             finally
             {
@@ -459,16 +233,12 @@ namespace UnityEngine.StandIn
                 {
                     return;
                 }
-                Sleep();
+                Thread.Sleep(FrameMilliseconds);
             }
         }
 
         public static bool RunUntil(Func<bool> condition, float timeoutSeconds)
         {
-            if (condition == null)
-            {
-                throw new ArgumentNullException(nameof(condition));
-            }
             var end = Time.RealtimeSeconds + timeoutSeconds;
             while (true)
             {
@@ -481,7 +251,7 @@ namespace UnityEngine.StandIn
                 {
                     return condition();
                 }
-                Sleep();
+                Thread.Sleep(FrameMilliseconds);
             }
         }
 
@@ -494,10 +264,6 @@ namespace UnityEngine.StandIn
         // (x, y) are screen coordinates with y = 0 at the top row.
         public static void Paint(Func<int, int, Color32> pixel)
         {
-            if (pixel == null)
-            {
-                throw new ArgumentNullException(nameof(pixel));
-            }
             var buffer = Screen.Pixels;
             var width = Screen.width;
             var height = Screen.height;
@@ -510,23 +276,14 @@ namespace UnityEngine.StandIn
             }
         }
 
-        public static Color32 GetScreenPixel(int x, int y)
-        {
-            if (x < 0 || y < 0 || x >= Screen.width || y >= Screen.height)
-            {
-                throw new ArgumentOutOfRangeException(nameof(x), "The pixel is outside the screen.");
-            }
-            return Screen.Pixels[y * Screen.width + x];
-        }
-
-        public static void Touch(int fingerId, TouchPhase phase, float x, float y, float pressure = 1f)
+        public static void Touch(int fingerId, TouchPhase phase, float x, float y)
         {
             Input.InjectTouch(new UnityEngine.Touch
             {
                 fingerId = fingerId,
                 phase = phase,
                 position = new Vector2(x, y),
-                pressure = pressure
+                pressure = 1f
             });
         }
 
@@ -540,17 +297,12 @@ namespace UnityEngine.StandIn
             Input.InjectMouseButton(button, false, x, y);
         }
 
-        public static void MoveMouse(float x, float y)
-        {
-            Input.InjectMouseMove(x, y);
-        }
-
         public static void Scroll(float dx, float dy)
         {
             Input.InjectScroll(dx, dy);
         }
 
-        public static void KeyDown(KeyCode key, string character = "")
+        public static void KeyDown(KeyCode key, string character)
         {
             Input.InjectKey(key, true, character);
         }
@@ -560,33 +312,18 @@ namespace UnityEngine.StandIn
             Input.InjectKey(key, false, null);
         }
 
-        public static void SendApplicationPause(bool paused)
-        {
-            Broadcast("OnApplicationPause", paused);
-        }
-
-        public static void SendApplicationFocus(bool focused)
-        {
-            Broadcast("OnApplicationFocus", focused);
-        }
-
         public static void RegisterJavaClass(string className, JavaObject statics)
         {
-            if (string.IsNullOrEmpty(className))
-            {
-                throw new ArgumentException("A Java class needs a name.", nameof(className));
-            }
-            s_javaClasses[className] = statics ?? throw new ArgumentNullException(nameof(statics));
+            s_javaClasses[className] = statics;
         }
 
         internal static bool TryGetJavaClass(string className, out JavaObject statics)
         {
-            return s_javaClasses.TryGetValue(className ?? string.Empty, out statics);
+            return s_javaClasses.TryGetValue(className, out statics);
         }
 
         internal static void InstallMainThreadContext()
         {
-            s_context.MainThreadId = Environment.CurrentManagedThreadId;
             if (SynchronizationContext.Current != s_context)
             {
                 SynchronizationContext.SetSynchronizationContext(s_context);
@@ -607,131 +344,57 @@ namespace UnityEngine.StandIn
             s_behaviours.Add(behaviour);
         }
 
-        // Calls a Unity message when the behaviour's class declares it with exactly this signature; exceptions are
-        // logged as Unity does. Returns what the message returned.
-        internal static object SendMessage(MonoBehaviour behaviour, string message, Type parameterType, object argument)
+        // Raises OnApplicationPause(bool) / OnApplicationFocus(bool) on every behaviour, as Unity does when the app
+        // goes to the background and comes back.
+        public static void SendApplicationPause(bool paused) => SendToAll("OnApplicationPause", paused);
+
+        public static void SendApplicationFocus(bool focused) => SendToAll("OnApplicationFocus", focused);
+
+        private static void SendToAll(string message, bool value)
         {
-            var method = FindMessage(behaviour.GetType(), message, parameterType);
-            if (method == null)
+            foreach (var behaviour in s_behaviours.ToArray())
             {
-                return null;
+                SendMessage(behaviour, message, value);
+            }
+        }
+
+        // Calls a Unity message when the behaviour's class declares it with exactly these arguments; exceptions are
+        // logged as Unity does.
+        internal static void SendMessage(MonoBehaviour behaviour, string message, params object[] args)
+        {
+            var type = behaviour.GetType();
+            if (!s_messages.TryGetValue((type, message), out var method))
+            {
+                method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+                    Array.ConvertAll(args, arg => arg.GetType()));
+                s_messages[(type, message)] = method;
             }
             try
             {
-                return method.Invoke(behaviour, parameterType == null ? null : new[] { argument });
+                method?.Invoke(behaviour, args);
             }
             catch (TargetInvocationException exception)
             {
                 Debug.LogException(exception.InnerException ?? exception);
-                return null;
-            }
-        }
-
-        private static MethodInfo FindMessage(Type type, string message, Type parameterType)
-        {
-            var key = (type, parameterType == null ? message : message + "(" + parameterType.Name + ")");
-            return s_messages.GetOrAdd(key, _ =>
-            {
-                const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic |
-                                           BindingFlags.DeclaredOnly;
-                for (var current = type; current != null && current != typeof(MonoBehaviour); current = current.BaseType)
-                {
-                    foreach (var method in current.GetMethods(Flags))
-                    {
-                        if (method.Name != message || method.IsGenericMethodDefinition)
-                        {
-                            continue;
-                        }
-                        var parameters = method.GetParameters();
-                        if (parameterType == null && parameters.Length == 0)
-                        {
-                            return method;
-                        }
-                        if (parameterType != null && parameters.Length == 1 &&
-                            parameters[0].ParameterType == parameterType)
-                        {
-                            return method;
-                        }
-                    }
-                }
-                return null;
-            });
-        }
-
-        private static void Broadcast(string message, bool value)
-        {
-            InstallMainThreadContext();
-            foreach (var behaviour in s_behaviours.ToArray())
-            {
-                if (!behaviour._destroyed)
-                {
-                    SendMessage(behaviour, message, typeof(bool), value);
-                }
-            }
-        }
-
-        private static void StartPendingBehaviours()
-        {
-            // Index loop: behaviours added by a Start are started in the same pass.
-            for (var i = 0; i < s_behaviours.Count; i++)
-            {
-                var behaviour = s_behaviours[i];
-                if (behaviour._started || behaviour._destroyed || !behaviour.enabled)
-                {
-                    continue;
-                }
-                behaviour._started = true;
-                if (SendMessage(behaviour, "Start", null, null) is IEnumerator routine && !behaviour._destroyed)
-                {
-                    StartCoroutine(behaviour, routine);
-                }
             }
         }
 
         private static void RunUpdates()
         {
+            // Behaviours added during this pass get their first Update on the next frame.
             var count = s_behaviours.Count;
-            for (var i = 0; i < count && i < s_behaviours.Count; i++)
+            for (var i = 0; i < count; i++)
             {
-                var behaviour = s_behaviours[i];
-                if (behaviour._started && behaviour.enabled && !behaviour._destroyed)
-                {
-                    SendMessage(behaviour, "Update", null, null);
-                }
+                SendMessage(s_behaviours[i], "Update");
             }
         }
 
         internal static UnityEngine.Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            if (routine == null)
-            {
-                throw new ArgumentNullException(nameof(routine));
-            }
-            if (owner._destroyed)
-            {
-                Debug.LogError("Coroutine couldn't be started because '" + owner.name + "' has been destroyed.");
-                return null;
-            }
             var coroutine = new UnityEngine.Coroutine(owner, routine);
             s_coroutines.Add(coroutine);
             Step(coroutine);
             return coroutine;
-        }
-
-        internal static void StopCoroutine(UnityEngine.Coroutine coroutine)
-        {
-            Finish(coroutine);
-        }
-
-        internal static void StopAllCoroutines(MonoBehaviour owner)
-        {
-            foreach (var coroutine in s_coroutines.ToArray())
-            {
-                if (coroutine.Owner == owner)
-                {
-                    Finish(coroutine);
-                }
-            }
         }
 
         // Runs the coroutine until its next yield. A yielded IEnumerator runs as a sub-routine at once; the outer
@@ -749,8 +412,8 @@ namespace UnityEngine.StandIn
                 }
                 catch (Exception exception)
                 {
-                    Debug.LogError("Exception in coroutine of '" + coroutine.Owner.name + "': " + exception);
-                    Finish(coroutine);
+                    Debug.LogError("Exception in coroutine of '" + coroutine.Owner.gameObject.Name + "': " + exception);
+                    coroutine.Finished = true;
                     return;
                 }
                 if (coroutine.Finished)
@@ -762,86 +425,30 @@ namespace UnityEngine.StandIn
                     coroutine.Routines.Pop();
                     if (coroutine.Routines.Count == 0)
                     {
-                        Finish(coroutine);
+                        coroutine.Finished = true;
                         return;
                     }
                     continue;
                 }
                 switch (routine.Current)
                 {
-                    case null:
-                        WaitFrames(coroutine);
-                        return;
-                    case WaitForSeconds seconds:
-                        WaitSeconds(coroutine, seconds.Seconds);
-                        return;
                     case WaitForSecondsRealtime realtime:
-                        WaitSeconds(coroutine, realtime.waitTime);
+                        coroutine.Wait = UnityEngine.Coroutine.WaitKind.Seconds;
+                        coroutine.ReadyFrame = NextFrameIndex;
+                        coroutine.ResumeAt = Time.RealtimeSeconds + realtime.Seconds;
                         return;
                     case WaitForEndOfFrame _:
                         coroutine.Wait = UnityEngine.Coroutine.WaitKind.EndOfFrame;
                         s_endOfFrame.Add(coroutine);
                         return;
-                    case UnityEngine.Coroutine other:
-                        if (other.Finished || other == coroutine)
-                        {
-                            WaitFrames(coroutine);
-                        }
-                        else
-                        {
-                            coroutine.Wait = UnityEngine.Coroutine.WaitKind.Coroutine;
-                            other.Waiters.Add(coroutine);
-                        }
-                        return;
-                    case AsyncOperation operation:
-                        coroutine.Wait = UnityEngine.Coroutine.WaitKind.Operation;
-                        coroutine.Operation = operation;
-                        coroutine.ReadyFrame = NextFrameIndex;
-                        return;
                     case IEnumerator nested:
                         coroutine.Routines.Push(nested);
                         continue;
                     default:
-                        WaitFrames(coroutine);
+                        // null: the next frame.
+                        coroutine.Wait = UnityEngine.Coroutine.WaitKind.NextFrame;
+                        coroutine.ReadyFrame = NextFrameIndex;
                         return;
-                }
-            }
-        }
-
-        private static void WaitFrames(UnityEngine.Coroutine coroutine)
-        {
-            coroutine.Wait = UnityEngine.Coroutine.WaitKind.NextFrame;
-            coroutine.ReadyFrame = NextFrameIndex;
-        }
-
-        private static void WaitSeconds(UnityEngine.Coroutine coroutine, float seconds)
-        {
-            coroutine.Wait = UnityEngine.Coroutine.WaitKind.Seconds;
-            coroutine.ReadyFrame = NextFrameIndex;
-            coroutine.ResumeAt = Time.RealtimeSeconds + seconds;
-        }
-
-        // Ends a coroutine (finished, failed or stopped) and resumes the coroutines that yielded it.
-        private static void Finish(UnityEngine.Coroutine coroutine)
-        {
-            if (coroutine.Finished)
-            {
-                return;
-            }
-            coroutine.Finished = true;
-            coroutine.Operation = null;
-            if (coroutine.Waiters.Count == 0)
-            {
-                return;
-            }
-            var waiters = coroutine.Waiters.ToArray();
-            coroutine.Waiters.Clear();
-            foreach (var waiter in waiters)
-            {
-                if (!waiter.Finished && !waiter.Owner._destroyed &&
-                    waiter.Wait == UnityEngine.Coroutine.WaitKind.Coroutine)
-                {
-                    Step(waiter);
                 }
             }
         }
@@ -852,28 +459,14 @@ namespace UnityEngine.StandIn
             var now = Time.RealtimeSeconds;
             foreach (var coroutine in snapshot)
             {
-                if (coroutine.Finished || coroutine.Owner._destroyed || s_frameCount < coroutine.ReadyFrame)
+                if (coroutine.Finished || s_frameCount < coroutine.ReadyFrame)
                 {
                     continue;
                 }
-                switch (coroutine.Wait)
+                if (coroutine.Wait == UnityEngine.Coroutine.WaitKind.NextFrame ||
+                    (coroutine.Wait == UnityEngine.Coroutine.WaitKind.Seconds && now >= coroutine.ResumeAt))
                 {
-                    case UnityEngine.Coroutine.WaitKind.NextFrame:
-                        Step(coroutine);
-                        break;
-                    case UnityEngine.Coroutine.WaitKind.Seconds:
-                        if (now >= coroutine.ResumeAt)
-                        {
-                            Step(coroutine);
-                        }
-                        break;
-                    case UnityEngine.Coroutine.WaitKind.Operation:
-                        if (coroutine.Operation == null || coroutine.Operation.isDone)
-                        {
-                            coroutine.Operation = null;
-                            Step(coroutine);
-                        }
-                        break;
+                    Step(coroutine);
                 }
             }
             s_coroutines.RemoveAll(c => c.Finished);
@@ -885,8 +478,7 @@ namespace UnityEngine.StandIn
             s_endOfFrame = new List<UnityEngine.Coroutine>();
             foreach (var coroutine in batch)
             {
-                if (!coroutine.Finished && !coroutine.Owner._destroyed &&
-                    coroutine.Wait == UnityEngine.Coroutine.WaitKind.EndOfFrame)
+                if (!coroutine.Finished)
                 {
                     Step(coroutine);
                 }
@@ -900,6 +492,7 @@ namespace UnityEngine.StandIn
             var count = queue.Count;
             while (count-- > 0 && queue.TryDequeue(out var item))
             {
+                // A worker may have queued into the new queue just as a Reset swapped it in.
                 if (item.Generation != s_generation)
                 {
                     continue;
@@ -912,88 +505,6 @@ namespace UnityEngine.StandIn
                 {
                     Debug.LogException(exception);
                 }
-            }
-        }
-
-        internal static void DestroyObject(UnityEngine.Object obj)
-        {
-            if (obj is null || obj._destroyed)
-            {
-                return;
-            }
-            obj._destroyed = true;
-            if (obj is GameObject gameObject)
-            {
-                foreach (var component in gameObject.Components)
-                {
-                    component._destroyed = true;
-                }
-            }
-            if (s_inFrame)
-            {
-                s_pendingDestroy.Add(obj);
-            }
-            else
-            {
-                TearDown(obj);
-            }
-        }
-
-        private static void ProcessPendingDestroys()
-        {
-            while (s_pendingDestroy.Count > 0)
-            {
-                var batch = s_pendingDestroy.ToArray();
-                s_pendingDestroy.Clear();
-                foreach (var obj in batch)
-                {
-                    TearDown(obj);
-                }
-            }
-        }
-
-        private static void TearDown(UnityEngine.Object obj)
-        {
-            switch (obj)
-            {
-                case GameObject gameObject:
-                    foreach (var component in gameObject.Components.ToArray())
-                    {
-                        TearDownBehaviour(component);
-                    }
-                    gameObject.Components.Clear();
-                    break;
-                case MonoBehaviour behaviour:
-                    TearDownBehaviour(behaviour);
-                    behaviour.gameObject?.Components.Remove(behaviour);
-                    break;
-                case Texture texture:
-                    texture.FreePixels();
-                    break;
-            }
-        }
-
-        private static void TearDownBehaviour(MonoBehaviour behaviour)
-        {
-            if (behaviour._torndown)
-            {
-                return;
-            }
-            behaviour._torndown = true;
-            behaviour._destroyed = true;
-            StopAllCoroutines(behaviour);
-            s_behaviours.Remove(behaviour);
-            if (behaviour._awoken)
-            {
-                SendMessage(behaviour, "OnDestroy", null, null);
-            }
-        }
-
-        private static void Sleep()
-        {
-            if (FrameMilliseconds > 0)
-            {
-                Thread.Sleep(FrameMilliseconds);
             }
         }
     }

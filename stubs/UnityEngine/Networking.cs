@@ -15,98 +15,23 @@ namespace UnityEngine
 {
     public class AsyncOperation
     {
-        private readonly object _gate = new object();
-        private Action<AsyncOperation> _completed;
-        private Action<AsyncOperation> _late;
-        private bool _fired;
-        private readonly int _generation;
-
-        // Handlers added after the operation completed run on the next frame.
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                var schedule = false;
-                lock (_gate)
-                {
-                    if (_fired)
-                    {
-                        schedule = _late == null;
-                        _late += value;
-                    }
-                    else
-                    {
-                        _completed += value;
-                    }
-                }
-                if (schedule)
-                {
-                    Engine.QueueCompletion(_generation, FireLate);
-                }
-            }
-            remove
-            {
-                lock (_gate)
-                {
-                    _completed -= value;
-                    _late -= value;
-                }
-            }
-        }
-
-        public bool isDone { get; private set; }
-
         internal AsyncOperation()
         {
-            _generation = Engine.Generation;
         }
 
-        // Main thread, inside RunFrame.
+        // Fires once, on the main thread inside RunFrame; handlers are added before that frame.
+        public event Action<AsyncOperation> completed;
+
         internal void Complete()
         {
-            isDone = true;
-            Action<AsyncOperation> handlers;
-            lock (_gate)
-            {
-                _fired = true;
-                handlers = _completed;
-                _completed = null;
-            }
-            Invoke(handlers);
-        }
-
-        private void FireLate()
-        {
-            Action<AsyncOperation> handlers;
-            lock (_gate)
-            {
-                handlers = _late;
-                _late = null;
-            }
-            Invoke(handlers);
-        }
-
-        private void Invoke(Action<AsyncOperation> handlers)
-        {
-            if (handlers == null)
-            {
-                return;
-            }
-            try
-            {
-                handlers(this);
-            }
-            catch (Exception exception)
-            {
-                Debug.LogException(exception);
-            }
+            completed?.Invoke(this);
         }
     }
 }
 
 namespace UnityEngine.Networking
 {
-    public class UploadHandler : IDisposable
+    public abstract class UploadHandler
     {
         internal UploadHandler()
         {
@@ -114,14 +39,7 @@ namespace UnityEngine.Networking
 
         public string contentType { get; set; }
 
-        public virtual void Dispose()
-        {
-        }
-
-        internal virtual HttpContent CreateContent()
-        {
-            return new ByteArrayContent(Array.Empty<byte>());
-        }
+        internal abstract HttpContent CreateContent();
     }
 
     // Streams the file when the request is sent.
@@ -131,7 +49,7 @@ namespace UnityEngine.Networking
 
         public UploadHandlerFile(string filePath)
         {
-            _filePath = filePath ?? throw new ArgumentNullException(nameof(filePath));
+            _filePath = filePath;
         }
 
         internal override HttpContent CreateContent()
@@ -142,22 +60,7 @@ namespace UnityEngine.Networking
         }
     }
 
-    public sealed class UploadHandlerRaw : UploadHandler
-    {
-        private readonly byte[] _data;
-
-        public UploadHandlerRaw(byte[] data)
-        {
-            _data = data ?? Array.Empty<byte>();
-        }
-
-        internal override HttpContent CreateContent()
-        {
-            return new ByteArrayContent(_data);
-        }
-    }
-
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         private byte[] _data;
 
@@ -165,11 +68,9 @@ namespace UnityEngine.Networking
         {
         }
 
-        public byte[] data => _data ?? Array.Empty<byte>();
-
         public string text => _data == null ? string.Empty : Encoding.UTF8.GetString(_data);
 
-        public virtual void Dispose()
+        internal void Dispose()
         {
             _data = null;
         }
@@ -186,12 +87,9 @@ namespace UnityEngine.Networking
 
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest webRequest)
+        internal UnityWebRequestAsyncOperation()
         {
-            this.webRequest = webRequest;
         }
-
-        public UnityWebRequest webRequest { get; }
     }
 
     public class UnityWebRequest : IDisposable
@@ -201,8 +99,7 @@ namespace UnityEngine.Networking
             InProgress = 0,
             Success = 1,
             ConnectionError = 2,
-            ProtocolError = 3,
-            DataProcessingError = 4
+            ProtocolError = 3
         }
 
         private static readonly HttpClient s_client = new HttpClient(new SocketsHttpHandler
@@ -214,26 +111,24 @@ namespace UnityEngine.Networking
             Timeout = Timeout.InfiniteTimeSpan
         };
 
+        private readonly string _url;
+        private readonly string _method;
         private readonly List<KeyValuePair<string, string>> _headers = new List<KeyValuePair<string, string>>();
         private UnityWebRequestAsyncOperation _operation;
         private CancellationTokenSource _cancellation;
         private volatile bool _aborted;
-        private bool _disposed;
 
         public UnityWebRequest(string url, string method)
         {
-            this.url = url;
-            this.method = method;
+            _url = url;
+            _method = method;
         }
-
-        public string url { get; set; }
-
-        public string method { get; set; }
 
         public UploadHandler uploadHandler { get; set; }
 
         public DownloadHandler downloadHandler { get; set; }
 
+        // The upload handler holds nothing to release: the file stream belongs to the sent request.
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
 
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
@@ -249,45 +144,13 @@ namespace UnityEngine.Networking
 
         public void SetRequestHeader(string name, string value)
         {
-            if (string.IsNullOrEmpty(name))
-            {
-                throw new ArgumentException("Cannot set a request header with a null or empty name.", nameof(name));
-            }
-            if (value == null)
-            {
-                throw new ArgumentException("Cannot set a request header with a null value.", nameof(value));
-            }
-            foreach (var c in name)
-            {
-                if (c <= ' ' || c >= 127 || c == ':' || c == '(' || c == ')' || c == '"' || c == ',')
-                {
-                    throw new ArgumentException("Cannot set a request header with invalid characters in its name.", nameof(name));
-                }
-            }
-            if (value.IndexOf('\r') >= 0 || value.IndexOf('\n') >= 0)
-            {
-                throw new ArgumentException("Cannot set a request header with a line break in its value.", nameof(value));
-            }
-            if (string.Equals(name, "Content-Length", StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(name, "Transfer-Encoding", StringComparison.OrdinalIgnoreCase))
-            {
-                throw new ArgumentException("Cannot override system-specified headers.", nameof(name));
-            }
             _headers.RemoveAll(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase));
             _headers.Add(new KeyValuePair<string, string>(name, value));
         }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (_disposed)
-            {
-                throw new ObjectDisposedException(nameof(UnityWebRequest));
-            }
-            if (_operation != null)
-            {
-                throw new InvalidOperationException("UnityWebRequest has already been sent; its request cannot be resent.");
-            }
-            _operation = new UnityWebRequestAsyncOperation(this);
+            _operation = new UnityWebRequestAsyncOperation();
             var generation = Engine.Generation;
             HttpRequestMessage message;
             try
@@ -296,6 +159,7 @@ namespace UnityEngine.Networking
             }
             catch (Exception exception)
             {
+                // E.g. the file to upload is gone: the request fails as a connection error.
                 var failure = new Outcome { Result = Result.ConnectionError, Error = exception.Message };
                 Engine.QueueCompletion(generation, () => Publish(failure));
                 return _operation;
@@ -316,7 +180,7 @@ namespace UnityEngine.Networking
 
         public void Abort()
         {
-            if (_operation == null || _operation.isDone || _aborted)
+            if (_operation == null || result != Result.InProgress || _aborted)
             {
                 return;
             }
@@ -333,16 +197,7 @@ namespace UnityEngine.Networking
 
         public void Dispose()
         {
-            if (_disposed)
-            {
-                return;
-            }
             Abort();
-            _disposed = true;
-            if (disposeUploadHandlerOnDispose)
-            {
-                uploadHandler?.Dispose();
-            }
             if (disposeDownloadHandlerOnDispose)
             {
                 downloadHandler?.Dispose();
@@ -351,45 +206,13 @@ namespace UnityEngine.Networking
 
         private HttpRequestMessage BuildMessage()
         {
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
-            {
-                throw new InvalidOperationException("Malformed URL: " + url);
-            }
-            var message = new HttpRequestMessage(new HttpMethod(string.IsNullOrEmpty(method) ? "GET" : method), uri);
-            string headerContentType = null;
+            var message = new HttpRequestMessage(new HttpMethod(_method), _url);
+            var content = uploadHandler.CreateContent();
+            content.Headers.ContentType = MediaTypeHeaderValue.Parse(uploadHandler.contentType);
+            message.Content = content;
             foreach (var header in _headers)
             {
-                if (string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase))
-                {
-                    headerContentType = header.Value;
-                }
-            }
-            if (uploadHandler != null)
-            {
-                var content = uploadHandler.CreateContent();
-                var contentType = !string.IsNullOrEmpty(uploadHandler.contentType)
-                    ? uploadHandler.contentType
-                    : !string.IsNullOrEmpty(headerContentType) ? headerContentType : "application/octet-stream";
-                if (MediaTypeHeaderValue.TryParse(contentType, out var parsed))
-                {
-                    content.Headers.ContentType = parsed;
-                }
-                else
-                {
-                    content.Headers.TryAddWithoutValidation("Content-Type", contentType);
-                }
-                message.Content = content;
-            }
-            foreach (var header in _headers)
-            {
-                if (string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase))
-                {
-                    continue;
-                }
-                if (!message.Headers.TryAddWithoutValidation(header.Key, header.Value))
-                {
-                    message.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value);
-                }
+                message.Headers.TryAddWithoutValidation(header.Key, header.Value);
             }
             return message;
         }
@@ -431,10 +254,6 @@ namespace UnityEngine.Networking
         // Main thread, inside RunFrame: makes the outcome visible and fires `completed`.
         private void Publish(Outcome outcome)
         {
-            if (_aborted && outcome.Result != Result.Success && outcome.Result != Result.ProtocolError)
-            {
-                outcome = new Outcome { Result = Result.ConnectionError, Error = "Request aborted" };
-            }
             responseCode = outcome.ResponseCode;
             error = outcome.Error;
             result = outcome.Result;

@@ -1,10 +1,9 @@
 // Stand-in for the Unity engine: platform and player statics (Application, SystemInfo, Screen, QualitySettings, Time,
 // PlayerPrefs, Debug, Input), their enums, and the small value types (Mathf, Vector2/3, Vector2Int, Rect, Color32)
-// and attributes. Read-only in Unity, the platform statics have public setters here so the host can set them.
+// and attributes. Read-only in Unity, the platform statics that the host sets have public setters here.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Runtime.InteropServices;
 using UnityEngine.Rendering;
 using UnityEngine.StandIn;
@@ -13,14 +12,11 @@ namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
         OSXPlayer = 1,
         WindowsPlayer = 2,
-        WindowsEditor = 7,
         IPhonePlayer = 8,
         Android = 11,
-        LinuxPlayer = 13,
-        LinuxEditor = 16
+        LinuxPlayer = 13
     }
 
     public enum NetworkReachability
@@ -33,7 +29,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error = 0,
-        Assert = 1,
         Warning = 2,
         Log = 3,
         Exception = 4
@@ -41,34 +36,22 @@ namespace UnityEngine
 
     public enum BatteryStatus
     {
-        Unknown = 0,
-        Charging = 1,
-        Discharging = 2,
-        NotCharging = 3,
-        Full = 4
+        Unknown = 0
     }
 
     public enum ScreenOrientation
     {
-        Portrait = 1,
-        PortraitUpsideDown = 2,
-        LandscapeLeft = 3,
-        LandscapeRight = 4,
-        AutoRotation = 5
+        LandscapeLeft = 3
     }
 
     public enum ColorSpace
     {
-        Uninitialized = -1,
-        Gamma = 0,
         Linear = 1
     }
 
     public enum TouchPhase
     {
         Began = 0,
-        Moved = 1,
-        Stationary = 2,
         Ended = 3,
         Canceled = 4
     }
@@ -139,25 +122,19 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
-        static Application()
-        {
-            ResetDefaults();
-            persistentDataPath = Path.Combine(Path.GetTempPath(), "UnityStandIn");
-        }
-
         public static event LogCallback logMessageReceived;
 
         public static bool isEditor { get; set; }
 
-        public static string persistentDataPath { get; set; }
+        public static string persistentDataPath { get; internal set; }
 
         public static RuntimePlatform platform { get; set; }
 
-        public static string productName { get; set; }
+        public static string productName { get; private set; }
 
-        public static string version { get; set; }
+        public static string version { get; private set; }
 
-        public static string identifier { get; set; }
+        public static string identifier { get; private set; }
 
         public static NetworkReachability internetReachability { get; set; }
 
@@ -173,58 +150,41 @@ namespace UnityEngine
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
-            var handlers = logMessageReceived;
-            if (handlers == null)
-            {
-                return;
-            }
-            try
-            {
-                handlers(condition, stackTrace, type);
-            }
-            catch (Exception exception)
-            {
-                Console.Error.WriteLine("[Exception] in Application.logMessageReceived handler: " + exception);
-            }
+            logMessageReceived?.Invoke(condition, stackTrace, type);
         }
     }
 
     public static class SystemInfo
     {
-        static SystemInfo()
-        {
-            ResetDefaults();
-        }
+        public static string deviceModel { get; private set; }
 
-        public static string deviceModel { get; set; }
+        public static string deviceName { get; private set; }
 
-        public static string deviceName { get; set; }
+        public static string deviceUniqueIdentifier { get; private set; }
 
-        public static string deviceUniqueIdentifier { get; set; }
+        public static string operatingSystem { get; private set; }
 
-        public static string operatingSystem { get; set; }
+        public static string processorType { get; private set; }
 
-        public static string processorType { get; set; }
+        public static int processorCount { get; private set; }
 
-        public static int processorCount { get; set; }
+        public static int systemMemorySize { get; private set; }
 
-        public static int systemMemorySize { get; set; }
+        public static string graphicsDeviceName { get; private set; }
 
-        public static string graphicsDeviceName { get; set; }
+        public static string graphicsDeviceVendor { get; private set; }
 
-        public static string graphicsDeviceVendor { get; set; }
-
-        public static int graphicsMemorySize { get; set; }
+        public static int graphicsMemorySize { get; private set; }
 
         public static GraphicsDeviceType graphicsDeviceType { get; set; }
 
-        public static bool graphicsUVStartsAtTop { get; set; }
+        public static bool graphicsUVStartsAtTop { get; private set; }
 
         public static bool supportsAsyncGPUReadback { get; set; }
 
-        public static float batteryLevel { get; set; }
+        public static float batteryLevel { get; private set; }
 
-        public static BatteryStatus batteryStatus { get; set; }
+        public static BatteryStatus batteryStatus { get; private set; }
 
         internal static void ResetDefaults()
         {
@@ -251,45 +211,22 @@ namespace UnityEngine
         public int width { get; set; }
 
         public int height { get; set; }
-
-        public override string ToString()
-        {
-            return width + " x " + height;
-        }
     }
 
     public static class Screen
     {
-        private static Color32[] s_pixels;
-        private static int s_width;
-        private static int s_height;
+        public static int width { get; private set; }
 
-        static Screen()
-        {
-            ResetDefaults();
-        }
+        public static int height { get; private set; }
 
-        // The screen's width and height; setting them gives a new, black screen of that size.
-        public static int width
-        {
-            get => s_width;
-            set => Resize(value, s_height);
-        }
+        public static float dpi { get; private set; }
 
-        public static int height
-        {
-            get => s_height;
-            set => Resize(s_width, value);
-        }
-
-        public static float dpi { get; set; }
-
-        public static ScreenOrientation orientation { get; set; }
+        public static ScreenOrientation orientation { get; private set; }
 
         public static Resolution currentResolution { get; set; }
 
         // Row 0 is the top screen row (main thread only).
-        internal static Color32[] Pixels => s_pixels;
+        internal static Color32[] Pixels { get; private set; }
 
         internal static void ResetDefaults()
         {
@@ -299,23 +236,20 @@ namespace UnityEngine
             orientation = ScreenOrientation.LandscapeLeft;
         }
 
+        // A new, black screen of that size.
         internal static void Resize(int newWidth, int newHeight)
         {
-            if (newWidth <= 0 || newHeight <= 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(newWidth), "The screen must be at least 1x1.");
-            }
             var pixels = new Color32[newWidth * newHeight];
             Array.Fill(pixels, new Color32(0, 0, 0, 255));
-            s_pixels = pixels;
-            s_width = newWidth;
-            s_height = newHeight;
+            Pixels = pixels;
+            width = newWidth;
+            height = newHeight;
         }
     }
 
     public static class QualitySettings
     {
-        public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear;
+        public static ColorSpace activeColorSpace { get; } = ColorSpace.Linear;
     }
 
     public static class Time
@@ -324,111 +258,33 @@ namespace UnityEngine
 
         public static float realtimeSinceStartup => (float)RealtimeSeconds;
 
-        // The stand-in has no time scale and no frame-start snapshot: both read the real clock.
-        public static float time => (float)RealtimeSeconds;
-
-        public static float unscaledTime => (float)RealtimeSeconds;
-
-        public static float deltaTime { get; internal set; }
-
-        public static int frameCount => Engine.FrameCount;
-
         internal static double RealtimeSeconds =>
             Stopwatch.GetElapsedTime(System.Threading.Interlocked.Read(ref s_start)).TotalSeconds;
 
         internal static void Restart()
         {
             System.Threading.Interlocked.Exchange(ref s_start, Stopwatch.GetTimestamp());
-            deltaTime = 0f;
         }
     }
 
-    // Kept in memory for the life of the process (cleared by Engine.Reset); thread-safe.
+    // Kept in memory for the life of the process (cleared by Engine.Reset).
     public static class PlayerPrefs
     {
-        private static readonly object s_gate = new object();
-        private static readonly Dictionary<string, object> s_values = new Dictionary<string, object>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, int> s_values = new Dictionary<string, int>();
 
-        public static int GetInt(string key, int defaultValue = 0)
+        public static int GetInt(string key, int defaultValue)
         {
-            return Get(key, defaultValue);
+            return s_values.TryGetValue(key, out var value) ? value : defaultValue;
         }
 
         public static void SetInt(string key, int value)
         {
-            Set(key, value);
+            s_values[key] = value;
         }
 
-        public static float GetFloat(string key, float defaultValue = 0f)
+        internal static void DeleteAll()
         {
-            return Get(key, defaultValue);
-        }
-
-        public static void SetFloat(string key, float value)
-        {
-            Set(key, value);
-        }
-
-        public static string GetString(string key, string defaultValue = "")
-        {
-            return Get(key, defaultValue);
-        }
-
-        public static void SetString(string key, string value)
-        {
-            Set(key, value ?? string.Empty);
-        }
-
-        public static bool HasKey(string key)
-        {
-            lock (s_gate)
-            {
-                return key != null && s_values.ContainsKey(key);
-            }
-        }
-
-        public static void DeleteKey(string key)
-        {
-            lock (s_gate)
-            {
-                if (key != null)
-                {
-                    s_values.Remove(key);
-                }
-            }
-        }
-
-        public static void DeleteAll()
-        {
-            lock (s_gate)
-            {
-                s_values.Clear();
-            }
-        }
-
-        // Nothing to write: the values live in memory only.
-        public static void Save()
-        {
-        }
-
-        private static T Get<T>(string key, T defaultValue)
-        {
-            lock (s_gate)
-            {
-                return key != null && s_values.TryGetValue(key, out var value) && value is T typed ? typed : defaultValue;
-            }
-        }
-
-        private static void Set(string key, object value)
-        {
-            if (key == null)
-            {
-                throw new ArgumentNullException(nameof(key));
-            }
-            lock (s_gate)
-            {
-                s_values[key] = value;
-            }
+            s_values.Clear();
         }
     }
 
@@ -450,13 +306,8 @@ namespace UnityEngine
             Write(LogType.Error, Format(message), string.Empty);
         }
 
-        public static void LogException(Exception exception)
+        internal static void LogException(Exception exception)
         {
-            if (exception == null)
-            {
-                Write(LogType.Exception, "Null", string.Empty);
-                return;
-            }
             Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? string.Empty);
         }
 
@@ -499,14 +350,11 @@ namespace UnityEngine
         private static readonly object s_gate = new object();
         private static readonly List<Action> s_pendingEvents = new List<Action>();
         private static readonly List<Touch> s_pendingTouches = new List<Touch>();
-        private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         private static Touch[] s_touches = Array.Empty<Touch>();
         private static string s_frameString = string.Empty;
         private static Vector2 s_frameScroll;
-
-        public static bool touchSupported => true;
 
         public static int touchCount => s_touches.Length;
 
@@ -514,32 +362,21 @@ namespace UnityEngine
 
         public static Vector2 mouseScrollDelta => s_frameScroll;
 
-        public static bool anyKeyDown => s_down.Count > 0;
-
         public static string inputString => s_frameString;
 
         public static Touch GetTouch(int index)
         {
-            if (index < 0 || index >= s_touches.Length)
-            {
-                throw new ArgumentOutOfRangeException(nameof(index), "Index out of bounds.");
-            }
             return s_touches[index];
         }
 
         public static bool GetMouseButtonDown(int button)
         {
-            return GetKeyDown(MouseKey(button));
+            return GetKeyDown(KeyCode.Mouse0 + button);
         }
 
         public static bool GetMouseButtonUp(int button)
         {
-            return GetKeyUp(MouseKey(button));
-        }
-
-        public static bool GetMouseButton(int button)
-        {
-            return GetKey(MouseKey(button));
+            return GetKeyUp(KeyCode.Mouse0 + button);
         }
 
         public static bool GetKeyDown(KeyCode key)
@@ -552,20 +389,6 @@ namespace UnityEngine
             return s_up.Contains(key);
         }
 
-        public static bool GetKey(KeyCode key)
-        {
-            return s_held.Contains(key);
-        }
-
-        private static KeyCode MouseKey(int button)
-        {
-            if (button < 0 || button > 6)
-            {
-                throw new ArgumentException("Invalid mouse button index.", nameof(button));
-            }
-            return KeyCode.Mouse0 + button;
-        }
-
         internal static void InjectTouch(Touch touch)
         {
             lock (s_gate)
@@ -576,17 +399,11 @@ namespace UnityEngine
 
         internal static void InjectMouseButton(int button, bool down, float x, float y)
         {
-            var key = MouseKey(button);
             Queue(() =>
             {
-                mousePosition = new Vector3(x, y, 0f);
-                Press(key, down);
+                mousePosition = new Vector3(x, y);
+                Press(KeyCode.Mouse0 + button, down);
             });
-        }
-
-        internal static void InjectMouseMove(float x, float y)
-        {
-            Queue(() => mousePosition = new Vector3(x, y, 0f));
         }
 
         internal static void InjectScroll(float dx, float dy)
@@ -635,7 +452,6 @@ namespace UnityEngine
                 s_pendingTouches.Clear();
             }
             s_touches = Array.Empty<Touch>();
-            s_held.Clear();
             s_down.Clear();
             s_up.Clear();
             s_frameString = string.Empty;
@@ -645,16 +461,7 @@ namespace UnityEngine
 
         private static void Press(KeyCode key, bool down)
         {
-            if (down)
-            {
-                s_held.Add(key);
-                s_down.Add(key);
-            }
-            else
-            {
-                s_held.Remove(key);
-                s_up.Add(key);
-            }
+            (down ? s_down : s_up).Add(key);
         }
 
         private static void Queue(Action apply)
@@ -673,53 +480,12 @@ namespace UnityEngine
             return a > b ? a : b;
         }
 
-        public static int Max(int a, int b)
-        {
-            return a > b ? a : b;
-        }
-
         public static float Min(float a, float b)
         {
             return a < b ? a : b;
         }
-
-        public static int Min(int a, int b)
-        {
-            return a < b ? a : b;
-        }
-
-        public static float Clamp(float value, float min, float max)
-        {
-            return value < min ? min : value > max ? max : value;
-        }
-
-        public static int Clamp(int value, int min, int max)
-        {
-            return value < min ? min : value > max ? max : value;
-        }
-
-        public static float Clamp01(float value)
-        {
-            return Clamp(value, 0f, 1f);
-        }
-
-        public static int RoundToInt(float f)
-        {
-            return (int)Math.Round(f, MidpointRounding.ToEven);
-        }
-
-        public static float Abs(float f)
-        {
-            return Math.Abs(f);
-        }
-
-        public static int Abs(int value)
-        {
-            return Math.Abs(value);
-        }
     }
 
-    [Serializable]
     public struct Vector2
     {
         public float x;
@@ -731,50 +497,27 @@ namespace UnityEngine
             this.y = y;
         }
 
-        public float magnitude => (float)Math.Sqrt((double)x * x + (double)y * y);
-
         public static float Distance(Vector2 a, Vector2 b)
         {
-            return (a - b).magnitude;
-        }
-
-        public static Vector2 operator -(Vector2 a, Vector2 b)
-        {
-            return new Vector2(a.x - b.x, a.y - b.y);
-        }
-
-        public override string ToString()
-        {
-            return FormattableString.Invariant($"({x:F2}, {y:F2})");
+            double dx = a.x - b.x;
+            double dy = a.y - b.y;
+            return (float)Math.Sqrt(dx * dx + dy * dy);
         }
     }
 
-    [Serializable]
+    // Only the x and y that mousePosition carries.
     public struct Vector3
     {
         public float x;
         public float y;
-        public float z;
 
-        public Vector3(float x, float y, float z)
+        public Vector3(float x, float y)
         {
             this.x = x;
             this.y = y;
-            this.z = z;
-        }
-
-        public static implicit operator Vector2(Vector3 v)
-        {
-            return new Vector2(v.x, v.y);
-        }
-
-        public override string ToString()
-        {
-            return FormattableString.Invariant($"({x:F2}, {y:F2}, {z:F2})");
         }
     }
 
-    [Serializable]
     public struct Vector2Int
     {
         public Vector2Int(int x, int y)
@@ -783,14 +526,9 @@ namespace UnityEngine
             this.y = y;
         }
 
-        public int x { get; set; }
+        public int x { get; }
 
-        public int y { get; set; }
-
-        public override string ToString()
-        {
-            return "(" + x + ", " + y + ")";
-        }
+        public int y { get; }
     }
 
     public struct Rect
@@ -803,16 +541,15 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public float x { get; set; }
+        public float x { get; }
 
-        public float y { get; set; }
+        public float y { get; }
 
-        public float width { get; set; }
+        public float width { get; }
 
-        public float height { get; set; }
+        public float height { get; }
     }
 
-    [Serializable]
     public struct Color32
     {
         public byte r;
@@ -827,11 +564,6 @@ namespace UnityEngine
             this.b = b;
             this.a = a;
         }
-
-        public override string ToString()
-        {
-            return "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
-        }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -839,14 +571,11 @@ namespace UnityEngine
     {
     }
 
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
+    [AttributeUsage(AttributeTargets.Field)]
     public class TooltipAttribute : Attribute
     {
-        public readonly string tooltip;
-
         public TooltipAttribute(string tooltip)
         {
-            this.tooltip = tooltip;
         }
     }
 }

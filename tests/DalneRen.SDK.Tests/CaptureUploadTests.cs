@@ -53,6 +53,32 @@ namespace DalneRen.SDK.Tests
         }
 
         [Fact]
+        public void AMobileResumeRealignsTheCaptureSchedule()
+        {
+            var lines = new List<string>();
+            Application.LogCallback collect = (condition, stack, type) => { lock (lines) lines.Add(condition); };
+            Application.logMessageReceived += collect;
+            try
+            {
+                using var session = new SdkSession(beforeAwake: () =>
+                {
+                    Application.platform = RuntimePlatform.Android;
+                    PlayerPrefs.SetInt(IxdaRex.EnableDebugLogsPrefsKey, 1);
+                });
+                session.Start();
+
+                Engine.SendApplicationPause(true);
+                Engine.SendApplicationPause(false);
+
+                Assert.True(session.RunUntil(() => { lock (lines) return lines.Any(l => l.Contains("realigning capture schedule after mobile resume")); }));
+            }
+            finally
+            {
+                Application.logMessageReceived -= collect;
+            }
+        }
+
+        [Fact]
         public void CaptureConfigResolutionScalesTheFrames()
         {
             using var session = new SdkSession(settings => (settings.CaptureWidth, settings.CaptureHeight) = (32, 18));
