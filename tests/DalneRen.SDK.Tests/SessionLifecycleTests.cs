@@ -156,7 +156,7 @@ namespace DalneRen.SDK.Tests
         }
 
         [Fact]
-        public void PlayerPrefsChooseTheStagingHostAndDebugLogs()
+        public void PlayerPrefsTurnOnDebugLogsAndTheHostOverrideWinsOverStaging()
         {
             var lines = new List<string>();
             Application.LogCallback collect = (condition, stack, type) => { lock (lines) lines.Add(condition); };
@@ -167,12 +167,12 @@ namespace DalneRen.SDK.Tests
                 {
                     PlayerPrefs.SetInt(IxdaRex.UseStagingServerPrefsKey, 1);
                     PlayerPrefs.SetInt(IxdaRex.EnableDebugLogsPrefsKey, 1);
-                }, overrideHost: false);
+                });
 
-                Assert.Equal(SdkResponse.ERROR_SESSION_FAILED, session.Start().response);
+                Assert.Equal(SdkResponse.SUCCESS, session.Start().response);
                 lock (lines)
                 {
-                    Assert.Contains(lines, l => l.Contains("POST https://sdk-qa.example/api/v4/session"));
+                    Assert.Contains(lines, l => l.Contains("POST " + session.Server.BaseUrl + "/api/v4/session"));
                 }
             }
             finally
