@@ -36,6 +36,13 @@ internal static class Program
         sdk.Resume((response, error) => Console.WriteLine($"[example] resume callback {response} {error}"));
         Play(null, 3f);
 
+        Console.WriteLine("[example] network lost");
+        Application.internetReachability = NetworkReachability.NotReachable;
+        Play(null, 3f);
+        Console.WriteLine("[example] network back");
+        Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+        Play(null, 3f);
+
         sdk.Stop((response, error) =>
         {
             stopResult = response;
