@@ -72,16 +72,19 @@ namespace UnityEngine
         }
 
         internal readonly MonoBehaviour Owner;
-        internal readonly Stack<IEnumerator> Routines = new Stack<IEnumerator>();
+        internal readonly IEnumerator Routine;
+        // The coroutine that yielded this one's routine and waits for it to end.
+        internal readonly Coroutine Parent;
         internal bool Finished;
         internal WaitKind Wait;
         internal int ReadyFrame;
         internal double ResumeAt;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine, Coroutine parent)
         {
             Owner = owner;
-            Routines.Push(routine);
+            Routine = routine;
+            Parent = parent;
         }
     }
 
@@ -391,65 +394,66 @@ namespace UnityEngine.StandIn
 
         internal static UnityEngine.Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var coroutine = new UnityEngine.Coroutine(owner, routine);
+            var coroutine = new UnityEngine.Coroutine(owner, routine, null);
             s_coroutines.Add(coroutine);
             Step(coroutine);
             return coroutine;
         }
 
-        // Runs the coroutine until its next yield. A yielded IEnumerator runs as a sub-routine at once; the outer
-        // routine goes on in the same step when it ends.
+        // Runs the coroutine until its next yield. A yielded IEnumerator runs at once as a coroutine of its own that the
+        // outer one waits on: the outer routine goes on when it ends, and stopping the outer one (as in Unity) leaves
+        // it running to its own end.
         private static void Step(UnityEngine.Coroutine coroutine)
         {
             coroutine.Wait = UnityEngine.Coroutine.WaitKind.None;
-            while (!coroutine.Finished)
+            bool moved;
+            try
             {
-                var routine = coroutine.Routines.Peek();
-                bool moved;
-                try
+                moved = coroutine.Routine.MoveNext();
+            }
+            catch (Exception exception)
+            {
+                Debug.LogError("Exception in coroutine of '" + coroutine.Owner.gameObject.Name + "': " + exception);
+                for (var failed = coroutine; failed != null; failed = failed.Parent)
                 {
-                    moved = routine.MoveNext();
+                    failed.Finished = true;
                 }
-                catch (Exception exception)
+                return;
+            }
+            if (coroutine.Finished)
+            {
+                return;
+            }
+            if (!moved)
+            {
+                coroutine.Finished = true;
+                if (coroutine.Parent != null && !coroutine.Parent.Finished)
                 {
-                    Debug.LogError("Exception in coroutine of '" + coroutine.Owner.gameObject.Name + "': " + exception);
-                    coroutine.Finished = true;
+                    Step(coroutine.Parent);
+                }
+                return;
+            }
+            switch (coroutine.Routine.Current)
+            {
+                case WaitForSecondsRealtime realtime:
+                    coroutine.Wait = UnityEngine.Coroutine.WaitKind.Seconds;
+                    coroutine.ReadyFrame = NextFrameIndex;
+                    coroutine.ResumeAt = Time.RealtimeSeconds + realtime.Seconds;
                     return;
-                }
-                if (coroutine.Finished)
-                {
+                case WaitForEndOfFrame _:
+                    coroutine.Wait = UnityEngine.Coroutine.WaitKind.EndOfFrame;
+                    s_endOfFrame.Add(coroutine);
                     return;
-                }
-                if (!moved)
-                {
-                    coroutine.Routines.Pop();
-                    if (coroutine.Routines.Count == 0)
-                    {
-                        coroutine.Finished = true;
-                        return;
-                    }
-                    continue;
-                }
-                switch (routine.Current)
-                {
-                    case WaitForSecondsRealtime realtime:
-                        coroutine.Wait = UnityEngine.Coroutine.WaitKind.Seconds;
-                        coroutine.ReadyFrame = NextFrameIndex;
-                        coroutine.ResumeAt = Time.RealtimeSeconds + realtime.Seconds;
-                        return;
-                    case WaitForEndOfFrame _:
-                        coroutine.Wait = UnityEngine.Coroutine.WaitKind.EndOfFrame;
-                        s_endOfFrame.Add(coroutine);
-                        return;
-                    case IEnumerator nested:
-                        coroutine.Routines.Push(nested);
-                        continue;
-                    default:
-                        // null: the next frame.
-                        coroutine.Wait = UnityEngine.Coroutine.WaitKind.NextFrame;
-                        coroutine.ReadyFrame = NextFrameIndex;
-                        return;
-                }
+                case IEnumerator nested:
+                    var child = new UnityEngine.Coroutine(coroutine.Owner, nested, coroutine);
+                    s_coroutines.Add(child);
+                    Step(child);
+                    return;
+                default:
+                    // null: the next frame.
+                    coroutine.Wait = UnityEngine.Coroutine.WaitKind.NextFrame;
+                    coroutine.ReadyFrame = NextFrameIndex;
+                    return;
             }
         }
 

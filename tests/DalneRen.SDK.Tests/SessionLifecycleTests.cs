@@ -111,6 +111,39 @@ namespace DalneRen.SDK.Tests
         }
 
         [Fact]
+        public void AStopWhileAnUploadTickLoadsItsBatchEndsAtOnceAndTheNextSessionUploads()
+        {
+            using var session = new SdkSession();
+            session.Start();
+            Assert.True(session.RunUntil(() => session.Ingest.Uploads.Count > 0 && (int)Private(session.Sdk, "_eventUploadInFlight") == 0));
+            var store = Private(session.Sdk, "_offlineStore");
+            var storeLock = Private(store, "_stateLock");
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            SdkResponse? stopped = null;
+
+            // While the test holds the offline store's lock, the tick's pending-batch load cannot finish.
+            Monitor.Enter(storeLock);
+            try
+            {
+                Assert.True(session.RunUntil(() => (int)Private(session.Sdk, "_eventUploadInFlight") == 1));
+                session.Sdk.Stop((r, e) => stopped = r);
+            }
+            finally
+            {
+                Monitor.Exit(storeLock);
+            }
+            Assert.True(session.RunUntil(() => stopped != null && session.Sdk.CurrentState == SdkState.SDK_STATE_IDLE, 8f));
+            Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(8));
+
+            Assert.Equal(SdkResponse.SUCCESS, session.Start().response);
+            var second = session.Sdk.CurrentSessionId;
+            Assert.True(session.RunUntil(() => session.Ingest.Uploads.Any(u => u.SessionId == second)));
+        }
+
+        private static object Private(object owner, string field) =>
+            owner.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+
+        [Fact]
         public void CallsInTheWrongStateAreRefusedWithTheirErrorJson()
         {
             using var session = new SdkSession();
