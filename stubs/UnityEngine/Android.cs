@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: the Android Java bridge (AndroidJavaObject/Class) over a device stand-in.
+// Stand-in for the Unity engine: the Android Java bridge (AndroidJavaObject/Class/Proxy) over a device stand-in.
 // The host registers Java classes by name (Engine.RegisterJavaClass) as JavaObjects with fields and methods; an
 // unregistered class throws AndroidJavaException, as Unity does off Android.
 using System;
@@ -27,6 +27,11 @@ namespace UnityEngine
         public ReturnType Call<ReturnType>(string methodName, params object[] args)
         {
             return Convert<ReturnType>(Invoke(methodName, args));
+        }
+
+        public void Call(string methodName, params object[] args)
+        {
+            Invoke(methodName, args);
         }
 
         public ReturnType CallStatic<ReturnType>(string methodName, params object[] args)
@@ -71,6 +76,28 @@ namespace UnityEngine
             }
             return statics;
         }
+    }
+
+    // A C# object behind a Java interface: the device stand-in calls its methods by name, as Java does in Unity.
+    public class AndroidJavaProxy
+    {
+        // The Java interface's name: the device stand-in calls whatever of its methods the class declares.
+        public AndroidJavaProxy(string javaInterface)
+        {
+        }
+
+        public virtual object Invoke(string methodName, params object[] args)
+        {
+            return GetType().GetMethod(methodName).Invoke(this, args);
+        }
+    }
+}
+
+namespace UnityEngine.Android
+{
+    // The namespace of Unity's Android player API, which the SDK imports; it calls none of its classes.
+    internal static class AndroidPlayer
+    {
     }
 }
 

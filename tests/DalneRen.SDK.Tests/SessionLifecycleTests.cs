@@ -49,14 +49,32 @@ namespace DalneRen.SDK.Tests
             build.Fields["MODEL"] = "Pixel 8";
             var version = new JavaObject();
             version.Fields["SDK_INT"] = 34;
+            var player = new JavaObject();
+            player.Fields["currentActivity"] = new JavaObject();
+            var details = new JavaObject();
+            details.Methods["getInstallReferrer"] = _ => "utm_source=store";
+            var referrerClient = new JavaObject();
+            referrerClient.Methods["startConnection"] = args => ((AndroidJavaProxy)args[0]).Invoke("onInstallReferrerSetupFinished", 0);
+            referrerClient.Methods["getInstallReferrer"] = _ => details;
+            referrerClient.Methods["endConnection"] = _ => null;
+            var referrerBuilder = new JavaObject();
+            referrerBuilder.Methods["build"] = _ => referrerClient;
+            var referrerClientClass = new JavaObject();
+            referrerClientClass.Methods["newBuilder"] = _ => referrerBuilder;
+            var adInfo = new JavaObject();
+            adInfo.Methods["getId"] = _ => "38400000-8cf0-11bd-b23e-10b96e40000d";
+            var adClientClass = new JavaObject();
+            adClientClass.Methods["getAdvertisingIdInfo"] = _ => adInfo;
             using var session = new SdkSession(beforeAwake: () =>
             {
                 Application.platform = RuntimePlatform.Android;
                 Engine.RegisterJavaClass("android.os.Build", build);
                 Engine.RegisterJavaClass("android.os.Build$VERSION", version);
                 Engine.RegisterJavaClass("android.os.LocaleList", localeListClass);
+                Engine.RegisterJavaClass("com.unity3d.player.UnityPlayer", player);
+                Engine.RegisterJavaClass("com.android.installreferrer.api.InstallReferrerClient", referrerClientClass);
+                Engine.RegisterJavaClass("com.google.android.gms.ads.identifier.AdvertisingIdClient", adClientClass);
             });
-            App.Capture.AttributionCache.SetInstallReferrer("utm_source=store");
 
             Assert.Equal(SdkResponse.SUCCESS, session.Start().response);
 
@@ -67,7 +85,12 @@ namespace DalneRen.SDK.Tests
             Assert.Equal("de-AT", device.GetProperty("locale").GetString());
             Assert.Equal("AT", device.GetProperty("country").GetString());
             Assert.Equal("Android", device.GetProperty("platform").GetString());
-            Assert.Equal("utm_source=store", SdkSession.Json(session.Ingest.Sessions[0].RequestJson).GetProperty("app").GetProperty("installReferrer").GetString());
+            var app = SdkSession.Json(session.Ingest.Sessions[0].RequestJson).GetProperty("app");
+            Assert.Equal("utm_source=store", app.GetProperty("installReferrer").GetString());
+            Assert.Equal("38400000-8cf0-11bd-b23e-10b96e40000d", app.GetProperty("advertisingId").GetString());
+            var cache = SdkSession.Json(File.ReadAllText(Path.Combine(Application.persistentDataPath, "IxdaRex", "AttributionCache.json")));
+            Assert.Equal("utm_source=store", cache.GetProperty("installReferrer").GetString());
+            Assert.Equal("38400000-8cf0-11bd-b23e-10b96e40000d", cache.GetProperty("advertisingId").GetString());
         }
 
         [Fact]
