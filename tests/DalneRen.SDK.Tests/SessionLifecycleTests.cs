@@ -138,13 +138,15 @@ namespace DalneRen.SDK.Tests
         {
             using var session = new SdkSession();
             session.Start();
-            Assert.True(session.RunUntil(() => session.Ingest.Uploads.Count > 0 && (int)Private(session.Sdk, "_eventUploadInFlight") == 0));
+            Assert.True(session.RunUntil(() => session.Ingest.Uploads.Count > 0 && (int)Private(session.Sdk, "_eventUploadInFlight") == 0 &&
+                ((System.Collections.ICollection)Private(session.Sdk, "_readyScreenshotRecords")).Count > 0));
             var store = Private(session.Sdk, "_offlineStore");
             var storeLock = Private(store, "_stateLock");
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             SdkResponse? stopped = null;
 
-            // While the test holds the offline store's lock, the tick's pending-batch load cannot finish.
+            // A frame waits for the next tick; while the test holds the offline store's lock, that tick's
+            // pending-batch load cannot finish.
             Monitor.Enter(storeLock);
             try
             {
