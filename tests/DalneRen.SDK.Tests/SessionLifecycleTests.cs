@@ -121,6 +121,8 @@ namespace DalneRen.SDK.Tests
             using var session = new SdkSession();
             session.Start();
             session.Run(1f);
+            // No upload in flight at the stop, so none is cancelled and its frames sent (and counted) twice.
+            Assert.True(session.RunUntil(() => session.Ingest.Uploads.Count > 0 && (int)Private(session.Sdk, "_eventUploadInFlight") == 0));
 
             Assert.Equal(SdkResponse.SUCCESS, session.Stop());
 
