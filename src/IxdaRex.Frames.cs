@@ -3,6 +3,7 @@ using System.Buffers;
 using System.Diagnostics;
 using System.Threading;
 using App.Capture;
+using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;
 
@@ -140,7 +141,7 @@ namespace DalneRen.SDK
             if (rented)
             {
                 pixels = ArrayPool<Color32>.Shared.Rent(pixelCount);
-                frame.nativePixels.CopyTo(pixels);
+                NativeArray<Color32>.Copy(frame.nativePixels, pixels, pixelCount);
             }
             byte[] jpgBytes;
             try

@@ -139,7 +139,7 @@ namespace App.Capture
             var pixelCount = targetWidth * targetHeight;
             var nativePixels = _readTex.GetRawTextureData<Color32>();
             var pooled = ArrayPool<Color32>.Shared.Rent(pixelCount);
-            nativePixels.CopyTo(pooled);
+            NativeArray<Color32>.Copy(nativePixels, pooled, pixelCount);
             var frame = ObjectPools.RentRawFrame();
             frame.captureDurationMs = totalMs;
             frame.width = targetWidth;

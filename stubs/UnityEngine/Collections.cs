@@ -36,10 +36,19 @@ namespace Unity.Collections
 
         internal void* Buffer => _buffer;
 
-        // Copies Length elements into the start of array (as Unity players do; the array may be longer).
+        // As Unity with its collection checks (the editor and development builds): the lengths must match.
         public void CopyTo(T[] array)
         {
-            new Span<T>(_buffer, _length).CopyTo(array);
+            if (array.Length != _length)
+            {
+                throw new ArgumentException("source and destination length must be the same");
+            }
+            Copy(this, array, _length);
+        }
+
+        public static void Copy(NativeArray<T> src, T[] dst, int length)
+        {
+            new Span<T>(src._buffer, length).CopyTo(dst);
         }
 
         public void Dispose()
