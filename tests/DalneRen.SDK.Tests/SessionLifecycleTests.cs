@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using DalneRen.SDK;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -212,6 +215,26 @@ namespace DalneRen.SDK.Tests
 
             Assert.Equal(SdkResponse.ERROR_SESSION_FAILED, response);
             Assert.Equal(1004, SdkSession.Json(error).GetProperty("code").GetInt32());
+            Assert.Equal(SdkState.SDK_STATE_IDLE, session.Sdk.CurrentState);
+
+            // A 200 whose body reports failure fails the start too.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var backend = new HttpListener();
+            backend.Prefixes.Add($"http://127.0.0.1:{port}/");
+            backend.Start();
+            _ = Task.Run(async () =>
+            {
+                var context = await backend.GetContextAsync();
+                var body = Encoding.UTF8.GetBytes("{\"success\":false}");
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            });
+            JsonUtility.FromJsonOverwrite("{\"_baseHostUrl\":\"http://127.0.0.1:" + port + "\"}", session.Sdk);
+
+            Assert.Equal(SdkResponse.ERROR_SESSION_FAILED, session.Start().response);
             Assert.Equal(SdkState.SDK_STATE_IDLE, session.Sdk.CurrentState);
         }
 

@@ -289,6 +289,9 @@ namespace DalneRen.SDK
                     else
                     {
                         LogFailure("/api/v4/session response - " + ApiHttpClient.Redact(result.ResponseText));
+                        StopCaptureIfRunning();
+                        Owner._lastLifecycleErrorMessage = result.ResponseText;
+                        Owner.TransitionState(SessionState.Failed, "session-response-unsuccessful");
                     }
                 }
                 catch (Exception ex)
