@@ -298,6 +298,7 @@ namespace DalneRen.SDK
                     if (!IsCurrentSession(sessionLifecycleToken))
                     {
                         LogDiagnostic($"session rollover aborted because lifecycle token changed. oldSessionId={rollover_old_session_id}");
+                        retained_pending_batch = TryRequeueFrameRecords(result, pendingBatchPath, event_args);
                         return;
                     }
 

@@ -81,6 +81,10 @@ namespace App.Capture
 
                 _owner?.CaptureFrame();
                 nextCaptureTime += _intervalSeconds;
+                if (nextCaptureTime < Time.realtimeSinceStartup)
+                {
+                    nextCaptureTime = Time.realtimeSinceStartup + _intervalSeconds;
+                }
 
                 while (Time.realtimeSinceStartup < nextCaptureTime)
                 {

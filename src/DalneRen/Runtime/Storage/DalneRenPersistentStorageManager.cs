@@ -262,12 +262,12 @@ namespace App.Capture
                 {
                     File.Delete(filePath);
                 }
-
-                RemovePendingBatchEntry(filePath);
             }
             catch
             {
             }
+
+            RemovePendingBatchEntry(filePath);
         }
 
         public void ReleaseBatchAndScreenshots(string manifestPath, List<FrameCapture> committedEntries)

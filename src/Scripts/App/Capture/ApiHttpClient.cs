@@ -113,7 +113,14 @@ namespace App.Capture
                 {
                     LogRetry(url, attempt, response);
 
-                    await Task.Delay(GetRetryDelayMs(attempt), cancellationToken).ConfigureAwait(false);
+                    try
+                    {
+                        await Task.Delay(GetRetryDelayMs(attempt), cancellationToken).ConfigureAwait(false);
+                    }
+                    catch(OperationCanceledException)
+                    {
+                        return Canceled();
+                    }
                 }
             }
 

@@ -12,7 +12,7 @@ namespace App.Capture
     {
         private const float SwipeMinDistancePixels = 50f;
         private const int LongPressMinDurationMs = 500;
-        private const int MouseButtonCount = 3;
+        private const int MouseButtonCount = 7;
         private static readonly KeyCode[] TrackedKeys = BuildTrackedKeys();
 
         private readonly Dictionary<int, TouchStart> _touches = new Dictionary<int, TouchStart>();
