@@ -36,16 +36,6 @@ namespace Unity.Collections
 
         internal void* Buffer => _buffer;
 
-        // As Unity with its collection checks (the editor and development builds): the lengths must match.
-        public void CopyTo(T[] array)
-        {
-            if (array.Length != _length)
-            {
-                throw new ArgumentException("source and destination length must be the same");
-            }
-            Copy(this, array, _length);
-        }
-
         public static void Copy(NativeArray<T> src, T[] dst, int length)
         {
             new Span<T>(src._buffer, length).CopyTo(dst);
