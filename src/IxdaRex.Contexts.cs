@@ -115,7 +115,7 @@ namespace DalneRen.SDK
             return BaseHostUrl;
         }
 
-        private bool IsDebugLoggingEnabled2()
+        private bool IsDebugLoggingEnabled()
         {
             return _enableDebugLogs;
         }

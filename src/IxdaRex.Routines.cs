@@ -184,7 +184,7 @@ namespace DalneRen.SDK
                 {
                     TransitionState(SessionState.Stopped, stopReason ?? "StopFlushComplete");
                     Log("Session stopped. reason=" + (stopReason ?? "StopFlushComplete"));
-                    ResetSessionState2();
+                    ClearSessionData();
                 }
             }
         }

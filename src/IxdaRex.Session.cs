@@ -243,7 +243,7 @@ namespace DalneRen.SDK
             return stateMachine.Builder.Task;
         }
 
-        private void ResetSessionState2()
+        private void ClearSessionData()
         {
             _latestSession = null;
             _flushAndEndRoutine = null;

@@ -267,7 +267,7 @@ namespace DalneRen.SDK
             StopHeartbeatRoutine(true);
             ResetCapturePipeline();
             FlushPendingFrames();
-            ResetSessionState2();
+            ClearSessionData();
             _offlineStore.FlushPendingEventBatches();
             if (Volatile.Read(ref _eventUploadInFlight) == 0)
             {
@@ -522,7 +522,7 @@ namespace DalneRen.SDK
         {
             if (_latestSession == null || string.IsNullOrEmpty(_latestSession.sessionId))
             {
-                ResetSessionState2();
+                ClearSessionData();
                 return;
             }
             _isCapturing = true;
@@ -664,7 +664,7 @@ namespace DalneRen.SDK
                     orientation = snapshot.orientation,
                     batteryLevel = snapshot.batteryLevel,
                     batteryStatus = snapshot.batteryStatus,
-                    resolution = new Resolution2
+                    resolution = new ResolutionInfo
                     {
                         width = snapshot.deviceResolution.x,
                         height = snapshot.deviceResolution.y
@@ -676,7 +676,7 @@ namespace DalneRen.SDK
                     name = snapshot.appName,
                     version = snapshot.appVersion,
                     versionCode = snapshot.appVersionCode,
-                    resolution = new Resolution2
+                    resolution = new ResolutionInfo
                     {
                         width = snapshot.gameResolution.x,
                         height = snapshot.gameResolution.y

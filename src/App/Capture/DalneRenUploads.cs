@@ -367,7 +367,7 @@ namespace App.Capture
         public string orientation;
         public float batteryLevel;
         public string batteryStatus;
-        public Resolution2 resolution;
+        public ResolutionInfo resolution;
     }
 
     [Serializable]
@@ -377,7 +377,7 @@ namespace App.Capture
     }
 
     [Serializable]
-    internal class Resolution2
+    internal class ResolutionInfo
     {
         public int width;
         public int height;
@@ -390,7 +390,7 @@ namespace App.Capture
         public string name;
         public string version;
         public int versionCode;
-        public Resolution2 resolution;
+        public ResolutionInfo resolution;
         public string installReferrer;
         public string advertisingId;
     }
@@ -472,7 +472,7 @@ namespace App.Capture
     {
         public int uploadIntervalMs;
         public int maxBatchSizeBytes;
-        public Resolution2 resolution;
+        public ResolutionInfo resolution;
         public string captureMode;
         public string imageFormat;
         public int imageQuality;

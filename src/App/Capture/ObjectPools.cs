@@ -14,21 +14,21 @@ namespace App.Capture
         private const int MaxRetainedListCapacity = 256;
         private const int MaxRetainedPoolItems = 4;
 
-        private sealed class ObjectPool<T0>
-            where T0 : class
+        private sealed class ObjectPool<T>
+            where T : class
         {
-            private readonly Func<T0> _factory;
-            private readonly Action<T0> _reset;
-            private readonly Stack<T0> _items = new Stack<T0>();
+            private readonly Func<T> _factory;
+            private readonly Action<T> _reset;
+            private readonly Stack<T> _items = new Stack<T>();
             private readonly object _lock = new object();
 
-            internal ObjectPool(Func<T0> factory, Action<T0> reset)
+            internal ObjectPool(Func<T> factory, Action<T> reset)
             {
                 _factory = factory ?? throw new ArgumentNullException(nameof(factory));
                 _reset = reset;
             }
 
-            internal T0 Rent()
+            internal T Rent()
             {
                 lock (_lock)
                 {
@@ -37,7 +37,7 @@ namespace App.Capture
                 return _factory();
             }
 
-            internal void Return(T0 item)
+            internal void Return(T item)
             {
                 if (item == null) return;
                 _reset?.Invoke(item);
