@@ -95,17 +95,17 @@ namespace DalneRen.SDK
         private volatile int _cachedRuntimePlatform = -1;
         private volatile int _cachedInternetReachability = -1;
 
-        private void OnCaptureTick(object state)
+        private void OnBufferedDurationStopRequested(object state)
         {
             StopOnBufferedDuration();
         }
 
-        private void OnUploadTick(object state)
+        private void OnStorageLimitStopRequested(object state)
         {
             StopOnStorageLimit();
         }
 
-        private void OnHeartbeatTick(object state)
+        private void OnPersistentStorageFailureStopRequested(object state)
         {
             StopOnPersistentStorageFailure();
         }
@@ -509,7 +509,7 @@ namespace DalneRen.SDK
             }
         }
 
-        private sealed partial class AsyncBuilderHost
+        private sealed partial class FlushContext
         {
             public IxdaRex Owner;
             public long sessionLifecycleToken;

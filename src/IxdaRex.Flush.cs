@@ -37,7 +37,7 @@ namespace DalneRen.SDK
                         frame_attachments = _offlineStore.BuildMultipartFrameFiles(event_args.frameRecords);
                         frame_attachment_bytes = GetTotalFileBytes(event_args.frameRecords);
                     }
-                    event_body = _apiClient.BuildEventPostMultipartBody(event_args, frame_attachments);
+                    event_body = _apiClient.BuildEventJson(event_args, frame_attachments);
                 }
                 catch (Exception ex)
                 {
@@ -62,7 +62,7 @@ namespace DalneRen.SDK
                 var estimated_zip_size = Encoding.UTF8.GetByteCount(event_body) + frame_attachment_bytes;
                 estimated_zip_bytes = estimated_zip_size > int.MaxValue ? int.MaxValue : (int)estimated_zip_size;
                 upload_stopwatch = Stopwatch.StartNew();
-                var upload_result = await PostEventsWithRetryAsync(
+                var upload_result = await UploadEventZipAsync(
                     event_body,
                     event_args,
                     frame_attachments,
@@ -127,10 +127,10 @@ namespace DalneRen.SDK
 
                 if (upload_url_refreshable_response)
                 {
-                    var upload_rollover_old_session_id = event_args.sessionId;
+                    var upload_refresh_session_id = event_args.sessionId;
                     LogDiagnostic(
                         $"event ZIP upload returned refreshable upload response. Starting upload URL refresh retry cycle. " +
-                        $"sessionId={upload_rollover_old_session_id} sequenceNumber={event_args.sequenceNumber} " +
+                        $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                         $"statusCode={result?.StatusCode ?? 0} " +
                         $"frameCount={event_args.frameRecords?.Count ?? 0} " +
                         $"pendingBatch={!string.IsNullOrEmpty(pendingBatchPath)} " +
@@ -143,15 +143,15 @@ namespace DalneRen.SDK
                     for (var upload_retry_attempt = 1; upload_retry_attempt <= upload_retry_limit; upload_retry_attempt++)
                     {
                         Log(
-                            $"refresh upload URL retry attempt starting. sessionId={upload_rollover_old_session_id} " +
+                            $"refresh upload URL retry attempt starting. sessionId={upload_refresh_session_id} " +
                             $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{upload_retry_limit}");
 
-                        var upload_rollover = await RefreshUploadUrlAndPersistAsync(
-                            upload_rollover_old_session_id,
+                        var upload_refresh = await RefreshUploadUrlAndPersistAsync(
+                            upload_refresh_session_id,
                             sessionLifecycleToken).ConfigureAwait(false);
                         if (AbortCurrentEventUploadIfSessionChanged(
                             sessionLifecycleToken,
-                            upload_rollover_old_session_id,
+                            upload_refresh_session_id,
                             event_args,
                             pendingBatchPath,
                             "upload URL refresh aborted because active session changed."))
@@ -159,40 +159,40 @@ namespace DalneRen.SDK
                             return;
                         }
 
-                        if (upload_rollover.inactiveSessionResponse)
+                        if (upload_refresh.inactiveSessionResponse)
                         {
-                            result = upload_rollover.httpResult ?? result;
+                            result = upload_refresh.httpResult ?? result;
                             inactive_session_http_probe = true;
                             TransitionToInactiveSession(result);
                             upload_retry_terminated_session = true;
                             LogDiagnostic(
                                 $"refresh upload URL reported inactive session. Proceeding to session rollover. " +
-                                $"sessionId={upload_rollover_old_session_id} sequenceNumber={event_args.sequenceNumber} " +
+                                $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                                 $"attempt={upload_retry_attempt}/{upload_retry_limit} error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
                             break;
                         }
 
-                        var upload_retry_credentials = upload_rollover.uploadCredentials;
+                        var upload_retry_credentials = upload_refresh.uploadCredentials;
                         if (upload_retry_credentials == null)
                         {
                             LogError(
                                 $"Upload URL refresh failed after refreshable event ZIP upload response. Stopping session. " +
-                                $"sessionId={upload_rollover_old_session_id} sequenceNumber={event_args.sequenceNumber} " +
+                                $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                                 $"statusCode={result?.StatusCode ?? 0} " +
                                 $"attempt={upload_retry_attempt}/{upload_retry_limit}");
                             retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
-                            RequestStopOnUploadClientError("RefreshUploadUrlFailed", upload_rollover_old_session_id);
+                            RequestStopOnUploadClientError("RefreshUploadUrlFailed", upload_refresh_session_id);
                             return;
                         }
 
                         Log(
                             $"retrying failed event ZIP payload with refreshed upload URL. " +
-                            $"sessionId={upload_rollover_old_session_id} sequenceNumber={event_args.sequenceNumber} " +
+                            $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                             $"attempt={upload_retry_attempt}/{upload_retry_limit} " +
                             $"frameCount={event_args.frameRecords?.Count ?? 0} " +
                             $"attachmentBytes={frame_attachment_bytes}");
 
-                        var upload_retry_result_with_bytes = await PostEventsWithRetryAsync(
+                        var upload_retry_result_with_bytes = await UploadEventZipAsync(
                             event_body,
                             event_args,
                             frame_attachments,
@@ -205,7 +205,7 @@ namespace DalneRen.SDK
                         }
 
                         Log(
-                            $"refreshed upload URL event ZIP retry completed. sessionId={upload_rollover_old_session_id} " +
+                            $"refreshed upload URL event ZIP retry completed. sessionId={upload_refresh_session_id} " +
                             $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{upload_retry_limit} " +
                             $"success={result?.Success.ToString() ?? "<null>"} " +
                             $"cancellationRequested={uploadCancellationToken.IsCancellationRequested} " +
@@ -214,7 +214,7 @@ namespace DalneRen.SDK
 
                         if (AbortCurrentEventUploadIfSessionChanged(
                             sessionLifecycleToken,
-                            upload_rollover_old_session_id,
+                            upload_refresh_session_id,
                             event_args,
                             pendingBatchPath,
                             "refreshed upload URL retry completed after active session changed."))
@@ -227,7 +227,7 @@ namespace DalneRen.SDK
                         {
                             LogDiagnostic(
                                 $"event ZIP upload exiting after refreshed upload URL retry because upload cancellation was requested. " +
-                                $"sessionId={upload_rollover_old_session_id} sequenceNumber={event_args.sequenceNumber} " +
+                                $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                                 $"attempt={upload_retry_attempt}/{upload_retry_limit} " +
                                 $"success={result?.Success.ToString() ?? "<null>"}");
                             if (result?.Success ?? false)
@@ -249,7 +249,7 @@ namespace DalneRen.SDK
                         {
                             LogDiagnostic(
                                 $"event ZIP upload returned refreshable response after refreshed upload URL retry. Retrying refresh cycle. " +
-                                $"sessionId={upload_rollover_old_session_id} sequenceNumber={event_args.sequenceNumber} " +
+                                $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                                 $"statusCode={result?.StatusCode ?? 0} attempt={upload_retry_attempt}/{upload_retry_limit} " +
                                 $"error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
                             continue;
@@ -257,11 +257,11 @@ namespace DalneRen.SDK
 
                         LogError(
                             $"Event ZIP upload failed after refreshed upload URL retry cycle. Stopping session. " +
-                            $"sessionId={upload_rollover_old_session_id} sequenceNumber={event_args.sequenceNumber} " +
+                            $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                             $"attempt={upload_retry_attempt}/{upload_retry_limit} " +
                             $"statusCode={result?.StatusCode ?? 0} error={result?.Error ?? "<none>"}");
                         retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
-                        RequestStopOnUploadClientError($"EventZipRefreshUploadUrlRetryFailed({result?.StatusCode ?? 0})", upload_rollover_old_session_id);
+                        RequestStopOnUploadClientError($"EventZipRefreshUploadUrlRetryFailed({result?.StatusCode ?? 0})", upload_refresh_session_id);
                         return;
                     }
 
@@ -269,17 +269,17 @@ namespace DalneRen.SDK
                     {
                         Log(
                             $"refresh upload URL retry cycle yielded inactive session. Falling through to session rollover. " +
-                            $"sessionId={upload_rollover_old_session_id} sequenceNumber={event_args.sequenceNumber}");
+                            $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber}");
                     }
                     else if (!upload_retry_succeeded)
                     {
                         LogError(
                             $"Event ZIP upload failed after upload URL refresh retry limit. Stopping session. " +
-                            $"sessionId={upload_rollover_old_session_id} sequenceNumber={event_args.sequenceNumber} " +
+                            $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                             $"retryLimit={upload_retry_limit} statusCode={result?.StatusCode ?? 0} " +
                             $"error={result?.Error ?? "<none>"}");
                         retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
-                        RequestStopOnUploadClientError($"EventZipRefreshUploadUrlRetryLimitExceeded({result?.StatusCode ?? 0})", upload_rollover_old_session_id);
+                        RequestStopOnUploadClientError($"EventZipRefreshUploadUrlRetryLimitExceeded({result?.StatusCode ?? 0})", upload_refresh_session_id);
                         return;
                     }
                 }
@@ -329,7 +329,7 @@ namespace DalneRen.SDK
 
                         CommitUploadLifecycleSession(session_info, sessionLifecycleToken);
                         event_args.sessionId = session_info.sessionId;
-                        event_body = _apiClient.BuildEventPostMultipartBody(event_args, frame_attachments);
+                        event_body = _apiClient.BuildEventJson(event_args, frame_attachments);
                         Log($"session rollover created new sessionId={event_args.sessionId} oldSessionId={rollover_old_session_id}");
 
                         Log(
@@ -337,7 +337,7 @@ namespace DalneRen.SDK
                             $"sequenceNumber={event_args.sequenceNumber} frameCount={event_args.frameRecords?.Count ?? 0} " +
                             $"attachmentBytes={frame_attachment_bytes}");
 
-                        var retry_upload_result_with_bytes = await PostEventsWithRetryAsync(
+                        var retry_upload_result_with_bytes = await UploadEventZipAsync(
                             event_body,
                             event_args,
                             frame_attachments,
@@ -376,7 +376,7 @@ namespace DalneRen.SDK
                                 $"pendingBatch={!string.IsNullOrEmpty(pendingBatchPath)} " +
                                 $"error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
 
-                            var retry_upload_retry_session_reset = false;
+                            var retry_upload_retry_succeeded = false;
                             const int session_rollover_upload_retry_limit = 2;
                             for (var upload_retry_attempt = 1; upload_retry_attempt <= session_rollover_upload_retry_limit; upload_retry_attempt++)
                             {
@@ -385,7 +385,7 @@ namespace DalneRen.SDK
                                     $"newSessionId={retry_upload_refresh_session_id} " +
                                     $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit}");
 
-                                var session_rollover_upload_rollover = await RefreshUploadUrlAndPersistAsync(
+                                var session_rollover_upload_refresh = await RefreshUploadUrlAndPersistAsync(
                                     retry_upload_refresh_session_id,
                                     sessionLifecycleToken).ConfigureAwait(false);
 
@@ -399,7 +399,7 @@ namespace DalneRen.SDK
                                     return;
                                 }
 
-                                var session_rollover_upload_retry_credentials = session_rollover_upload_rollover.uploadCredentials;
+                                var session_rollover_upload_retry_credentials = session_rollover_upload_refresh.uploadCredentials;
                                 if (session_rollover_upload_retry_credentials == null)
                                 {
                                     LogError(
@@ -424,7 +424,7 @@ namespace DalneRen.SDK
                                     $"frameCount={event_args.frameRecords?.Count ?? 0} " +
                                     $"attachmentBytes={frame_attachment_bytes}");
 
-                                var session_rollover_upload_result_with_bytes = await PostEventsWithRetryAsync(
+                                var session_rollover_upload_result_with_bytes = await UploadEventZipAsync(
                                     event_body,
                                     event_args,
                                     frame_attachments,
@@ -474,7 +474,7 @@ namespace DalneRen.SDK
 
                                 if (result?.Success ?? false)
                                 {
-                                    retry_upload_retry_session_reset = true;
+                                    retry_upload_retry_succeeded = true;
                                     break;
                                 }
 
@@ -498,7 +498,7 @@ namespace DalneRen.SDK
                                 return;
                             }
 
-                            if (!retry_upload_retry_session_reset)
+                            if (!retry_upload_retry_succeeded)
                             {
                                 LogError(
                                     $"Session rollover event ZIP upload failed after upload URL refresh retry limit. Stopping session. " +

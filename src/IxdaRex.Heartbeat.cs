@@ -130,12 +130,7 @@ namespace DalneRen.SDK
             return stateMachine.Builder.Task;
         }
 
-        private Task StartSessionAsync(string sessionId, long sessionLifecycleToken, string failureReason, string attemptLogMessage, string stopLogMessage)
-        {
-            return AttemptStopAsync(sessionId, sessionLifecycleToken, failureReason, attemptLogMessage, stopLogMessage);
-        }
-
-        private Task<bool> SendFailureReasonAsync(string sessionId, long sessionLifecycleToken, string failureReason)
+        private Task<bool> TryRolloverSessionAsync(string sessionId, long sessionLifecycleToken, string failureReason)
         {
             var stateMachine = new SessionRolloverStateMachine
             {

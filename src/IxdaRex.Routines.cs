@@ -193,7 +193,7 @@ namespace DalneRen.SDK
             string attemptLogMessage, string stopLogMessage)
         {
             Log(attemptLogMessage);
-            if (!await SendFailureReasonAsync(sessionId, sessionLifecycleToken, failureReason).ConfigureAwait(false) &&
+            if (!await TryRolloverSessionAsync(sessionId, sessionLifecycleToken, failureReason).ConfigureAwait(false) &&
                 IsSessionActive(sessionLifecycleToken, sessionId))
             {
                 Log(stopLogMessage);

@@ -18,7 +18,7 @@ namespace DalneRen.SDK
 {
     public sealed partial class IxdaRex : MonoBehaviour
     {
-        private partial struct AsyncResultStateMachine : IAsyncStateMachine
+        private partial struct LoadBufferedUploadStateMachine : IAsyncStateMachine
         {
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
@@ -111,7 +111,7 @@ namespace DalneRen.SDK
             public long sessionLifecycleToken;
             public bool isFinalFlush;
             private Stopwatch timingStopwatch;
-            private Task<BufferedUpload> uploadTask;
+            private Task<BufferedUpload> loadTask;
 
             public SendDataPayloadRoutine(int state)
             {
@@ -192,7 +192,7 @@ namespace DalneRen.SDK
 
                     case 2:
                         state = -1;
-                        BufferedUpload loadResult = owner.GetPendingLoadResult(uploadTask);
+                        BufferedUpload loadResult = owner.GetPendingLoadResult(loadTask);
                         if (!owner.IsLifecycleCurrent(sessionLifecycleToken))
                         {
                             owner.DiscardPendingLoad(loadResult);
@@ -297,8 +297,8 @@ namespace DalneRen.SDK
                     return HandleNetworkBlocked(owner);
                 }
                 Interlocked.Increment(ref owner._eventUploadInFlight);
-                uploadTask = owner.LoadBufferedUploadAsync(sessionLifecycleToken);
-                current = WaitForTask(uploadTask, sessionLifecycleToken);
+                loadTask = owner.LoadBufferedUploadAsync(sessionLifecycleToken);
+                current = WaitForTask(loadTask, sessionLifecycleToken);
                 state = 2;
                 return true;
             }
@@ -454,7 +454,7 @@ namespace DalneRen.SDK
             public IxdaRex Owner;
             public string sessionId;
             public long sessionLifecycleToken;
-            private ConfiguredTaskAwaitable<UploadResponse>.ConfiguredTaskAwaiter refreshAwaiter;
+            private ConfiguredTaskAwaitable<UploadResponse>.ConfiguredTaskAwaiter heartbeatAwaiter;
             private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter rolloverAwaiter;
 
             void IAsyncStateMachine.MoveNext()
@@ -475,8 +475,8 @@ namespace DalneRen.SDK
                         ConfiguredTaskAwaitable<UploadResponse>.ConfiguredTaskAwaiter awaiter;
                         if (currentState == 0)
                         {
-                            awaiter = refreshAwaiter;
-                            refreshAwaiter = default(ConfiguredTaskAwaitable<UploadResponse>.ConfiguredTaskAwaiter);
+                            awaiter = heartbeatAwaiter;
+                            heartbeatAwaiter = default(ConfiguredTaskAwaitable<UploadResponse>.ConfiguredTaskAwaiter);
                             State = -1;
                         }
                         else
@@ -485,7 +485,7 @@ namespace DalneRen.SDK
                             if (!awaiter.IsCompleted)
                             {
                                 State = 0;
-                                refreshAwaiter = awaiter;
+                                heartbeatAwaiter = awaiter;
                                 Builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                 return;
                             }
@@ -507,7 +507,7 @@ namespace DalneRen.SDK
                                     }
                                     else
                                     {
-                                        rollover = owner.StartSessionAsync(sessionId, sessionLifecycleToken, "HeartbeatSuccessFalseRefreshFailed", "/api/v4/sessions/" + sessionId + "/heartbeat returned success=false. Attempting fresh session rollover.", "/api/v4/sessions/" + sessionId + "/heartbeat success=false refresh failed. Stopping capture.").ConfigureAwait(false).GetAwaiter();
+                                        rollover = owner.AttemptStopAsync(sessionId, sessionLifecycleToken, "HeartbeatSuccessFalseRefreshFailed", "/api/v4/sessions/" + sessionId + "/heartbeat returned success=false. Attempting fresh session rollover.", "/api/v4/sessions/" + sessionId + "/heartbeat success=false refresh failed. Stopping capture.").ConfigureAwait(false).GetAwaiter();
                                         rolloverState = 1;
                                     }
                                 }
@@ -526,7 +526,7 @@ namespace DalneRen.SDK
                                 }
                                 else
                                 {
-                                    rollover = owner.StartSessionAsync(sessionId, sessionLifecycleToken, "HeartbeatInactiveSessionRefreshFailed", "/api/v4/sessions/" + sessionId + "/heartbeat reported inactive session. Attempting session rollover.", "/api/v4/sessions/" + sessionId + "/heartbeat inactive session refresh failed. Stopping capture.").ConfigureAwait(false).GetAwaiter();
+                                    rollover = owner.AttemptStopAsync(sessionId, sessionLifecycleToken, "HeartbeatInactiveSessionRefreshFailed", "/api/v4/sessions/" + sessionId + "/heartbeat reported inactive session. Attempting session rollover.", "/api/v4/sessions/" + sessionId + "/heartbeat inactive session refresh failed. Stopping capture.").ConfigureAwait(false).GetAwaiter();
                                     rolloverState = 2;
                                 }
                             }
@@ -663,8 +663,8 @@ namespace DalneRen.SDK
             public IxdaRex Owner;
             public JsonBuildParams args;
             public UploadCredentials uploadCredentials;
-            public List<EventRecord> frames;
-            public string json;
+            public List<EventRecord> frameAttachments;
+            public string eventJson;
             public CancellationToken cancellationToken;
             private long zipByteSize;
             private SessionClient.MediaArchiveResult zipResult;
@@ -708,23 +708,23 @@ namespace DalneRen.SDK
                     try
                     {
                         ConfiguredTaskAwaitable<UploadResponse>.ConfiguredTaskAwaiter pendingUpload = default(ConfiguredTaskAwaitable<UploadResponse>.ConfiguredTaskAwaiter);
-                        bool uploaded = true;
+                        bool uploadStarted = true;
                         response = null;
                         if (currentState != 1)
                         {
-                            zipResult = owner.CreateEventArchive(args, frames, json);
+                            zipResult = owner.CreateEventArchive(args, frameAttachments, eventJson);
                             zipByteSize = zipResult?.byteSize ?? 0L;
                             owner.TrackArchive(zipResult);
                             UploadTarget target;
                             if (zipByteSize <= 0L || string.IsNullOrEmpty(zipResult?.filePath))
                             {
                                 response = new UploadResponse { Success = false, Error = "Event ZIP payload is empty" };
-                                uploaded = false;
+                                uploadStarted = false;
                             }
                             else if (!owner.TryCreateUploadTarget(args, zipResult.filePath, uploadCredentials, out target))
                             {
                                 response = new UploadResponse { Success = false, Error = "Session upload credentials are missing" };
-                                uploaded = false;
+                                uploadStarted = false;
                             }
                             else
                             {
@@ -747,7 +747,7 @@ namespace DalneRen.SDK
                             State = -1;
                         }
 
-                        if (uploaded)
+                        if (uploadStarted)
                         {
                             response = pendingUpload.GetResult();
                             if (response != null && response.Success)

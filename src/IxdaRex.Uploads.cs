@@ -157,7 +157,7 @@ namespace DalneRen.SDK
 
         private void StartFlush(Func<JsonBuildParams> buildArgs, string pendingBatchPath, long sessionLifecycleToken, bool isFinalFlush)
         {
-            Task.Run(new AsyncBuilderHost
+            Task.Run(new FlushContext
             {
                 Owner = this,
                 sessionLifecycleToken = sessionLifecycleToken,
@@ -168,7 +168,7 @@ namespace DalneRen.SDK
             }.FlushAsync);
         }
 
-        private sealed partial class AsyncBuilderHost
+        private sealed partial class FlushContext
         {
             internal Task FlushAsync()
             {
@@ -176,9 +176,9 @@ namespace DalneRen.SDK
             }
         }
 
-        private BufferedUpload GetPendingLoadResult(Task<BufferedUpload> uploadTask)
+        private BufferedUpload GetPendingLoadResult(Task<BufferedUpload> loadTask)
         {
-            return uploadTask != null && uploadTask.IsCompletedSuccessfully ? uploadTask.Result : default(BufferedUpload);
+            return loadTask != null && loadTask.IsCompletedSuccessfully ? loadTask.Result : default(BufferedUpload);
         }
 
         private void DiscardPendingLoad(BufferedUpload loadResult)
@@ -190,7 +190,7 @@ namespace DalneRen.SDK
 
         private Task<BufferedUpload> LoadBufferedUploadAsync(long sessionLifecycleToken)
         {
-            var stateMachine = new AsyncResultStateMachine
+            var stateMachine = new LoadBufferedUploadStateMachine
             {
                 State = -1,
                 Builder = AsyncTaskMethodBuilder<BufferedUpload>.Create(),
@@ -201,7 +201,7 @@ namespace DalneRen.SDK
             return stateMachine.Builder.Task;
         }
 
-        private partial struct AsyncResultStateMachine
+        private partial struct LoadBufferedUploadStateMachine
         {
             public int State;
             public AsyncTaskMethodBuilder<BufferedUpload> Builder;
@@ -248,7 +248,7 @@ namespace DalneRen.SDK
 
         private bool TryLoadPendingBatch(out JsonBuildParams args, out string filePath)
         {
-            return _offlineStore.TryDequeueEventBatch(out args, out filePath);
+            return _offlineStore.TryPeekEventBatch(out args, out filePath);
         }
 
         private long GetTotalFileBytes(List<FrameCapture> frameRecords)
@@ -261,7 +261,7 @@ namespace DalneRen.SDK
             return totalBytes;
         }
 
-        private Task<EventUploadResult> PostEventsWithRetryAsync(string eventBody, JsonBuildParams args, List<MultipartFrameFile> frameAttachments, UploadCredentials uploadCredentials, CancellationToken cancellationToken)
+        private Task<EventUploadResult> UploadEventZipAsync(string eventBody, JsonBuildParams args, List<MultipartFrameFile> frameAttachments, UploadCredentials uploadCredentials, CancellationToken cancellationToken)
         {
             var stateMachine = new EventZipUploadStateMachine
             {
@@ -270,8 +270,8 @@ namespace DalneRen.SDK
                 Owner = this,
                 args = args,
                 uploadCredentials = uploadCredentials,
-                frames = frameAttachments,
-                json = eventBody,
+                frameAttachments = frameAttachments,
+                eventJson = eventBody,
                 cancellationToken = cancellationToken
             };
             stateMachine.Builder.Start(ref stateMachine);
@@ -283,14 +283,14 @@ namespace DalneRen.SDK
         private Task<UploadCredentials> EnsureUploadCredentialsAsync(JsonBuildParams args, UploadCredentials uploadCredentials) => RefreshCredentialsIfExpiringAsync(args, uploadCredentials);
 
         // event.json and one frame_<i>.jpg per attachment, in a stored ZIP under the session's archive directory.
-        private SessionClient.MediaArchiveResult CreateEventArchive(JsonBuildParams args, List<EventRecord> frames, string json)
+        private SessionClient.MediaArchiveResult CreateEventArchive(JsonBuildParams args, List<EventRecord> frameAttachments, string eventJson)
         {
             var writer = new ZipArchiveWriter();
-            writer.AddEntry(EventJsonEntryName, Encoding.UTF8.GetBytes(json ?? string.Empty));
-            for (int i = 0; frames != null && i < frames.Count && i < args.frameRecords.Count; i++)
+            writer.AddEntry(EventJsonEntryName, Encoding.UTF8.GetBytes(eventJson ?? string.Empty));
+            for (int i = 0; frameAttachments != null && i < frameAttachments.Count && i < args.frameRecords.Count; i++)
             {
                 var record = args.frameRecords[i];
-                var entryName = frames[i].attachmentId + ".jpg";
+                var entryName = frameAttachments[i].attachmentId + ".jpg";
                 if (record.jpgBytes != null)
                 {
                     writer.AddEntry(entryName, record.jpgBytes);

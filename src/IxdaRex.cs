@@ -295,7 +295,7 @@ namespace DalneRen.SDK
             }
             if (_unityContext != null && SynchronizationContext.Current != _unityContext)
             {
-                _unityContext.Post(OnCaptureTick, null);
+                _unityContext.Post(OnBufferedDurationStopRequested, null);
                 return;
             }
             StopOnBufferedDuration();
@@ -329,7 +329,7 @@ namespace DalneRen.SDK
             LogInfo("Buffered storage limit detected. Requesting session stop. " + $"bufferedOfflineSizeMb={GetBufferedOfflineSizeBytes() / 1.048576e+06:F2} " + $"maxStorageSizeMb={CurrentMaxStorageSizeBytes / 1.048576e+06:F2}");
             if (_unityContext != null && SynchronizationContext.Current != _unityContext)
             {
-                _unityContext.Post(OnUploadTick, null);
+                _unityContext.Post(OnStorageLimitStopRequested, null);
                 return;
             }
             StopOnStorageLimit();
@@ -360,7 +360,7 @@ namespace DalneRen.SDK
             LogInfo("Persistent screenshot storage failed. Requesting session stop.");
             if (_unityContext != null && SynchronizationContext.Current != _unityContext)
             {
-                _unityContext.Post(OnHeartbeatTick, null);
+                _unityContext.Post(OnPersistentStorageFailureStopRequested, null);
                 return;
             }
             StopOnPersistentStorageFailure();
@@ -547,7 +547,7 @@ namespace DalneRen.SDK
             _slowNetworkStopRequested = 0;
             _bufferedDurationStopRequested = 0;
         }
-        private void TearDownCapture(string reason, bool finalFlush, bool includeInputInFinalFlush, bool detachInputTracker, bool notifyTermination)
+        private void TearDownCapture(string reason, bool drainPendingFrames, bool stopMaxSessionDuration, bool flushPendingFrames, bool stopHeartbeat)
         {
             _isCapturing = false;
             _capturePaused = false;
@@ -556,23 +556,23 @@ namespace DalneRen.SDK
             _encodeStopRequested = true;
             _encodeSignal.Set();
             TryRecordInput();
-            if (finalFlush)
+            if (drainPendingFrames)
             {
                 DrainPendingFrames();
             }
             Runner.StopCapture();
-            if (includeInputInFinalFlush)
+            if (stopMaxSessionDuration)
             {
                 StopMaxSessionDurationRoutine();
             }
             StopUploadRoutines(false);
             CancelPendingRequests();
-            if (detachInputTracker)
+            if (flushPendingFrames)
             {
                 FlushPendingFrames();
             }
             ResetCapturePipeline();
-            if (notifyTermination)
+            if (stopHeartbeat)
             {
                 StopHeartbeatRoutine(true);
             }

@@ -112,10 +112,10 @@ namespace App.Capture
             }
         }
 
-        public bool TryDequeueEventBatch(out JsonBuildParams queuedBatch, out string consumedFilePath)
+        public bool TryPeekEventBatch(out JsonBuildParams queuedBatch, out string batchFilePath)
         {
             queuedBatch = null;
-            consumedFilePath = null;
+            batchFilePath = null;
 
             WaitForInitialization();
 
@@ -140,7 +140,7 @@ namespace App.Capture
                     if (candidateBatch != null)
                     {
                         queuedBatch = candidateBatch;
-                        consumedFilePath = candidateFilePath;
+                        batchFilePath = candidateFilePath;
                         return true;
                     }
                 }
@@ -186,22 +186,22 @@ namespace App.Capture
             }
         }
 
-        public FrameCapture TryPersistScreenshot(EncodedFrame screenshot, bool writeToDisk, bool enableFallbackPolicy, bool enableStorageCap, int storageTtlSeconds, long maxStorageBytes, Action onTtlDrop, Action onBufferFull, bool logWriteFailure)
+        public FrameCapture TryPersistScreenshot(EncodedFrame screenshot, bool writeToDisk, bool enableFallbackPolicy, bool enableStorageCap, int storageTtlSeconds, long maxStorageBytes, Action onStorageLimitReached, Action onWriteFailed, bool logWriteFailure)
         {
             if (!writeToDisk || screenshot == null || screenshot.ByteSize <= 0L)
             {
                 return null;
             }
 
-            FrameCapture storedEntry = TryWriteScreenshot(screenshot, enableFallbackPolicy && enableStorageCap, storageTtlSeconds, maxStorageBytes, onTtlDrop, logWriteFailure, out bool storageWriteAttempted);
+            FrameCapture storedEntry = TryWriteScreenshot(screenshot, enableFallbackPolicy && enableStorageCap, storageTtlSeconds, maxStorageBytes, onStorageLimitReached, logWriteFailure, out bool writeFailed);
             if (storedEntry != null)
             {
                 return storedEntry;
             }
 
-            if (storageWriteAttempted)
+            if (writeFailed)
             {
-                onBufferFull?.Invoke();
+                onWriteFailed?.Invoke();
             }
 
             return null;
@@ -449,9 +449,9 @@ namespace App.Capture
             return payloadItems;
         }
 
-        private FrameCapture TryWriteScreenshot(EncodedFrame screenshot, bool enableStorageCap, int storageTtlSeconds, long maxStorageBytes, Action onTtlDrop, bool logWriteFailure, out bool storageWriteAttempted)
+        private FrameCapture TryWriteScreenshot(EncodedFrame screenshot, bool enableStorageCap, int storageTtlSeconds, long maxStorageBytes, Action onStorageLimitReached, bool logWriteFailure, out bool writeFailed)
         {
-            storageWriteAttempted = false;
+            writeFailed = false;
 
             try
             {
@@ -467,7 +467,7 @@ namespace App.Capture
 
                 if (enableStorageCap && GetTotalBytesSynced() + jpgBytes > maxStorageBytes)
                 {
-                    onTtlDrop?.Invoke();
+                    onStorageLimitReached?.Invoke();
                     return null;
                 }
 
@@ -488,7 +488,7 @@ namespace App.Capture
             }
             catch (Exception exception)
             {
-                storageWriteAttempted = true;
+                writeFailed = true;
                 if (logWriteFailure)
                 {
                     Debug.LogWarning($"zalreMexSDK: Failed to persist screenshot to disk - {exception.Message}");

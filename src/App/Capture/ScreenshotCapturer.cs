@@ -135,7 +135,6 @@ namespace App.Capture
             stageStart = timingEnabled ? Stopwatch.GetTimestamp() : 0L;
 
             var totalMs = IxdaRex.ElapsedMilliseconds(captureStartTimestamp);
-            var encodeStartTime = totalMs;
             var pixelCount = targetWidth * targetHeight;
             var nativePixels = _readTex.GetRawTextureData<Color32>();
             var pooled = ArrayPool<Color32>.Shared.Rent(pixelCount);
@@ -149,7 +148,7 @@ namespace App.Capture
             frame.pooledPixels = true;
             frame.requiresVerticalFlip = !needsFlip;
             if(sdk != null)
-                sdk.ProcessCapturedFrame(frame, sessionLifecycleToken, sessionId, encodeStartTime);
+                sdk.ProcessCapturedFrame(frame, sessionLifecycleToken, sessionId, totalMs);
             else
             {
                 ArrayPool<Color32>.Shared.Return(pooled, clearArray: false);
@@ -183,9 +182,9 @@ namespace App.Capture
                 var timingEnabled = sdk.IsMainThreadTimingLoggingEnabled;
                 var callbackWorkStart = timingEnabled ? Stopwatch.GetTimestamp() : 0L;
                 var framePackageStart = timingEnabled ? Stopwatch.GetTimestamp() : 0L;
-                var overlayMs = IxdaRex.ElapsedMilliseconds(captureStartTimestamp);
+                var captureDurationMs = IxdaRex.ElapsedMilliseconds(captureStartTimestamp);
                 var frame = ObjectPools.RentRawFrame();
-                frame.captureDurationMs = overlayMs;
+                frame.captureDurationMs = captureDurationMs;
                 frame.width = targetWidth;
                 frame.height = targetHeight;
                 frame.pixelCount = actualPixelCount;

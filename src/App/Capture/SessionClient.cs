@@ -235,7 +235,7 @@ namespace App.Capture
             return result != null && result.Success;
         }
 
-        public string BuildEventPostMultipartBody(JsonBuildParams args, List<MultipartFrameFile> frameAttachments)
+        public string BuildEventJson(JsonBuildParams args, List<MultipartFrameFile> frameAttachments)
         {
             var request = ObjectPools.RentUploadRequest();
             try

@@ -177,7 +177,7 @@ namespace App.Capture
                 }
 
                 var localHeaderOffset = (uint)stream.Position;
-                WriteDosDateTime(entry.modifiedTime, out var dosTime, out var dosDate);
+                ToDosDateTime(entry.modifiedTime, out var dosTime, out var dosDate);
 
                 WriteUInt32(stream, 0x04034b50); // Local file header signature.
                 WriteUInt16(stream, 20); // Version needed to extract.
@@ -259,7 +259,7 @@ namespace App.Capture
                 .TrimStart('/');
         }
 
-        private static void WriteDosDateTime(DateTime value, out ushort dosTime, out ushort dosDate)
+        private static void ToDosDateTime(DateTime value, out ushort dosTime, out ushort dosDate)
         {
             var localTime = value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : value;
             if (localTime.Year < 1980)
