@@ -33,7 +33,7 @@ namespace DalneRen.SDK
             }
             catch (Exception ex)
             {
-                LogError(
+                LogFailure(
                     "heartbeat success-body parse failed. " +
                     $"sessionId={sessionId} error={ex.GetType().Name}: {ex.Message} stack={ex.StackTrace ?? "<none>"}");
             }
@@ -49,7 +49,7 @@ namespace DalneRen.SDK
             }
             catch (Exception ex)
             {
-                LogError(
+                LogFailure(
                     "heartbeat inactive-session classification failed. " +
                     $"sessionId={sessionId} error={ex.GetType().Name}: {ex.Message} stack={ex.StackTrace ?? "<none>"}");
                 return false;
@@ -112,7 +112,7 @@ namespace DalneRen.SDK
 
         private string GetBaseHostUrl()
         {
-            return BaseHostUrl;
+            return !string.IsNullOrWhiteSpace(_baseHostUrl) ? _baseHostUrl.Trim() : (_useStagingServer ? StagingBaseUrl : DefaultBaseUrl);
         }
 
         private bool IsDebugLoggingEnabled()
@@ -225,7 +225,7 @@ namespace DalneRen.SDK
                     .StartSessionAsync(payload)
                     .ConfigureAwait(false);
 
-                if (!Owner.IsLifecycleTokenCurrent(sessionLifecycleToken))
+                if (!Owner.IsLifecycleCurrent(sessionLifecycleToken))
                     return;
 
                 if (!result.Success)
@@ -233,7 +233,7 @@ namespace DalneRen.SDK
                     LogFailure("/api/v4/session failed - " + (result.Error ?? "Unknown error"));
                     LogFailure("/api/v4/session response - " + ApiHttpClient.Redact(result.ResponseText));
                     StopCaptureIfRunning();
-                    if (!Owner.IsLifecycleTokenCurrent(sessionLifecycleToken))
+                    if (!Owner.IsLifecycleCurrent(sessionLifecycleToken))
                         return;
 
                     Owner._lastLifecycleErrorMessage = string.IsNullOrEmpty(result.ResponseText) ? result.Error : result.ResponseText;
@@ -251,7 +251,7 @@ namespace DalneRen.SDK
                     invoker.sessionResponse = Owner._apiClient.ParseSessionResponse(result.ResponseText ?? string.Empty);
                     if ((invoker.sessionResponse?.success ?? false) && invoker.sessionResponse.data != null)
                     {
-                        if (!Owner.IsLifecycleTokenCurrent(sessionLifecycleToken))
+                        if (!Owner.IsLifecycleCurrent(sessionLifecycleToken))
                             return;
 
                         if (!HasUsableUploadCredentials(invoker.sessionResponse.data.uploadCredentials))
@@ -279,7 +279,7 @@ namespace DalneRen.SDK
                             string.Format("maxStorageDurationSecs={0} ", captureConfig?.maxStorageDurationSecs ?? 0) +
                             string.Format("maxStorageSizeMb={0} ", captureConfig?.maxStorageSizeMb ?? 0) +
                             string.Format("heartbeatIntervalSeconds={0}", captureConfig?.heartbeatIntervalSeconds ?? 0));
-                        Owner.LogMilestone("Session response parsed");
+                        Owner.LogDiagnostic("Session response parsed");
 
                         if (Owner._unityContext != null)
                             Owner._unityContext.Post(invoker.ApplySessionResponse, null);
@@ -296,7 +296,7 @@ namespace DalneRen.SDK
                 }
                 catch (Exception ex)
                 {
-                    if (!Owner.IsLifecycleTokenCurrent(sessionLifecycleToken))
+                    if (!Owner.IsLifecycleCurrent(sessionLifecycleToken))
                         return;
 
                     StopCaptureIfRunning();
@@ -399,7 +399,7 @@ namespace DalneRen.SDK
                     UnityEngine.Debug.Log(FormatLogMessage("Updated server inGameId for sessionId=" + targetSessionId));
 
                 if (retryPendingUpdate)
-                    Owner.RetryPendingInGameIdUpdate();
+                    Owner.PublishInGameIdUpdate();
             }
         }
 
@@ -411,7 +411,7 @@ namespace DalneRen.SDK
 
             internal void ApplyRefreshedSession(object state)
             {
-                Owner.OnSessionRefreshed(refreshedSession, sessionLifecycleToken);
+                Owner.CommitUploadLifecycleSession(refreshedSession, sessionLifecycleToken);
             }
         }
 
@@ -436,13 +436,13 @@ namespace DalneRen.SDK
             internal void PersistDetachedBatch()
             {
                 JsonBuildParams args = null;
-                if (!Owner.IsLifecycleTokenCurrent(sessionLifecycleToken))
+                if (!Owner.IsLifecycleCurrent(sessionLifecycleToken))
                     return;
 
                 try
                 {
                     args = BuildJsonParams(detachedData);
-                    if (!Owner.IsLifecycleTokenCurrent(sessionLifecycleToken))
+                    if (!Owner.IsLifecycleCurrent(sessionLifecycleToken))
                         return;
 
                     if (!Owner.PersistPendingBatch(args) && Owner._enableDebugLogs)
@@ -462,13 +462,13 @@ namespace DalneRen.SDK
 
             internal BufferedUpload LoadPendingBatch()
             {
-                if (!Owner.IsLifecycleTokenCurrent(sessionLifecycleToken))
+                if (!Owner.IsLifecycleCurrent(sessionLifecycleToken))
                     return default(BufferedUpload);
 
                 BufferedUpload upload = default(BufferedUpload);
                 try
                 {
-                    upload.loaded = Owner.TryLoadPendingBatch(out upload.args, out upload.filePath);
+                    upload.loaded = Owner._offlineStore.TryPeekEventBatch(out upload.args, out upload.filePath);
                     return upload;
                 }
                 catch
@@ -520,7 +520,7 @@ namespace DalneRen.SDK
 
             internal void StartFlushCoroutine(object state)
             {
-                Owner.StartCoroutine(Owner.SendDataLoop(false, sessionLifecycleToken));
+                Owner.StartCoroutine(Owner.SendDataPayload(false, sessionLifecycleToken));
             }
         }
     }

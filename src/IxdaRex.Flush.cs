@@ -17,7 +17,7 @@ namespace DalneRen.SDK
             var retained_pending_batch = false;
             var has_pending_batch = !string.IsNullOrEmpty(pendingBatchPath);
             JsonBuildParams event_args = null;
-            List<MultipartFrameFile> frame_attachments = null;
+            List<AttachmentRecord> frame_attachments = null;
             UploadResponse result = null;
             var estimated_zip_bytes = 0;
             Stopwatch upload_stopwatch = null;
@@ -25,7 +25,7 @@ namespace DalneRen.SDK
             try
             {
                 // Closed/restarting sessions must not silently enqueue new upload requests.
-                if (!IsCurrentSession(sessionLifecycleToken)) { return; }
+                if (!IsLifecycleCurrent(sessionLifecycleToken)) { return; }
 
                 long frame_attachment_bytes = 0;
                 string event_body;
@@ -34,14 +34,14 @@ namespace DalneRen.SDK
                     event_args = buildArgs();
                     if (event_args.frameRecords != null && event_args.frameRecords.Count > 0)
                     {
-                        frame_attachments = _offlineStore.BuildMultipartFrameFiles(event_args.frameRecords);
+                        frame_attachments = _offlineStore.BuildAttachmentRecords(event_args.frameRecords);
                         frame_attachment_bytes = GetTotalFileBytes(event_args.frameRecords);
                     }
                     event_body = _apiClient.BuildEventJson(event_args, frame_attachments);
                 }
                 catch (Exception ex)
                 {
-                    if (IsCurrentSession(sessionLifecycleToken) && string.IsNullOrEmpty(pendingBatchPath))
+                    if (IsLifecycleCurrent(sessionLifecycleToken) && string.IsNullOrEmpty(pendingBatchPath))
                     {
                         JsonBuildParams frame_cleanup_args = null;
                         try
@@ -51,7 +51,7 @@ namespace DalneRen.SDK
                         }
                         finally
                         {
-                            ReleasePreparedEventPostArgs(frame_cleanup_args);
+                            ReleaseJsonParams(frame_cleanup_args);
                         }
                     }
 
@@ -73,7 +73,7 @@ namespace DalneRen.SDK
                 {
                     estimated_zip_bytes = upload_result.eventZipBytes;
                 }
-                Log($"event ZIP upload returned from HTTP. sessionId={event_args.sessionId} sequenceNumber={event_args.sequenceNumber} success={result?.Success.ToString() ?? "<null>"} error={result?.Error ?? "<none>"}");
+                LogDiagnostic($"event ZIP upload returned from HTTP. sessionId={event_args.sessionId} sequenceNumber={event_args.sequenceNumber} success={result?.Success.ToString() ?? "<null>"} error={result?.Error ?? "<none>"}");
                 var upload_url_refreshable_response = IsUploadUrlRefreshableResponse(result);
                 var inactive_session_http_probe = false;
                 try
@@ -90,14 +90,14 @@ namespace DalneRen.SDK
                         $"error={inactive_session_http_probe_ex.GetType().Name}: {inactive_session_http_probe_ex.Message} stack={inactive_session_http_probe_ex.StackTrace ?? "<none>"}");
                 }
 
-                Log(
+                LogDiagnostic(
                     $"event ZIP upload result classified. sessionId={event_args.sessionId} sequenceNumber={event_args.sequenceNumber} " +
                     $"success={result?.Success.ToString() ?? "<null>"} " +
                     $"uploadUrlRefreshableResponse={upload_url_refreshable_response} " +
                     $"inactiveSessionResponse={inactive_session_http_probe} " +
                     $"isFinalFlush={isFinalFlush} " +
                     $"cancellationRequested={uploadCancellationToken.IsCancellationRequested} " +
-                    $"lifecycleCurrent={IsCurrentSession(sessionLifecycleToken)} " +
+                    $"lifecycleCurrent={IsLifecycleCurrent(sessionLifecycleToken)} " +
                     $"pendingBatch={!string.IsNullOrEmpty(pendingBatchPath)} " +
                     $"error={result?.Error ?? "<none>"} " +
                     $"response={ApiHttpClient.Redact(result?.ResponseText)}");
@@ -107,7 +107,7 @@ namespace DalneRen.SDK
                     TransitionToInactiveSession(result);
                 }
 
-                if (!IsCurrentSession(sessionLifecycleToken))
+                if (!IsLifecycleCurrent(sessionLifecycleToken))
                 {
                     LogDiagnostic(
                         $"event ZIP upload exiting because lifecycle token changed. " +
@@ -119,7 +119,7 @@ namespace DalneRen.SDK
 
                 if (IsMissingUploadCredentialsResponse(result))
                 {
-                    LogError($"Missing upload credentials for event ZIP upload. Stopping session. sessionId={event_args.sessionId} sequenceNumber={event_args.sequenceNumber}");
+                    LogFailure($"Missing upload credentials for event ZIP upload. Stopping session. sessionId={event_args.sessionId} sequenceNumber={event_args.sequenceNumber}");
                     retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
                     RequestStopOnUploadClientError("MissingUploadCredentials", event_args.sessionId);
                     return;
@@ -142,11 +142,11 @@ namespace DalneRen.SDK
                     const int upload_retry_limit = 2;
                     for (var upload_retry_attempt = 1; upload_retry_attempt <= upload_retry_limit; upload_retry_attempt++)
                     {
-                        Log(
+                        LogDiagnostic(
                             $"refresh upload URL retry attempt starting. sessionId={upload_refresh_session_id} " +
                             $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{upload_retry_limit}");
 
-                        var upload_refresh = await RefreshUploadUrlAndPersistAsync(
+                        var upload_refresh = await RefreshUploadUrlAsync(
                             upload_refresh_session_id,
                             sessionLifecycleToken).ConfigureAwait(false);
                         if (AbortCurrentEventUploadIfSessionChanged(
@@ -175,7 +175,7 @@ namespace DalneRen.SDK
                         var upload_retry_credentials = upload_refresh.uploadCredentials;
                         if (upload_retry_credentials == null)
                         {
-                            LogError(
+                            LogFailure(
                                 $"Upload URL refresh failed after refreshable event ZIP upload response. Stopping session. " +
                                 $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                                 $"statusCode={result?.StatusCode ?? 0} " +
@@ -185,7 +185,7 @@ namespace DalneRen.SDK
                             return;
                         }
 
-                        Log(
+                        LogDiagnostic(
                             $"retrying failed event ZIP payload with refreshed upload URL. " +
                             $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                             $"attempt={upload_retry_attempt}/{upload_retry_limit} " +
@@ -204,12 +204,12 @@ namespace DalneRen.SDK
                             estimated_zip_bytes = upload_retry_result_with_bytes.eventZipBytes;
                         }
 
-                        Log(
+                        LogDiagnostic(
                             $"refreshed upload URL event ZIP retry completed. sessionId={upload_refresh_session_id} " +
                             $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{upload_retry_limit} " +
                             $"success={result?.Success.ToString() ?? "<null>"} " +
                             $"cancellationRequested={uploadCancellationToken.IsCancellationRequested} " +
-                            $"lifecycleCurrent={IsCurrentSession(sessionLifecycleToken)} " +
+                            $"lifecycleCurrent={IsLifecycleCurrent(sessionLifecycleToken)} " +
                             $"error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
 
                         if (AbortCurrentEventUploadIfSessionChanged(
@@ -255,7 +255,7 @@ namespace DalneRen.SDK
                             continue;
                         }
 
-                        LogError(
+                        LogFailure(
                             $"Event ZIP upload failed after refreshed upload URL retry cycle. Stopping session. " +
                             $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                             $"attempt={upload_retry_attempt}/{upload_retry_limit} " +
@@ -267,13 +267,13 @@ namespace DalneRen.SDK
 
                     if (upload_retry_terminated_session)
                     {
-                        Log(
+                        LogDiagnostic(
                             $"refresh upload URL retry cycle yielded inactive session. Falling through to session rollover. " +
                             $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber}");
                     }
                     else if (!upload_retry_succeeded)
                     {
-                        LogError(
+                        LogFailure(
                             $"Event ZIP upload failed after upload URL refresh retry limit. Stopping session. " +
                             $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                             $"retryLimit={upload_retry_limit} statusCode={result?.StatusCode ?? 0} " +
@@ -293,9 +293,9 @@ namespace DalneRen.SDK
                         $"pendingBatch={!string.IsNullOrEmpty(pendingBatchPath)} " +
                         $"error={result.Error ?? "<none>"} response={ApiHttpClient.Redact(result.ResponseText)}");
 
-                    Log($"session rollover refresh starting. oldSessionId={rollover_old_session_id}");
-                    var session_info = await _apiClient.GetCompleteSessionIdAsync().ConfigureAwait(false);
-                    if (!IsCurrentSession(sessionLifecycleToken))
+                    LogDiagnostic($"session rollover refresh starting. oldSessionId={rollover_old_session_id}");
+                    var session_info = await _apiClient.RefreshSessionAsync().ConfigureAwait(false);
+                    if (!IsLifecycleCurrent(sessionLifecycleToken))
                     {
                         LogDiagnostic($"session rollover aborted because lifecycle token changed. oldSessionId={rollover_old_session_id}");
                         retained_pending_batch = TryRequeueFrameRecords(result, pendingBatchPath, event_args);
@@ -317,7 +317,7 @@ namespace DalneRen.SDK
                         if (!HasUsableUploadCredentials(session_info.uploadCredentials))
                         {
                             var missing_credentials_rollover_old_session_id = rollover_old_session_id;
-                            LogError(
+                            LogFailure(
                                 $"Session rollover returned no usable upload credentials. Stopping session. oldSessionId={missing_credentials_rollover_old_session_id} " +
                                 $"newSessionId={session_info.sessionId ?? "<none>"} sequenceNumber={event_args.sequenceNumber}");
                             retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
@@ -330,9 +330,9 @@ namespace DalneRen.SDK
                         CommitUploadLifecycleSession(session_info, sessionLifecycleToken);
                         event_args.sessionId = session_info.sessionId;
                         event_body = _apiClient.BuildEventJson(event_args, frame_attachments);
-                        Log($"session rollover created new sessionId={event_args.sessionId} oldSessionId={rollover_old_session_id}");
+                        LogDiagnostic($"session rollover created new sessionId={event_args.sessionId} oldSessionId={rollover_old_session_id}");
 
-                        Log(
+                        LogDiagnostic(
                             $"retrying failed event ZIP payload with refreshed sessionId={event_args.sessionId} " +
                             $"sequenceNumber={event_args.sequenceNumber} frameCount={event_args.frameRecords?.Count ?? 0} " +
                             $"attachmentBytes={frame_attachment_bytes}");
@@ -354,14 +354,14 @@ namespace DalneRen.SDK
                         {
                             retry_inactive_session_http_probe = _apiClient.IsInactiveSessionResponse(result);
                         }
-                        Log(
+                        LogDiagnostic(
                             $"session rollover event ZIP retry classified. oldSessionId={rollover_old_session_id} " +
                             $"newSessionId={event_args.sessionId} sequenceNumber={event_args.sequenceNumber} " +
                             $"success={result?.Success.ToString() ?? "<null>"} " +
                             $"uploadUrlRefreshableResponse={retry_upload_url_refreshable_response} " +
                             $"inactiveSessionResponse={retry_inactive_session_http_probe} " +
                             $"cancellationRequested={uploadCancellationToken.IsCancellationRequested} " +
-                            $"lifecycleCurrent={IsCurrentSession(sessionLifecycleToken)} " +
+                            $"lifecycleCurrent={IsLifecycleCurrent(sessionLifecycleToken)} " +
                             $"error={result?.Error ?? "<none>"} " +
                             $"response={ApiHttpClient.Redact(result?.ResponseText)}");
 
@@ -380,12 +380,12 @@ namespace DalneRen.SDK
                             const int session_rollover_upload_retry_limit = 2;
                             for (var upload_retry_attempt = 1; upload_retry_attempt <= session_rollover_upload_retry_limit; upload_retry_attempt++)
                             {
-                                Log(
+                                LogDiagnostic(
                                     $"session rollover refresh upload URL retry attempt starting. oldSessionId={rollover_old_session_id} " +
                                     $"newSessionId={retry_upload_refresh_session_id} " +
                                     $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit}");
 
-                                var session_rollover_upload_refresh = await RefreshUploadUrlAndPersistAsync(
+                                var session_rollover_upload_refresh = await RefreshUploadUrlAsync(
                                     retry_upload_refresh_session_id,
                                     sessionLifecycleToken).ConfigureAwait(false);
 
@@ -402,7 +402,7 @@ namespace DalneRen.SDK
                                 var session_rollover_upload_retry_credentials = session_rollover_upload_refresh.uploadCredentials;
                                 if (session_rollover_upload_retry_credentials == null)
                                 {
-                                    LogError(
+                                    LogFailure(
                                         $"Upload URL refresh failed after session rollover refreshable event ZIP upload response. Stopping session. " +
                                         $"oldSessionId={rollover_old_session_id} newSessionId={retry_upload_refresh_session_id} " +
                                         $"sequenceNumber={event_args.sequenceNumber} statusCode={result?.StatusCode ?? 0} " +
@@ -417,7 +417,7 @@ namespace DalneRen.SDK
                                     session_info.uploadCredentials = session_rollover_upload_retry_credentials;
                                 }
 
-                                Log(
+                                LogDiagnostic(
                                     $"retrying session rollover event ZIP payload with refreshed upload URL. " +
                                     $"oldSessionId={rollover_old_session_id} newSessionId={retry_upload_refresh_session_id} " +
                                     $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit} " +
@@ -436,13 +436,13 @@ namespace DalneRen.SDK
                                     estimated_zip_bytes = session_rollover_upload_result_with_bytes.eventZipBytes;
                                 }
 
-                                Log(
+                                LogDiagnostic(
                                     $"session rollover refreshed upload URL event ZIP retry completed. oldSessionId={rollover_old_session_id} " +
                                     $"newSessionId={retry_upload_refresh_session_id} " +
                                     $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit} " +
                                     $"success={result?.Success.ToString() ?? "<null>"} " +
                                     $"cancellationRequested={uploadCancellationToken.IsCancellationRequested} " +
-                                    $"lifecycleCurrent={IsCurrentSession(sessionLifecycleToken)} " +
+                                    $"lifecycleCurrent={IsLifecycleCurrent(sessionLifecycleToken)} " +
                                     $"error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
 
                                 if (AbortCurrentEventUploadIfSessionChanged(
@@ -488,7 +488,7 @@ namespace DalneRen.SDK
                                     continue;
                                 }
 
-                                LogError(
+                                LogFailure(
                                     $"Session rollover event ZIP upload failed after refreshed upload URL retry cycle. Stopping session. " +
                                     $"oldSessionId={rollover_old_session_id} newSessionId={retry_upload_refresh_session_id} " +
                                     $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit} " +
@@ -500,7 +500,7 @@ namespace DalneRen.SDK
 
                             if (!retry_upload_retry_succeeded)
                             {
-                                LogError(
+                                LogFailure(
                                     $"Session rollover event ZIP upload failed after upload URL refresh retry limit. Stopping session. " +
                                     $"oldSessionId={rollover_old_session_id} newSessionId={retry_upload_refresh_session_id} " +
                                     $"sequenceNumber={event_args.sequenceNumber} retryLimit={session_rollover_upload_retry_limit} " +
@@ -520,7 +520,7 @@ namespace DalneRen.SDK
 
                         if (result?.Success ?? false)
                         {
-                            Log($"session rollover event ZIP retry success. oldSessionId={rollover_old_session_id} newSessionId={event_args.sessionId} sequenceNumber={event_args.sequenceNumber}");
+                            LogDiagnostic($"session rollover event ZIP retry success. oldSessionId={rollover_old_session_id} newSessionId={event_args.sessionId} sequenceNumber={event_args.sequenceNumber}");
                         }
                         else
                         {
@@ -530,7 +530,7 @@ namespace DalneRen.SDK
                                 $"error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
                         }
 
-                        if (!IsCurrentSession(sessionLifecycleToken))
+                        if (!IsLifecycleCurrent(sessionLifecycleToken))
                         {
                             LogDiagnostic($"session rollover retry completed but lifecycle token changed. oldSessionId={rollover_old_session_id} newSessionId={event_args.sessionId}");
                             retained_pending_batch = TryRequeueFrameRecords(result, pendingBatchPath, event_args);
@@ -576,7 +576,7 @@ namespace DalneRen.SDK
 
                 upload_stopwatch.Stop();
 
-                if (!IsCurrentSession(sessionLifecycleToken))
+                if (!IsLifecycleCurrent(sessionLifecycleToken))
                 {
                     LogDiagnostic(
                         $"event ZIP upload exiting after stopwatch stop because lifecycle token changed. " +
@@ -598,7 +598,7 @@ namespace DalneRen.SDK
 
                 if (IsClientHttpError(result))
                 {
-                    LogError(
+                    LogFailure(
                         $"Terminal event ZIP upload client error. Stopping session. " +
                         $"sessionId={event_args.sessionId} sequenceNumber={event_args.sequenceNumber} " +
                         $"statusCode={result.StatusCode} error={result.Error ?? "<none>"}");
@@ -622,7 +622,7 @@ namespace DalneRen.SDK
                     if (_enableDebugLogs)
                     {
                         LogWarning($"event upload failed - {result.Error ?? "Unknown error"}");
-                        Log($"event upload response -> {ApiHttpClient.Redact(result.ResponseText)}");
+                        LogDiagnostic($"event upload response -> {ApiHttpClient.Redact(result.ResponseText)}");
                     }
                 }
                 else
@@ -631,7 +631,7 @@ namespace DalneRen.SDK
 
                     if (!retained_pending_batch)
                     {
-                        _offlineStore.CommitUploadedEvent(pendingBatchPath, event_args.frameRecords);
+                        _offlineStore.ReleaseBatchAndScreenshots(pendingBatchPath, event_args.frameRecords);
                         retained_pending_batch = true;
                     }
 
@@ -640,8 +640,8 @@ namespace DalneRen.SDK
 
                     if (_enableDebugLogs)
                     {
-                        Log("event upload success");
-                        Log($"buffered offline data size={HumanReadableBytes(CurrentOfflineBufferSize())}");
+                        LogDiagnostic("event upload success");
+                        LogDiagnostic($"buffered offline data size={FormatBytes(GetBufferedBytes())}");
                     }
                 }
             }
@@ -658,7 +658,7 @@ namespace DalneRen.SDK
                     if (result?.Success != true &&
                         !retained_pending_batch &&
                         string.IsNullOrEmpty(pendingBatchPath) &&
-                        IsCurrentSession(sessionLifecycleToken))
+                        IsLifecycleCurrent(sessionLifecycleToken))
                     {
                         EnqueueFrameRecords(event_args);
                     }
@@ -668,18 +668,18 @@ namespace DalneRen.SDK
             {
                 if (frame_attachments != null)
                 {
-                    ObjectPools.ReturnMultipartFrameFiles(frame_attachments);
+                    ObjectPools.ReturnMediaFrameList(frame_attachments);
                 }
-                ReleasePreparedEventPostArgs(event_args);
+                ReleaseJsonParams(event_args);
                 Interlocked.Decrement(ref _eventUploadInFlight);
 
-                if (IsCurrentSession(sessionLifecycleToken))
+                if (IsLifecycleCurrent(sessionLifecycleToken))
                 {
                     if (_isCapturing)
                     {
                         if (IsProbablyNoInternet())
                         {
-                            PushPhase(SessionState.BufferingOffline, "upload-complete-offline");
+                            TransitionState(SessionState.BufferingOffline, "upload-complete-offline");
                         }
                         else if (_slowNetworkMode)
                         {
@@ -690,16 +690,16 @@ namespace DalneRen.SDK
 
                             if (_slowNetworkMode)
                             {
-                                PushPhase(ComputeRecordingPhase(SessionState.SlowNetwork), "upload-complete-slow-network");
+                                TransitionState(ComputeRecordingPhase(SessionState.SlowNetwork), "upload-complete-slow-network");
                             }
                             else
                             {
-                                PushPhase(ComputeRecordingPhase(SessionState.Capturing), "upload-complete");
+                                TransitionState(ComputeRecordingPhase(SessionState.Capturing), "upload-complete");
                             }
                         }
                         else
                         {
-                            PushPhase(ComputeRecordingPhase(SessionState.Capturing), "upload-complete");
+                            TransitionState(ComputeRecordingPhase(SessionState.Capturing), "upload-complete");
                         }
                     }
 
@@ -707,11 +707,11 @@ namespace DalneRen.SDK
                     {
                         if (_unityContext != null)
                         {
-                            _unityContext.Post(_ => StartCoroutine(EventUploadCoroutine(true, sessionLifecycleToken)), null);
+                            _unityContext.Post(_ => StartCoroutine(SendDataPayload(true, sessionLifecycleToken)), null);
                         }
                         else
                         {
-                            StartCoroutine(EventUploadCoroutine(false, sessionLifecycleToken));
+                            StartCoroutine(SendDataPayload(false, sessionLifecycleToken));
                         }
                     }
                 }

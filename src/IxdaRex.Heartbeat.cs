@@ -64,8 +64,6 @@ namespace DalneRen.SDK
             Task.Run(context.UpdateInGameIdAsync);
         }
 
-        private void RetryPendingInGameIdUpdate() => PublishInGameIdUpdate();
-
         private float GetHeartbeatIntervalSeconds()
         {
             return _latestSession?.captureConfig?.heartbeatIntervalSeconds ?? 0;
@@ -154,8 +152,6 @@ namespace DalneRen.SDK
                 sessionLifecycleToken = sessionLifecycleToken
             }.ApplyRefreshedSession);
         }
-
-        private void OnSessionRefreshed(SessionData session, long sessionLifecycleToken) => CommitUploadLifecycleSession(session, sessionLifecycleToken);
 
         // The running lifecycle carries on under the new session: the client already took its
         // id, the heartbeat loop and the next batches read it from here.

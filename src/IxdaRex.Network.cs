@@ -180,8 +180,6 @@ namespace DalneRen.SDK
             return _offlineStore?.GetTotalBytes() ?? 0L;
         }
 
-        private long CurrentOfflineBufferSize() => GetBufferedBytes();
-        private long GetBufferedOfflineSizeBytes() => GetBufferedBytes();
 
         private bool HasStorageLimit()
         {
@@ -190,7 +188,7 @@ namespace DalneRen.SDK
 
         private void EnforceConfiguredStorageLimitOnStart()
         {
-            if (GetBufferedOfflineSizeBytes() >= CurrentMaxStorageSizeBytes)
+            if (GetBufferedBytes() >= CurrentMaxStorageSizeBytes)
             {
                 RequestStopOnStorageLimit();
             }

@@ -144,7 +144,7 @@ namespace DalneRen.SDK
                     yield return null;
                 }
 
-                yield return SendStopSessionData(true, sessionLifecycleToken);
+                yield return SendDataPayload(true, sessionLifecycleToken);
 
                 ReleaseStoppedSession(sessionIdAtStop);
                 if (!IsLifecycleCurrent(sessionLifecycleToken))
@@ -183,7 +183,7 @@ namespace DalneRen.SDK
                 if (stopAnnounced)
                 {
                     TransitionState(SessionState.Stopped, stopReason ?? "StopFlushComplete");
-                    Log("Session stopped. reason=" + (stopReason ?? "StopFlushComplete"));
+                    LogDiagnostic("Session stopped. reason=" + (stopReason ?? "StopFlushComplete"));
                     ClearSessionData();
                 }
             }
@@ -192,11 +192,11 @@ namespace DalneRen.SDK
         private async Task AttemptStopAsync(string sessionId, long sessionLifecycleToken, string failureReason,
             string attemptLogMessage, string stopLogMessage)
         {
-            Log(attemptLogMessage);
+            LogDiagnostic(attemptLogMessage);
             if (!await TryRolloverSessionAsync(sessionId, sessionLifecycleToken, failureReason).ConfigureAwait(false) &&
                 IsSessionActive(sessionLifecycleToken, sessionId))
             {
-                Log(stopLogMessage);
+                LogDiagnostic(stopLogMessage);
                 RequestStopOnInactiveSession(failureReason, sessionId);
             }
         }
@@ -261,10 +261,10 @@ namespace DalneRen.SDK
             if (args == null || string.IsNullOrWhiteSpace(args.sessionId) || !NeedsCredentialRefresh(uploadCredentials))
                 return uploadCredentials;
 
-            LogVerbose("refreshing upload credentials before expiry. sessionId=" + args.sessionId + " " +
+            LogDiagnostic("refreshing upload credentials before expiry. sessionId=" + args.sessionId + " " +
                        string.Format("expiresAt={0} ttlSeconds={1}", uploadCredentials.expiresAt, uploadCredentials.ttlSeconds));
             var refreshed = (await RefreshUploadUrlAsync(args.sessionId, CurrentSessionLifecycleToken).ConfigureAwait(false)).uploadCredentials;
-            if (refreshed == null || !HasUsableCredentials(refreshed))
+            if (refreshed == null || !HasUsableUploadCredentials(refreshed))
             {
                 LogWarning("pre-expiry credential refresh returned nothing usable; keeping the existing set. sessionId=" + args.sessionId);
                 return uploadCredentials;
@@ -278,7 +278,7 @@ namespace DalneRen.SDK
             if (string.IsNullOrWhiteSpace(sessionId))
                 return default;
 
-            LogVerbose("refresh upload URL starting. sessionId=" + sessionId);
+            LogDiagnostic("refresh upload URL starting. sessionId=" + sessionId);
             var httpResult = await _apiClient.RefreshIngestUrlAsync(sessionId, CancellationToken.None).ConfigureAwait(false);
             var result = new SessionUploadResult { httpResult = httpResult };
 
@@ -342,7 +342,7 @@ namespace DalneRen.SDK
             }
 
             current.uploadCredentials = updated;
-            LogVerbose("refresh upload URL applied. sessionId=" + sessionId);
+            LogDiagnostic("refresh upload URL applied. sessionId=" + sessionId);
 
             result.uploadCredentials = updated;
             return result;

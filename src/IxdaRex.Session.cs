@@ -18,7 +18,6 @@ namespace DalneRen.SDK
         public event Action<SdkState, SdkState, string> StateChanged;
         internal event Action<SessionRolloverPayload> ConfigPayloadReady;
 
-        private string BaseHostUrl => !string.IsNullOrWhiteSpace(_baseHostUrl) ? _baseHostUrl.Trim() : (_useStagingServer ? StagingBaseUrl : DefaultBaseUrl);
         internal bool IsMainThreadTimingLoggingEnabled => _enableMainThreadTimingLogs;
 
         private void Awake()
@@ -74,7 +73,7 @@ namespace DalneRen.SDK
             {
                 _heartbeatRoutine = StartCoroutine(HeartbeatLoop());
             }
-            StartUploadRoutines();
+            StartEventUploads();
         }
 
         private bool IsLifecycleCurrent(long sessionLifecycleToken)
@@ -82,9 +81,6 @@ namespace DalneRen.SDK
             return sessionLifecycleToken == CurrentSessionLifecycleToken;
         }
 
-        private bool IsCurrentSession(long sessionLifecycleToken) => IsLifecycleCurrent(sessionLifecycleToken);
-        private bool IsCurrentSessionLifecycleToken(long sessionLifecycleToken) => IsLifecycleCurrent(sessionLifecycleToken);
-        private bool IsLifecycleTokenCurrent(long sessionLifecycleToken) => IsLifecycleCurrent(sessionLifecycleToken);
 
         internal bool IsSessionActive(long sessionLifecycleToken, string sessionId)
         {
@@ -141,8 +137,6 @@ namespace DalneRen.SDK
             callback(null);
         }
 
-        private void PushPhase(SessionState state, string reason) => TransitionState(state, reason);
-
         private SdkState SyncCurrentState()
         {
             var state = (SessionState)Volatile.Read(ref _sdkState);
@@ -193,11 +187,6 @@ namespace DalneRen.SDK
             });
         }
 
-        private IEnumerator FlushAndEndSessionCoroutine(string sessionIdAtStop, long sessionLifecycleToken, string reason)
-        {
-            return FlushAndEndSession(sessionLifecycleToken, sessionIdAtStop, reason);
-        }
-
         private void FinalizeStop(bool invokeStopCallback)
         {
             var callback = _stopCompletionCallback;
@@ -208,13 +197,8 @@ namespace DalneRen.SDK
             }
         }
 
-        private void ReleaseStoppedSession(string sessionIdAtStop)
-        {
-            RefreshNextSessionAfterStop(sessionIdAtStop);
-        }
-
         // Ends the stopped session on the backend, so the next Start begins a fresh one.
-        private void RefreshNextSessionAfterStop(string sessionIdAtStop)
+        private void ReleaseStoppedSession(string sessionIdAtStop)
         {
             if (string.IsNullOrEmpty(sessionIdAtStop))
             {
@@ -266,11 +250,6 @@ namespace DalneRen.SDK
         {
             var previous = Interlocked.Exchange(ref _eventUploadCancellation, new CancellationTokenSource());
             previous?.Cancel();
-        }
-
-        private void StartUploadRoutines()
-        {
-            StartEventUploads();
         }
 
         private void StopUploadRoutines(bool stopHeartbeat)
@@ -328,8 +307,6 @@ namespace DalneRen.SDK
             return "zalreMexSDK [" + DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss.fff zzz") + "]: " + message;
         }
 
-        private string FormatMessage(string message) => FormatLogMessage(message);
-
         private static void LogInfo(string message) => UnityEngine.Debug.Log(FormatLogMessage(message));
         private static void LogWarning(string message) => UnityEngine.Debug.LogWarning(FormatLogMessage(message));
         private static void LogFailure(string message) => UnityEngine.Debug.LogError(FormatLogMessage(message));
@@ -342,7 +319,7 @@ namespace DalneRen.SDK
             }
         }
 
-        private void LogDiagnostic(string message)
+        internal void LogDiagnostic(string message)
         {
             if (_enableDebugLogs)
             {
@@ -350,14 +327,6 @@ namespace DalneRen.SDK
             }
         }
 
-        private void Log(string message) => LogDiagnostic(message);
-        private void LogError(string message) => LogFailure(message);
-        private void LogDebug(string message) => LogDiagnostic(message);
-        private void LogVerbose(string message) => LogDiagnostic(message);
-        private void LogDebugNotice(string message) => LogDiagnostic(message);
-        private void LogMilestone(string message) => LogDiagnostic(message);
-        private void LogAndroidDiagnostic(string message) => LogDiagnostic(message);
-        internal void DebugLog(string message) => LogDiagnostic(message);
 
         internal void RecordMainThreadCaptureStage(string stageName, int elapsedMs)
         {
@@ -381,14 +350,10 @@ namespace DalneRen.SDK
             return bytes < 1024L * 1024L ? $"{bytes / 1024d:F1} KB" : $"{bytes / 1048576d:F2} MB";
         }
 
-        private string HumanReadableBytes(long bytes) => FormatBytes(bytes);
-
         private static long CurrentTimeMs()
         {
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
-
-        private long NowUnixMilliseconds() => CurrentTimeMs();
 
         internal static int ElapsedMilliseconds(long startTimestamp)
         {

@@ -195,7 +195,7 @@ namespace DalneRen.SDK
                         BufferedUpload loadResult = owner.GetPendingLoadResult(loadTask);
                         if (!owner.IsLifecycleCurrent(sessionLifecycleToken))
                         {
-                            owner.DiscardPendingLoad(loadResult);
+                            owner.ReleaseBufferedUpload(loadResult);
                             Interlocked.Decrement(ref owner._eventUploadInFlight);
                             return false;
                         }
@@ -287,7 +287,7 @@ namespace DalneRen.SDK
                 {
                     if (owner._enableDebugLogs)
                     {
-                        owner.LogDebug("SendDataPayload skipped: nothing to upload (no screenshots, no buffered backlog)");
+                        owner.LogDiagnostic("SendDataPayload skipped: nothing to upload (no screenshots, no buffered backlog)");
                     }
                     owner.LogMainThreadTiming("SendDataPayload(skip-nothing-to-upload)", timingStopwatch);
                     return false;
@@ -298,7 +298,7 @@ namespace DalneRen.SDK
                 }
                 Interlocked.Increment(ref owner._eventUploadInFlight);
                 loadTask = owner.LoadBufferedUploadAsync(sessionLifecycleToken);
-                current = WaitForTask(loadTask, sessionLifecycleToken);
+                current = WaitForLoadTask(loadTask);
                 state = 2;
                 return true;
             }
@@ -425,7 +425,7 @@ namespace DalneRen.SDK
                         else
                         {
                             LogInfo(endSessionPath + " success");
-                            owner.LogDebug(endSessionPath + " success - " + ApiHttpClient.Redact(response.ResponseText));
+                            owner.LogDiagnostic(endSessionPath + " success - " + ApiHttpClient.Redact(response.ResponseText));
                         }
                     }
                 }
@@ -503,7 +503,7 @@ namespace DalneRen.SDK
                                     SdkState sdkState = owner.CurrentState;
                                     if (sdkState != SdkState.SDK_STATE_CAPTURING)
                                     {
-                                        owner.LogDebug(string.Format("/api/v4/sessions/{0}/heartbeat returned success=false while state={1}; ", sessionId, sdkState) + "skipping rollover because the SDK is not capturing.");
+                                        owner.LogDiagnostic(string.Format("/api/v4/sessions/{0}/heartbeat returned success=false while state={1}; ", sessionId, sdkState) + "skipping rollover because the SDK is not capturing.");
                                     }
                                     else
                                     {
@@ -514,7 +514,7 @@ namespace DalneRen.SDK
                                 else
                                 {
                                     Volatile.Write(ref owner._lastHeartbeatConfirmedMs, CurrentTimeMs());
-                                    owner.LogDebug("/api/v4/sessions/" + sessionId + "/heartbeat success");
+                                    owner.LogDiagnostic("/api/v4/sessions/" + sessionId + "/heartbeat success");
                                 }
                             }
                             else if (owner.IsInactiveSession(sessionId, response))
@@ -522,7 +522,7 @@ namespace DalneRen.SDK
                                 SdkState sdkState = owner.CurrentState;
                                 if (sdkState != SdkState.SDK_STATE_CAPTURING)
                                 {
-                                    owner.LogDebug(string.Format("/api/v4/sessions/{0}/heartbeat reported inactive session while state={1}; ", sessionId, sdkState) + "skipping rollover because the SDK is not capturing.");
+                                    owner.LogDiagnostic(string.Format("/api/v4/sessions/{0}/heartbeat reported inactive session while state={1}; ", sessionId, sdkState) + "skipping rollover because the SDK is not capturing.");
                                 }
                                 else
                                 {
@@ -585,7 +585,7 @@ namespace DalneRen.SDK
                 {
                     if (currentState != 0 && !owner.IsSessionActive(sessionLifecycleToken, sessionId))
                     {
-                        owner.LogDebug("heartbeat session refresh skipped because capture is no longer active. sessionId=" + sessionId + " reason=" + failureReason);
+                        owner.LogDiagnostic("heartbeat session refresh skipped because capture is no longer active. sessionId=" + sessionId + " reason=" + failureReason);
                         result = false;
                     }
                     else
@@ -645,7 +645,7 @@ namespace DalneRen.SDK
                     }));
                     return false;
                 }
-                owner.LogDebug("heartbeat session rollover created new sessionId=" + refreshed.sessionId + " oldSessionId=" + sessionId);
+                owner.LogDiagnostic("heartbeat session rollover created new sessionId=" + refreshed.sessionId + " oldSessionId=" + sessionId);
                 owner.AdoptRefreshedSession(refreshed, sessionLifecycleToken);
                 return true;
             }
@@ -663,7 +663,7 @@ namespace DalneRen.SDK
             public IxdaRex Owner;
             public JsonBuildParams args;
             public UploadCredentials uploadCredentials;
-            public List<EventRecord> frameAttachments;
+            public List<AttachmentRecord> frameAttachments;
             public string eventJson;
             public CancellationToken cancellationToken;
             private long zipByteSize;
@@ -685,7 +685,7 @@ namespace DalneRen.SDK
                         {
                             zipByteSize = 0L;
                             zipResult = null;
-                            pendingCredentials = owner.EnsureUploadCredentialsAsync(args, uploadCredentials).ConfigureAwait(false).GetAwaiter();
+                            pendingCredentials = owner.RefreshCredentialsIfExpiringAsync(args, uploadCredentials).ConfigureAwait(false).GetAwaiter();
                             if (!pendingCredentials.IsCompleted)
                             {
                                 State = 0;
@@ -752,7 +752,7 @@ namespace DalneRen.SDK
                             response = pendingUpload.GetResult();
                             if (response != null && response.Success)
                             {
-                                owner.LogDebug(string.Concat(new string[]
+                                owner.LogDiagnostic(string.Concat(new string[]
                                 {
                                     "event zip upload success. sessionId=",
                                     args?.sessionId ?? "<none>",

@@ -39,10 +39,6 @@ namespace DalneRen.SDK
             };
         }
 
-        private IEnumerator EventUploadCoroutine(bool isFinalFlush, long sessionLifecycleToken) => SendDataPayload(isFinalFlush, sessionLifecycleToken);
-        private IEnumerator SendDataLoop(bool isFinalFlush, long sessionLifecycleToken) => SendDataPayload(isFinalFlush, sessionLifecycleToken);
-        private IEnumerator SendStopSessionData(bool isFinalFlush, long sessionLifecycleToken) => SendDataPayload(isFinalFlush, sessionLifecycleToken);
-
         private IEnumerator WaitForUploadsToFinish(long sessionLifecycleToken, float timeoutSeconds)
         {
             return new FinalFlushWaitRoutine(0)
@@ -52,8 +48,6 @@ namespace DalneRen.SDK
                 timeoutSeconds = timeoutSeconds
             };
         }
-
-        private static IEnumerator WaitForTask(Task<BufferedUpload> task, long sessionLifecycleToken) => WaitForLoadTask(task);
 
         // Detaches the current batch: the lists move into the batch and fresh ones take their place.
         private bool TryTakeCurrentBatch(out BatchData batch)
@@ -128,12 +122,10 @@ namespace DalneRen.SDK
             return args;
         }
 
-        private void ReleasePreparedEventPostArgs(JsonBuildParams args)
+        private void ReleaseJsonParams(JsonBuildParams args)
         {
             ObjectPools.ReturnJsonBuildParams(args);
         }
-
-        private void ReleaseJsonParams(JsonBuildParams args) => ReleasePreparedEventPostArgs(args);
 
         // A batch read back from disk is uploaded under the running session with its credentials.
         private void PrepareBufferedArgs(JsonBuildParams args)
@@ -181,12 +173,10 @@ namespace DalneRen.SDK
             return loadTask != null && loadTask.IsCompletedSuccessfully ? loadTask.Result : default(BufferedUpload);
         }
 
-        private void DiscardPendingLoad(BufferedUpload loadResult)
+        private void ReleaseBufferedUpload(BufferedUpload loadResult)
         {
-            ReleasePreparedEventPostArgs(loadResult.args);
+            ReleaseJsonParams(loadResult.args);
         }
-
-        private void ReleaseBufferedUpload(BufferedUpload upload) => DiscardPendingLoad(upload);
 
         private Task<BufferedUpload> LoadBufferedUploadAsync(long sessionLifecycleToken)
         {
@@ -246,11 +236,6 @@ namespace DalneRen.SDK
             }
         }
 
-        private bool TryLoadPendingBatch(out JsonBuildParams args, out string filePath)
-        {
-            return _offlineStore.TryPeekEventBatch(out args, out filePath);
-        }
-
         private long GetTotalFileBytes(List<FrameCapture> frameRecords)
         {
             long totalBytes = 0L;
@@ -261,7 +246,7 @@ namespace DalneRen.SDK
             return totalBytes;
         }
 
-        private Task<EventUploadResult> UploadEventZipAsync(string eventBody, JsonBuildParams args, List<MultipartFrameFile> frameAttachments, UploadCredentials uploadCredentials, CancellationToken cancellationToken)
+        private Task<EventUploadResult> UploadEventZipAsync(string eventBody, JsonBuildParams args, List<AttachmentRecord> frameAttachments, UploadCredentials uploadCredentials, CancellationToken cancellationToken)
         {
             var stateMachine = new EventZipUploadStateMachine
             {
@@ -278,12 +263,8 @@ namespace DalneRen.SDK
             return stateMachine.Builder.Task;
         }
 
-        private Task<SessionUploadResult> RefreshUploadUrlAndPersistAsync(string sessionId, long sessionLifecycleToken) => RefreshUploadUrlAsync(sessionId, sessionLifecycleToken);
-
-        private Task<UploadCredentials> EnsureUploadCredentialsAsync(JsonBuildParams args, UploadCredentials uploadCredentials) => RefreshCredentialsIfExpiringAsync(args, uploadCredentials);
-
         // event.json and one frame_<i>.jpg per attachment, in a stored ZIP under the session's archive directory.
-        private SessionClient.MediaArchiveResult CreateEventArchive(JsonBuildParams args, List<EventRecord> frameAttachments, string eventJson)
+        private SessionClient.MediaArchiveResult CreateEventArchive(JsonBuildParams args, List<AttachmentRecord> frameAttachments, string eventJson)
         {
             var writer = new ZipArchiveWriter();
             writer.AddEntry(EventJsonEntryName, Encoding.UTF8.GetBytes(eventJson ?? string.Empty));
@@ -384,8 +365,6 @@ namespace DalneRen.SDK
             return credentials != null && !string.IsNullOrWhiteSpace(credentials.uploadUrl);
         }
 
-        private bool HasUsableCredentials(UploadCredentials credentials) => HasUsableUploadCredentials(credentials);
-
         private bool NeedsCredentialRefresh(UploadCredentials credentials)
         {
             return credentials != null &&
@@ -403,7 +382,7 @@ namespace DalneRen.SDK
         private bool AbortCurrentEventUploadIfSessionChanged(long sessionLifecycleToken, string sessionId, JsonBuildParams eventArgs, string pendingBatchPath, string reason)
         {
             var activeSessionId = _latestSession?.sessionId;
-            if (IsCurrentSession(sessionLifecycleToken) && string.Equals(activeSessionId, sessionId, StringComparison.Ordinal))
+            if (IsLifecycleCurrent(sessionLifecycleToken) && string.Equals(activeSessionId, sessionId, StringComparison.Ordinal))
             {
                 return false;
             }
@@ -415,7 +394,7 @@ namespace DalneRen.SDK
         // Drops the batch for good: its batch file and its frame files.
         private bool DropUploadBatch(string pendingBatchPath, JsonBuildParams eventArgs)
         {
-            _offlineStore.CommitUploadedEvent(pendingBatchPath, eventArgs?.frameRecords);
+            _offlineStore.ReleaseBatchAndScreenshots(pendingBatchPath, eventArgs?.frameRecords);
             return true;
         }
 
@@ -425,7 +404,7 @@ namespace DalneRen.SDK
         {
             if (result?.Success ?? false)
             {
-                _offlineStore.CommitUploadedEvent(pendingBatchPath, eventArgs.frameRecords);
+                _offlineStore.ReleaseBatchAndScreenshots(pendingBatchPath, eventArgs.frameRecords);
                 return true;
             }
             if (string.IsNullOrEmpty(pendingBatchPath))
@@ -472,7 +451,7 @@ namespace DalneRen.SDK
 
         private void HandleTerminalFrameUploadError(JsonBuildParams eventArgs)
         {
-            LogError("event payload could not be built; dropping its frames. sequenceNumber=" + eventArgs?.sequenceNumber);
+            LogFailure("event payload could not be built; dropping its frames. sequenceNumber=" + eventArgs?.sequenceNumber);
             _offlineStore.ReleaseScreenshots(eventArgs?.frameRecords);
         }
     }

@@ -115,7 +115,7 @@ namespace DalneRen.SDK
         {
             if (Application.isEditor)
             {
-                Debug.Log(FormatMessage("not supported in the unity editor."));
+                Debug.Log(FormatLogMessage("not supported in the unity editor."));
                 InvokeLifecycleCallback(callbackOnComplete, SdkResponse.ERROR_NOT_SUPPORTED, BuildErrorJson(SdkResponse.ERROR_NOT_SUPPORTED, CurrentState));
                 return;
             }
@@ -130,7 +130,7 @@ namespace DalneRen.SDK
             {
                 if (_enableDebugLogs)
                 {
-                    Debug.Log(FormatMessage($"Cannot start: state is {state}, expected SDK_STATE_IDLE"));
+                    Debug.Log(FormatLogMessage($"Cannot start: state is {state}, expected SDK_STATE_IDLE"));
                 }
                 InvokeLifecycleCallback(callbackOnComplete, SdkResponse.ERROR_STATE_NOT_IDLE, BuildErrorJson(SdkResponse.ERROR_STATE_NOT_IDLE, state));
                 return;
@@ -178,14 +178,14 @@ namespace DalneRen.SDK
             {
                 if (_enableDebugLogs)
                 {
-                    Debug.Log(FormatMessage($"Cannot pause: state is {state}, expected SDK_STATE_CAPTURING"));
+                    Debug.Log(FormatLogMessage($"Cannot pause: state is {state}, expected SDK_STATE_CAPTURING"));
                 }
                 return SdkResponse.ERROR_STATE_NOT_CAPTURING;
             }
             _capturePaused = true;
             Runner.StopCapture();
             TransitionState(SessionState.Paused, "Pause");
-            LogAndroidDiagnostic("Capture paused sessionId=" + (CurrentSessionId ?? "<none>"));
+            LogDiagnostic("Capture paused sessionId=" + (CurrentSessionId ?? "<none>"));
             return SdkResponse.SUCCESS;
         }
         /// <summary>
@@ -205,7 +205,7 @@ namespace DalneRen.SDK
             {
                 if (_enableDebugLogs)
                 {
-                    Debug.Log(FormatMessage($"Cannot resume: state is {state}, expected SDK_STATE_PAUSED"));
+                    Debug.Log(FormatLogMessage($"Cannot resume: state is {state}, expected SDK_STATE_PAUSED"));
                 }
                 InvokeLifecycleCallback(callbackOnComplete, SdkResponse.ERROR_STATE_NOT_PAUSED, BuildErrorJson(SdkResponse.ERROR_STATE_NOT_PAUSED, CurrentState));
                 return;
@@ -214,7 +214,7 @@ namespace DalneRen.SDK
             {
                 if (_enableDebugLogs)
                 {
-                    Debug.Log(FormatMessage("Cannot resume: the paused session is gone"));
+                    Debug.Log(FormatLogMessage("Cannot resume: the paused session is gone"));
                 }
                 InvokeLifecycleCallback(callbackOnComplete, SdkResponse.ERROR_STATE_NOT_PAUSED, BuildErrorJson(SdkResponse.ERROR_STATE_NOT_PAUSED, CurrentState));
                 return;
@@ -224,8 +224,8 @@ namespace DalneRen.SDK
             TransitionState(SessionState.Capturing, "Resume");
             Runner.SetInterval(CurrentCaptureIntervalSeconds);
             Runner.StartCapture(CurrentCaptureIntervalSeconds);
-            LogAndroidDiagnostic("Capture resumed sessionId=" + (CurrentSessionId ?? "<none>"));
-            StartUploadRoutines();
+            LogDiagnostic("Capture resumed sessionId=" + (CurrentSessionId ?? "<none>"));
+            StartEventUploads();
         }
         private void StopForMaxSessionDuration()
         {
@@ -247,13 +247,13 @@ namespace DalneRen.SDK
                     ResetStopFlags();
                     if (_flushAndEndRoutine == null)
                     {
-                        _flushAndEndRoutine = StartCoroutine(FlushAndEndSessionCoroutine(sessionIdAtStop, sessionLifecycleToken, reason));
+                        _flushAndEndRoutine = StartCoroutine(FlushAndEndSession(sessionLifecycleToken, sessionIdAtStop, reason));
                     }
                     return SdkResponse.SUCCESS;
             }
             if (_enableDebugLogs)
             {
-                Debug.Log(FormatMessage($"Cannot stop: state is {state}, expected SDK_STATE_CAPTURING or SDK_STATE_PAUSED"));
+                Debug.Log(FormatLogMessage($"Cannot stop: state is {state}, expected SDK_STATE_CAPTURING or SDK_STATE_PAUSED"));
             }
             InvokeLifecycleCallback(callbackOnComplete, SdkResponse.ERROR_STATE_NOT_CAPTURING, BuildErrorJson(SdkResponse.ERROR_STATE_NOT_CAPTURING, state));
             return SdkResponse.ERROR_STATE_NOT_CAPTURING;
@@ -313,7 +313,7 @@ namespace DalneRen.SDK
             LogInfo($"Session stopped. reason=BufferedStorageDuration({CurrentMaxStorageDurationSecs}s)");
             if (_enableDebugLogs)
             {
-                LogDebugNotice($"Stopped session after buffering for {CurrentMaxStorageDurationSecs}s without a successful upload path");
+                LogDiagnostic($"Stopped session after buffering for {CurrentMaxStorageDurationSecs}s without a successful upload path");
             }
         }
         private void RequestStopOnStorageLimit()
@@ -326,7 +326,7 @@ namespace DalneRen.SDK
             {
                 return;
             }
-            LogInfo("Buffered storage limit detected. Requesting session stop. " + $"bufferedOfflineSizeMb={GetBufferedOfflineSizeBytes() / 1.048576e+06:F2} " + $"maxStorageSizeMb={CurrentMaxStorageSizeBytes / 1.048576e+06:F2}");
+            LogInfo("Buffered storage limit detected. Requesting session stop. " + $"bufferedOfflineSizeMb={GetBufferedBytes() / 1.048576e+06:F2} " + $"maxStorageSizeMb={CurrentMaxStorageSizeBytes / 1.048576e+06:F2}");
             if (_unityContext != null && SynchronizationContext.Current != _unityContext)
             {
                 _unityContext.Post(OnStorageLimitStopRequested, null);
@@ -348,7 +348,7 @@ namespace DalneRen.SDK
             LogInfo("Buffered storage limit reached. Session stopped. " + $"maxStorageSizeMb={CurrentMaxStorageSizeBytes / 1.048576e+06:F2}");
             if (_enableDebugLogs)
             {
-                LogDebugNotice($"Stopped session after buffered storage reached {CurrentMaxStorageSizeBytes / 1.048576e+06:F2} MB");
+                LogDiagnostic($"Stopped session after buffered storage reached {CurrentMaxStorageSizeBytes / 1.048576e+06:F2} MB");
             }
         }
         private void RequestStopOnPersistentStorageFailure()
@@ -378,7 +378,7 @@ namespace DalneRen.SDK
             LogInfo("Session stopped. reason=PersistentStorageFailure");
             if (_enableDebugLogs)
             {
-                LogDebugNotice("Stopped session because screenshot persistence to disk failed");
+                LogDiagnostic("Stopped session because screenshot persistence to disk failed");
             }
         }
         private void StartEventUploads()
@@ -400,7 +400,7 @@ namespace DalneRen.SDK
         }
         private void BeginCaptureLoops()
         {
-            Volatile.Write(ref _lastHeartbeatConfirmedMs, NowUnixMilliseconds());
+            Volatile.Write(ref _lastHeartbeatConfirmedMs, CurrentTimeMs());
             TransitionState(SessionState.Capturing, "BeginCaptureLoops");
             RestartMemoryDiagnosticsLoop();
             EnforceConfiguredStorageLimitOnStart();
@@ -409,7 +409,7 @@ namespace DalneRen.SDK
             ApplyCaptureConfig();
             Runner.SetInterval(CurrentCaptureIntervalSeconds);
             Runner.StartCapture(CurrentCaptureIntervalSeconds);
-            LogAndroidDiagnostic($"Capture started sessionId={CurrentSessionId ?? "<none>"} captureIntervalSeconds={CurrentCaptureIntervalSeconds:F2} uploadIntervalMs={_latestSession?.captureConfig?.uploadIntervalMs ?? 0} heartbeatIntervalSeconds={_latestSession?.captureConfig?.heartbeatIntervalSeconds ?? 0}");
+            LogDiagnostic($"Capture started sessionId={CurrentSessionId ?? "<none>"} captureIntervalSeconds={CurrentCaptureIntervalSeconds:F2} uploadIntervalMs={_latestSession?.captureConfig?.uploadIntervalMs ?? 0} heartbeatIntervalSeconds={_latestSession?.captureConfig?.heartbeatIntervalSeconds ?? 0}");
         }
         private void ApplyCaptureConfig()
         {
@@ -463,7 +463,7 @@ namespace DalneRen.SDK
             }
             var sessionIdAtStop = _latestSession?.sessionId;
             TearDownCapture(reason, true, true, true, true);
-            RefreshNextSessionAfterStop(sessionIdAtStop);
+            ReleaseStoppedSession(sessionIdAtStop);
             _slowNetworkMode = false;
             _slowNetworkConsecutiveSlowTickCount = 0;
             _offlineNetworkConsecutiveBlockedTickCount = 0;
@@ -491,7 +491,7 @@ namespace DalneRen.SDK
             }
             TearDownCapture(reason, true, true, true, true);
             ResetStopFlags();
-            RefreshNextSessionAfterStop(sessionIdAtStop);
+            ReleaseStoppedSession(sessionIdAtStop);
             TransitionState(SessionState.Stopped, reason);
             LogInfo("Session stopped. reason=" + reason);
             LogInfo("Stopped session due to terminal event ZIP upload client error. reason=" + reason);
@@ -513,7 +513,7 @@ namespace DalneRen.SDK
             }
             TearDownCapture(reason, true, true, true, true);
             ResetStopFlags();
-            RefreshNextSessionAfterStop(sessionIdAtStop);
+            ReleaseStoppedSession(sessionIdAtStop);
             TransitionState(SessionState.Stopped, reason);
             LogInfo("Session stopped. reason=" + reason);
             LogInfo("Stopped session because backend reported an inactive session and session refresh failed. reason=" + reason);
@@ -702,7 +702,7 @@ namespace DalneRen.SDK
         }
         private void HandleSessionBuildResult(SessionRolloverPayload sessionRequest, string host, long sessionLifecycleToken, Exception error)
         {
-            if (!IsCurrentSessionLifecycleToken(sessionLifecycleToken))
+            if (!IsLifecycleCurrent(sessionLifecycleToken))
             {
                 return;
             }
@@ -718,7 +718,7 @@ namespace DalneRen.SDK
             {
                 if (_enableDebugLogs)
                 {
-                    Debug.LogWarning(FormatMessage("Config endpoint not set. Skipping " + SessionEndpointPath + " call."));
+                    Debug.LogWarning(FormatLogMessage("Config endpoint not set. Skipping " + SessionEndpointPath + " call."));
                 }
                 return;
             }

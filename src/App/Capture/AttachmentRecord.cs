@@ -1,7 +1,5 @@
 // One frame attachment of an event batch: the media.frames entry of the event JSON and the
-// frame_<i>.jpg entry of the event ZIP. The code names it three ways; all three are this class.
-global using EventRecord = App.Capture.AttachmentRecord;
-global using MultipartFrameFile = App.Capture.AttachmentRecord;
+// frame_<i>.jpg entry of the event ZIP.
 using System;
 
 namespace App.Capture

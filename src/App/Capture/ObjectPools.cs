@@ -77,8 +77,8 @@ namespace App.Capture
             () => new List<FrameCapture>(DefaultListCapacity),
             z => ResetList(z));
 
-        private static readonly ObjectPool<List<EventRecord>> MediaFrameListPool = new ObjectPool<List<EventRecord>>(
-            () => new List<EventRecord>(DefaultListCapacity),
+        private static readonly ObjectPool<List<AttachmentRecord>> MediaFrameListPool = new ObjectPool<List<AttachmentRecord>>(
+            () => new List<AttachmentRecord>(DefaultListCapacity),
             z => ResetList(z));
 
         private static readonly ObjectPool<RawFrame> RawFramePool = new ObjectPool<RawFrame>(
@@ -131,9 +131,8 @@ namespace App.Capture
         internal static void ReturnScrollEventList(List<ScrollEvent> z) => ScrollEventListPool.Return(z);
         internal static List<FrameCapture> RentScreenshotRecordList() => ScreenshotRecordListPool.Rent();
         internal static void ReturnScreenshotRecordList(List<FrameCapture> z) => ScreenshotRecordListPool.Return(z);
-        internal static List<EventRecord> RentMediaFrameList() => MediaFrameListPool.Rent();
-        internal static void ReturnMediaFrameList(List<EventRecord> z) => MediaFrameListPool.Return(z);
-        internal static void ReturnMultipartFrameFiles(List<MultipartFrameFile> z) => ReturnMediaFrameList(z);
+        internal static List<AttachmentRecord> RentMediaFrameList() => MediaFrameListPool.Rent();
+        internal static void ReturnMediaFrameList(List<AttachmentRecord> z) => MediaFrameListPool.Return(z);
 
         internal static RawFrame RentRawFrame() => RawFramePool.Rent();
         internal static void ReturnRawFrame(RawFrame z) => RawFramePool.Return(z);

@@ -71,7 +71,7 @@ namespace App.Capture
                 {
                     nextCaptureTime = Time.realtimeSinceStartup;
                     _realignCaptureScheduleOnResume = false;
-                    _owner?.DebugLog("realigning capture schedule after mobile resume");
+                    _owner?.LogDiagnostic("realigning capture schedule after mobile resume");
                 }
 
                 if (IsMobileRuntimePlatform())

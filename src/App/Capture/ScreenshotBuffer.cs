@@ -420,10 +420,6 @@ namespace App.Capture
             Task.Run(() => DeleteReleasedScreenshotFiles(committedFilePaths));
         }
 
-        public List<MultipartFrameFile> BuildMultipartFrameFiles(List<FrameCapture> frameRecords) => BuildAttachmentRecords(frameRecords);
-
-        public void CommitUploadedEvent(string pendingBatchPath, List<FrameCapture> frameRecords) => ReleaseBatchAndScreenshots(pendingBatchPath, frameRecords);
-
         public List<AttachmentRecord> BuildAttachmentRecords(List<FrameCapture> queuedScreenshots)
         {
             if (queuedScreenshots == null || queuedScreenshots.Count == 0)

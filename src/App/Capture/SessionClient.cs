@@ -146,11 +146,6 @@ namespace App.Capture
             }
         }
 
-        public Task<SessionData> GetCompleteSessionIdAsync()
-        {
-            return RefreshSessionAsync();
-        }
-
         public Task<UploadResponse> HeartbeatAsync(string sessionId, CancellationToken cancellationToken)
         {
             return PostAsync(SessionsPath + sessionId + "/heartbeat", "{}", cancellationToken);
@@ -235,7 +230,7 @@ namespace App.Capture
             return result != null && result.Success;
         }
 
-        public string BuildEventJson(JsonBuildParams args, List<MultipartFrameFile> frameAttachments)
+        public string BuildEventJson(JsonBuildParams args, List<AttachmentRecord> frameAttachments)
         {
             var request = ObjectPools.RentUploadRequest();
             try
