@@ -65,7 +65,7 @@ namespace DalneRen.SDK
             public bool HasLocaleData => !(string.IsNullOrEmpty(locale) && string.IsNullOrEmpty(language) && string.IsNullOrEmpty(country));
         }
 
-        private int _publicSdkState = 100;
+        private int _publicSdkState = (int)SdkState.SDK_STATE_IDLE;
         [SerializeField] private int _jpegQuality = 75;
         [SerializeField, Tooltip("Override host for debugging. Leave blank to use device property or default.")] private string _baseHostUrl = string.Empty;
         [SerializeField, Tooltip("Minimum upload throughput in bits/sec. Example: 500000 = 0.5 Mbps, 128000 = 128 Kbps.")] private int _minUploadBitsPerSecond = 1000000;

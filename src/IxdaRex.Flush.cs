@@ -139,12 +139,11 @@ namespace DalneRen.SDK
 
                     var upload_retry_succeeded = false;
                     var upload_retry_terminated_session = false;
-                    const int upload_retry_limit = 2;
-                    for (var upload_retry_attempt = 1; upload_retry_attempt <= upload_retry_limit; upload_retry_attempt++)
+                    for (var upload_retry_attempt = 1; upload_retry_attempt <= UploadUrlRefreshRetryLimit; upload_retry_attempt++)
                     {
                         LogDiagnostic(
                             $"refresh upload URL retry attempt starting. sessionId={upload_refresh_session_id} " +
-                            $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{upload_retry_limit}");
+                            $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit}");
 
                         var upload_refresh = await RefreshUploadUrlAsync(
                             upload_refresh_session_id,
@@ -168,7 +167,7 @@ namespace DalneRen.SDK
                             LogDiagnostic(
                                 $"refresh upload URL reported inactive session. Proceeding to session rollover. " +
                                 $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
-                                $"attempt={upload_retry_attempt}/{upload_retry_limit} error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
+                                $"attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
                             break;
                         }
 
@@ -179,7 +178,7 @@ namespace DalneRen.SDK
                                 $"Upload URL refresh failed after refreshable event ZIP upload response. Stopping session. " +
                                 $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
                                 $"statusCode={result?.StatusCode ?? 0} " +
-                                $"attempt={upload_retry_attempt}/{upload_retry_limit}");
+                                $"attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit}");
                             retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
                             RequestStopOnUploadClientError("RefreshUploadUrlFailed", upload_refresh_session_id);
                             return;
@@ -188,7 +187,7 @@ namespace DalneRen.SDK
                         LogDiagnostic(
                             $"retrying failed event ZIP payload with refreshed upload URL. " +
                             $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
-                            $"attempt={upload_retry_attempt}/{upload_retry_limit} " +
+                            $"attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                             $"frameCount={event_args.frameRecords?.Count ?? 0} " +
                             $"attachmentBytes={frame_attachment_bytes}");
 
@@ -206,7 +205,7 @@ namespace DalneRen.SDK
 
                         LogDiagnostic(
                             $"refreshed upload URL event ZIP retry completed. sessionId={upload_refresh_session_id} " +
-                            $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{upload_retry_limit} " +
+                            $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                             $"success={result?.Success.ToString() ?? "<null>"} " +
                             $"cancellationRequested={uploadCancellationToken.IsCancellationRequested} " +
                             $"lifecycleCurrent={IsLifecycleCurrent(sessionLifecycleToken)} " +
@@ -228,7 +227,7 @@ namespace DalneRen.SDK
                             LogDiagnostic(
                                 $"event ZIP upload exiting after refreshed upload URL retry because upload cancellation was requested. " +
                                 $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
-                                $"attempt={upload_retry_attempt}/{upload_retry_limit} " +
+                                $"attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                                 $"success={result?.Success.ToString() ?? "<null>"}");
                             if (result?.Success ?? false)
                             {
@@ -245,12 +244,12 @@ namespace DalneRen.SDK
                             break;
                         }
 
-                        if (IsUploadUrlRefreshableResponse(result) && upload_retry_attempt < upload_retry_limit)
+                        if (IsUploadUrlRefreshableResponse(result) && upload_retry_attempt < UploadUrlRefreshRetryLimit)
                         {
                             LogDiagnostic(
                                 $"event ZIP upload returned refreshable response after refreshed upload URL retry. Retrying refresh cycle. " +
                                 $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
-                                $"statusCode={result?.StatusCode ?? 0} attempt={upload_retry_attempt}/{upload_retry_limit} " +
+                                $"statusCode={result?.StatusCode ?? 0} attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                                 $"error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
                             continue;
                         }
@@ -258,7 +257,7 @@ namespace DalneRen.SDK
                         LogFailure(
                             $"Event ZIP upload failed after refreshed upload URL retry cycle. Stopping session. " +
                             $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
-                            $"attempt={upload_retry_attempt}/{upload_retry_limit} " +
+                            $"attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                             $"statusCode={result?.StatusCode ?? 0} error={result?.Error ?? "<none>"}");
                         retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
                         RequestStopOnUploadClientError($"EventZipRefreshUploadUrlRetryFailed({result?.StatusCode ?? 0})", upload_refresh_session_id);
@@ -276,7 +275,7 @@ namespace DalneRen.SDK
                         LogFailure(
                             $"Event ZIP upload failed after upload URL refresh retry limit. Stopping session. " +
                             $"sessionId={upload_refresh_session_id} sequenceNumber={event_args.sequenceNumber} " +
-                            $"retryLimit={upload_retry_limit} statusCode={result?.StatusCode ?? 0} " +
+                            $"retryLimit={UploadUrlRefreshRetryLimit} statusCode={result?.StatusCode ?? 0} " +
                             $"error={result?.Error ?? "<none>"}");
                         retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
                         RequestStopOnUploadClientError($"EventZipRefreshUploadUrlRetryLimitExceeded({result?.StatusCode ?? 0})", upload_refresh_session_id);
@@ -377,13 +376,12 @@ namespace DalneRen.SDK
                                 $"error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
 
                             var retry_upload_retry_succeeded = false;
-                            const int session_rollover_upload_retry_limit = 2;
-                            for (var upload_retry_attempt = 1; upload_retry_attempt <= session_rollover_upload_retry_limit; upload_retry_attempt++)
+                            for (var upload_retry_attempt = 1; upload_retry_attempt <= UploadUrlRefreshRetryLimit; upload_retry_attempt++)
                             {
                                 LogDiagnostic(
                                     $"session rollover refresh upload URL retry attempt starting. oldSessionId={rollover_old_session_id} " +
                                     $"newSessionId={retry_upload_refresh_session_id} " +
-                                    $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit}");
+                                    $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit}");
 
                                 var session_rollover_upload_refresh = await RefreshUploadUrlAsync(
                                     retry_upload_refresh_session_id,
@@ -406,7 +404,7 @@ namespace DalneRen.SDK
                                         $"Upload URL refresh failed after session rollover refreshable event ZIP upload response. Stopping session. " +
                                         $"oldSessionId={rollover_old_session_id} newSessionId={retry_upload_refresh_session_id} " +
                                         $"sequenceNumber={event_args.sequenceNumber} statusCode={result?.StatusCode ?? 0} " +
-                                        $"attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit}");
+                                        $"attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit}");
                                     retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
                                     RequestStopOnUploadClientError("SessionRolloverRefreshUploadUrlFailed", retry_upload_refresh_session_id);
                                     return;
@@ -420,7 +418,7 @@ namespace DalneRen.SDK
                                 LogDiagnostic(
                                     $"retrying session rollover event ZIP payload with refreshed upload URL. " +
                                     $"oldSessionId={rollover_old_session_id} newSessionId={retry_upload_refresh_session_id} " +
-                                    $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit} " +
+                                    $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                                     $"frameCount={event_args.frameRecords?.Count ?? 0} " +
                                     $"attachmentBytes={frame_attachment_bytes}");
 
@@ -439,7 +437,7 @@ namespace DalneRen.SDK
                                 LogDiagnostic(
                                     $"session rollover refreshed upload URL event ZIP retry completed. oldSessionId={rollover_old_session_id} " +
                                     $"newSessionId={retry_upload_refresh_session_id} " +
-                                    $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit} " +
+                                    $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                                     $"success={result?.Success.ToString() ?? "<null>"} " +
                                     $"cancellationRequested={uploadCancellationToken.IsCancellationRequested} " +
                                     $"lifecycleCurrent={IsLifecycleCurrent(sessionLifecycleToken)} " +
@@ -461,7 +459,7 @@ namespace DalneRen.SDK
                                     LogDiagnostic(
                                         $"session rollover upload exiting after refreshed upload URL retry because upload cancellation was requested. oldSessionId={rollover_old_session_id} " +
                                         $"newSessionId={retry_upload_refresh_session_id} " +
-                                        $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit} " +
+                                        $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                                         $"success={result?.Success.ToString() ?? "<null>"}");
                                     if (result?.Success ?? false)
                                     {
@@ -478,12 +476,12 @@ namespace DalneRen.SDK
                                     break;
                                 }
 
-                                if (IsUploadUrlRefreshableResponse(result) && upload_retry_attempt < session_rollover_upload_retry_limit)
+                                if (IsUploadUrlRefreshableResponse(result) && upload_retry_attempt < UploadUrlRefreshRetryLimit)
                                 {
                                     LogDiagnostic(
                                         $"session rollover event ZIP upload returned refreshable response after refreshed upload URL retry. Retrying refresh cycle. " +
                                         $"oldSessionId={rollover_old_session_id} newSessionId={retry_upload_refresh_session_id} " +
-                                        $"sequenceNumber={event_args.sequenceNumber} statusCode={result?.StatusCode ?? 0} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit} " +
+                                        $"sequenceNumber={event_args.sequenceNumber} statusCode={result?.StatusCode ?? 0} attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                                         $"error={result?.Error ?? "<none>"} response={ApiHttpClient.Redact(result?.ResponseText)}");
                                     continue;
                                 }
@@ -491,7 +489,7 @@ namespace DalneRen.SDK
                                 LogFailure(
                                     $"Session rollover event ZIP upload failed after refreshed upload URL retry cycle. Stopping session. " +
                                     $"oldSessionId={rollover_old_session_id} newSessionId={retry_upload_refresh_session_id} " +
-                                    $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{session_rollover_upload_retry_limit} " +
+                                    $"sequenceNumber={event_args.sequenceNumber} attempt={upload_retry_attempt}/{UploadUrlRefreshRetryLimit} " +
                                     $"statusCode={result?.StatusCode ?? 0} error={result?.Error ?? "<none>"}");
                                 retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
                                 RequestStopOnUploadClientError($"SessionRolloverEventZipRefreshUploadUrlRetryFailed({result?.StatusCode ?? 0})", retry_upload_refresh_session_id);
@@ -503,7 +501,7 @@ namespace DalneRen.SDK
                                 LogFailure(
                                     $"Session rollover event ZIP upload failed after upload URL refresh retry limit. Stopping session. " +
                                     $"oldSessionId={rollover_old_session_id} newSessionId={retry_upload_refresh_session_id} " +
-                                    $"sequenceNumber={event_args.sequenceNumber} retryLimit={session_rollover_upload_retry_limit} " +
+                                    $"sequenceNumber={event_args.sequenceNumber} retryLimit={UploadUrlRefreshRetryLimit} " +
                                     $"statusCode={result?.StatusCode ?? 0} error={result?.Error ?? "<none>"}");
                                 retained_pending_batch = DropUploadBatch(pendingBatchPath, event_args);
                                 RequestStopOnUploadClientError($"SessionRolloverEventZipRefreshUploadUrlRetryLimitExceeded({result?.StatusCode ?? 0})", retry_upload_refresh_session_id);

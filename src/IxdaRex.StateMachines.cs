@@ -204,8 +204,7 @@ namespace DalneRen.SDK
                             return UploadCurrentBatch(owner);
                         }
                         owner.PrepareBufferedArgs(loadResult.args);
-                        int pendingFrameCount = loadResult.args.frameRecords?.Count ?? 0;
-                        owner._totalFramesCaptured = owner._totalFramesCaptured + pendingFrameCount;
+                        owner._totalFramesCaptured += loadResult.args.frameRecords?.Count ?? 0;
                         LogInfo("buffered offline data size=" + FormatBytes(owner.GetBufferedBytes()));
                         owner.TransitionState(SessionState.Uploading, "dispatch-pending");
                         owner.UploadBufferedBatch(loadResult.args, loadResult.filePath, sessionLifecycleToken, isFinalFlush);
@@ -257,8 +256,8 @@ namespace DalneRen.SDK
                 {
                     "Skipping upload because previous upload is still in flight. ",
                     string.Format("slowNetworkMode={0} ", owner._slowNetworkMode),
-                    string.Format("consecutiveSlowTicks={0}/3 ", owner._slowNetworkConsecutiveSlowTickCount),
-                    string.Format("consecutiveOfflineTicks={0}/3 ", owner._offlineNetworkConsecutiveBlockedTickCount),
+                    string.Format("consecutiveSlowTicks={0}/{1} ", owner._slowNetworkConsecutiveSlowTickCount, NetworkHealthTickLimit),
+                    string.Format("consecutiveOfflineTicks={0}/{1} ", owner._offlineNetworkConsecutiveBlockedTickCount, NetworkHealthTickLimit),
                     "bufferedBytes=",
                     FormatBytes(owner.GetBufferedBytes())
                 }));
@@ -312,8 +311,7 @@ namespace DalneRen.SDK
                     owner.LogMainThreadTiming("SendDataPayload(skip-empty)", timingStopwatch);
                     return false;
                 }
-                int frameCount = batch.frameRecords?.Count ?? 0;
-                owner._totalFramesCaptured = owner._totalFramesCaptured + frameCount;
+                owner._totalFramesCaptured += batch.frameRecords?.Count ?? 0;
                 LogInfo("Uploading event batch ZIP");
                 owner.TransitionState(SessionState.Uploading, "dispatch-current");
                 owner.UploadBatch(batch, null, sessionLifecycleToken, isFinalFlush);
@@ -391,13 +389,11 @@ namespace DalneRen.SDK
                         {
                             string resolvedSessionId = string.IsNullOrEmpty(sessionId) ? owner._latestSession?.sessionId : sessionId;
                             endSessionPath = "/api/v4/sessions/" + resolvedSessionId + "/end";
-                            int framesCaptured = Volatile.Read(ref owner._totalFramesCaptured);
-                            int eventsRecorded = Volatile.Read(ref owner._totalEventsRecorded);
                             SessionSummary summary = new SessionSummary
                             {
                                 reason = "UserStopped",
-                                totalFramesCaptured = framesCaptured,
-                                totalEventsRecorded = eventsRecorded,
+                                totalFramesCaptured = Volatile.Read(ref owner._totalFramesCaptured),
+                                totalEventsRecorded = Volatile.Read(ref owner._totalEventsRecorded),
                                 errorDetails = null
                             };
                             awaiter = owner._apiClient.EndSessionAsync(endpoint, summary, cancellationToken).ConfigureAwait(false).GetAwaiter();

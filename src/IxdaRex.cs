@@ -326,7 +326,7 @@ namespace DalneRen.SDK
             {
                 return;
             }
-            LogInfo("Buffered storage limit detected. Requesting session stop. " + $"bufferedOfflineSizeMb={GetBufferedBytes() / 1.048576e+06:F2} " + $"maxStorageSizeMb={CurrentMaxStorageSizeBytes / 1.048576e+06:F2}");
+            LogInfo("Buffered storage limit detected. Requesting session stop. " + $"bufferedOfflineSizeMb={GetBufferedBytes() / 1048576d:F2} " + $"maxStorageSizeMb={CurrentMaxStorageSizeBytes / 1048576d:F2}");
             if (_unityContext != null && SynchronizationContext.Current != _unityContext)
             {
                 _unityContext.Post(OnStorageLimitStopRequested, null);
@@ -344,11 +344,11 @@ namespace DalneRen.SDK
             TearDownCapture("BufferedStorageSizeLimit", false, false, false, true);
             _storageLimitStopRequested = 0;
             TransitionState(SessionState.Stopped, "BufferedStorageSizeLimit");
-            LogInfo($"Session stopped. reason=BufferedStorageSizeLimit({CurrentMaxStorageSizeBytes / 1.048576e+06:F2}MB)");
-            LogInfo("Buffered storage limit reached. Session stopped. " + $"maxStorageSizeMb={CurrentMaxStorageSizeBytes / 1.048576e+06:F2}");
+            LogInfo($"Session stopped. reason=BufferedStorageSizeLimit({CurrentMaxStorageSizeBytes / 1048576d:F2}MB)");
+            LogInfo("Buffered storage limit reached. Session stopped. " + $"maxStorageSizeMb={CurrentMaxStorageSizeBytes / 1048576d:F2}");
             if (_enableDebugLogs)
             {
-                LogDiagnostic($"Stopped session after buffered storage reached {CurrentMaxStorageSizeBytes / 1.048576e+06:F2} MB");
+                LogDiagnostic($"Stopped session after buffered storage reached {CurrentMaxStorageSizeBytes / 1048576d:F2} MB");
             }
         }
         private void RequestStopOnPersistentStorageFailure()
@@ -829,7 +829,6 @@ namespace DalneRen.SDK
         }
         private static LocaleInfo ResolveLocale(bool isAndroidPlayer, bool isIPhonePlayer)
         {
-            LocaleInfo locale;
             if (isAndroidPlayer)
             {
                 var androidLocale = ReadAndroidLocale();
@@ -846,7 +845,7 @@ namespace DalneRen.SDK
                     return appleLocale;
                 }
             }
-            locale = GetLocaleInfo();
+            var locale = GetLocaleInfo();
             if (locale.HasLocaleData)
             {
                 return locale;

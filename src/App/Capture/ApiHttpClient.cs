@@ -130,7 +130,7 @@ namespace App.Capture
         private async Task<UploadResponse> SendContent(string url, Func<HttpContent> contentFactory, Func<string> requestLogFactory, CancellationToken cancellationToken)
         {
             var contentOwnershipTransferred = false;
-            var content = (HttpContent)null;
+            HttpContent content = null;
             try
             {
                 content = contentFactory?.Invoke();
@@ -215,7 +215,7 @@ namespace App.Capture
             }
 
             var contentOwnershipTransferred = false;
-            var content = (StreamContent)null;
+            StreamContent content = null;
             var streamOwnedByContent = false;
             try
             {
